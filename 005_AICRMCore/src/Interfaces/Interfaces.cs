@@ -1,7 +1,7 @@
 /*
  * Positional records of per-run counts; both sync results also carry error message lists.
  */
-using AI_CRM.Core.Entities;
+using AI_CRM.Core.Domain.Entities;
 
 namespace AI_CRM.Core.Interfaces;
 

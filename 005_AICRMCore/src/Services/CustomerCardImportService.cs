@@ -115,7 +115,7 @@ public class CustomerCardImportService
             await _eventService.LinkCustomerAsync(created.Id, request.EventId.Value, request.ContactDate);
         }
 
-        return new CardImportResult(created.Id, WasNew: true);
+        return new CardImportResult(created.Id, WasCreated: true);
     }
 
     private async Task<CardImportResult> ImportToExistingCustomerAsync(CardImportRequest request, int existingCustomerId)
@@ -161,7 +161,7 @@ public class CustomerCardImportService
         // completed without throwing.
         await _customerService.UpdateLastContactedAtAsync(existingCustomerId, request.ContactDate);
 
-        return new CardImportResult(existingCustomerId, WasNew: false);
+        return new CardImportResult(existingCustomerId, WasCreated: false);
     }
 
     /// <summary>

@@ -522,7 +522,7 @@ public class CustomerService
         // The key is the trimmed concatenation of last and first name plus the trimmed company.
         // Both parts must be non-empty, and a group needs at least two members.
         var duplicateGroups = all
-            .GroupBy(c => ((c.LastName + c.FirstName).Trim(), c.Company.Trim()))
+            .GroupBy(c => ((c.LastName + c.FirstName).Trim(), (c.Company ?? "").Trim()))
             .Where(g => !string.IsNullOrEmpty(g.Key.Item1) && !string.IsNullOrEmpty(g.Key.Item2) && g.Count() > 1)
             .ToList();
         int mergedCount = 0;

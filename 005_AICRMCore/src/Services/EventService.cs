@@ -1,7 +1,7 @@
 /*
- * Forwards event operations to an event repository: creating, reading and deleting events, linking
- * and unlinking customers, and listing an event's participants. LinkCustomerAsync is the only
- * method that builds an entity itself.
+ * Forwards event operations to an event repository: creating, reading, updating and deleting
+ * events, linking and unlinking customers, and listing an event's participants.
+ * LinkCustomerAsync is the only method that builds an entity itself.
  */
 using AI_CRM.Core.Domain.Entities;
 using AI_CRM.Core.Interfaces;
@@ -43,6 +43,11 @@ public class EventService : IEventService
     /// <param name="ev">追加するイベント。</param>
     /// <returns>非同期で作成されたイベントを返します。</returns>
     public Task<Event> CreateEventAsync(Event ev) => _eventRepository.AddAsync(ev);
+
+    /// <summary>
+    /// イベントの変更を保存します。
+    /// </summary>
+    public Task<Event> UpdateEventAsync(Event ev) => _eventRepository.UpdateAsync(ev);
 
     /// <summary>
     /// Records that a customer was met at an event. Nothing here checks that the customer or the

@@ -55,7 +55,7 @@ public class FeatureGate : IFeatureGate
 
         var tier = ResolveTier(status);
         // The >= compares LicenseTier's underlying values, so it holds only while those values
-        // rise with plan level; for example, a Licensed status with no tier resolves to Business
+        // rise with plan level; for example, an Active status with no tier resolves to Business
         // and so passes TeamUsers.
         return MinimumTier.TryGetValue(feature, out var required) && tier >= required;
     }
@@ -65,11 +65,11 @@ public class FeatureGate : IFeatureGate
     {
         ArgumentNullException.ThrowIfNull(status);
 
-        // Trial always counts as Pro, and every state other than Licensed or Trial counts as Free,
+        // Trial always counts as Pro, and every state other than Active or Trial counts as Free,
         // whatever Tier says.
         return status.State switch
         {
-            LicenseState.Licensed => status.Tier ?? LicenseTier.Business,
+            LicenseState.Active => status.Tier ?? LicenseTier.Business,
             LicenseState.Trial => LicenseTier.Pro,
             _ => LicenseTier.Free,
         };

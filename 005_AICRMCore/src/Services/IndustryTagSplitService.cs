@@ -24,14 +24,14 @@ public class IndustryTagSplitService : IIndustryTagSplitService
         // Most-used tags come first, with ties broken by ordinal name order so the list is stable
         // between runs.
         var plans = usages
-            .Where(t => t.tag.Category == Domain.Enums.TagCategory.Industry
-                        && IndustryTagSplitter.NeedsSplit(t.tag.Name))
+            .Where(t => t.Tag.Category == Domain.Enums.TagCategory.Industry
+                        && IndustryTagSplitter.NeedsSplit(t.Tag.Name))
             .Select(t => new IndustryTagSplitPlan(
-                t.tag.Id,
-                t.tag.Name,
-                IndustryTagSplitter.Split(t.tag.Name),
-                t.count,
-                t.tag.IndustryCategory))
+                t.Tag.Id,
+                t.Tag.Name,
+                IndustryTagSplitter.Split(t.Tag.Name),
+                t.UsageCount,
+                t.Tag.IndustryCategory))
             .OrderByDescending(p => p.UsageCount)
             .ThenBy(p => p.SourceName, StringComparer.Ordinal)
             .ToList();

@@ -2,7 +2,7 @@
  * Decides the program's licence state from the stored key. Validate decodes the key with
  * LicenseKeyCodec, checks its ECDSA signature against any configured public key, parses the JSON
  * payload, and applies machine binding and expiry. GetStatus adds the revoked flag and, for
- * subscriptions, the offline grace window on top of a Licensed result; it falls back to the trial
+ * subscriptions, the offline grace window on top of an Active result; it falls back to the trial
  * clock when no key is stored or the stored key is Invalid. Activate is the only writer of the
  * key, and it also clears the revoked flag and restarts the grace window. All state lives in
  * ISecureSettingsService under the keys declared here.
@@ -63,7 +63,7 @@ public class LicenseService : ILicenseService
             // The stored key is validated again on every call, so changes to expiry, machine
             // identity or the configured keys show up immediately.
             var v = Validate(key);
-            if (v.State == LicenseState.Licensed)
+            if (v.State == LicenseState.Active)
             {
                 // 保守ポータルの失効フラグを反映（REQ-102）。
                 if (IsRevokedFlagSet())
@@ -89,7 +89,7 @@ public class LicenseService : ILicenseService
             // An Expired key is returned as it is, so a lapsed licence reports Expired instead of
             // trial days. Only an Invalid key, meaning bad format, bad signature or the wrong
             // machine, drops through to TrialStatus.
-            if (v.State is LicenseState.Licensed or LicenseState.Expired)
+            if (v.State is LicenseState.Active or LicenseState.Expired)
                 return v;
         }
         // Reached when no key is stored or the stored key validated as Invalid.
@@ -98,10 +98,10 @@ public class LicenseService : ILicenseService
 
     public LicenseStatus Activate(string productKey)
     {
-        // Only keys that validate as Licensed are stored. Expired, Invalid and wrong-machine keys
+        // Only keys that validate as Active are stored. Expired, Invalid and wrong-machine keys
         // are returned without touching settings.
         var status = Validate(productKey);
-        if (status.State == LicenseState.Licensed)
+        if (status.State == LicenseState.Active)
         {
             var trimmedNew = productKey.Trim();
             // The previous key is read before it is overwritten, so the grace reset below can tell
@@ -157,7 +157,7 @@ public class LicenseService : ILicenseService
         }
 
         // A new status is built, so the Validate result itself is not changed. State stays
-        // Licensed even after the window lapses, and only NeedsOnlineCheck and the message signal
+        // Active even after the window lapses, and only NeedsOnlineCheck and the message signal
         // the lapse to callers.
         return new LicenseStatus
         {
@@ -249,7 +249,7 @@ public class LicenseService : ILicenseService
                 System.Globalization.DateTimeStyles.None, out var exp))
         {
             // Only the date part of the expiry counts, and it is compared with today's UTC date. A
-            // key expiring on day D is still Licensed on D and becomes Expired from D+1.
+            // key expiring on day D is still Active on D and becomes Expired from D+1.
             expires = exp.Date;
             if (exp.Date < DateTime.UtcNow.Date)
                 return new LicenseStatus
@@ -266,11 +266,11 @@ public class LicenseService : ILicenseService
                 };
         }
 
-        // A subscription without a parsable Expires still reaches this point as Licensed, with
+        // A subscription without a parsable Expires still reaches this point as Active, with
         // ExpiresUtc left null.
         return new LicenseStatus
         {
-            State = LicenseState.Licensed,
+            State = LicenseState.Active,
             LicenseeName = payload.Name,
             Plan = plan,
             Seats = payload.Seats,
@@ -311,13 +311,13 @@ public class LicenseService : ILicenseService
         }
 
         // Counts whole calendar days. With a start 10 days ago, remaining is 50; on day 60,
-        // remaining is 0, so the trial reports Expired with zero days left.
+        // remaining is 0, so the trial reports TrialExpired with zero days left.
         var used = (DateTime.UtcNow.Date - start.Date).Days;
         var remaining = TrialDays - used;
         if (remaining <= 0)
             return new LicenseStatus
             {
-                State = LicenseState.Expired,
+                State = LicenseState.TrialExpired,
                 TrialDaysRemaining = 0,
                 Message = "試用期間が終了しました。プロダクトキーを入力してください。"
             };

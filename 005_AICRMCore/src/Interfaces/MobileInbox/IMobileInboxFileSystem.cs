@@ -18,8 +18,8 @@ namespace AI_CRM.Core.Interfaces.MobileInbox
         long? GetFileLength(string path);
         DateTimeOffset? GetLastWriteTimeUtc(string path);
         bool IsLink(string path);
-        Stream OpenExistingForUpdate(string path);
-        Stream OpenExistingForRead(string path);
+        Stream? OpenExistingForUpdate(string path);
+        Stream? OpenExistingForRead(string path);
         // ADR-013 (Task 8.3b): force the read handle's content onto
         // durable storage so the in-place zero-fill overwrite is not
         // only in the OS page cache when it is later renamed away. This

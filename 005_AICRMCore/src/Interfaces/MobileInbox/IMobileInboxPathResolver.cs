@@ -5,7 +5,7 @@ namespace AI_CRM.Core.Interfaces.MobileInbox
 {
     public interface IMobileInboxPathResolver
     {
-        string GetInboxRoot();
+        string? GetInboxRoot();
         bool IsConfigured { get; }
     }
 }

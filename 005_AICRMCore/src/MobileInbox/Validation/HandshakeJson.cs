@@ -123,17 +123,17 @@ public static class HandshakeJson
         }
 
         var model = new HandshakeDocument(
-            DeviceUuid: deviceUuid,
-            DeviceName: Truncate(GetString(root, "deviceName")),
-            CreatedAt: GetString(root, "createdAt"),
-            StateWire: stateWire,
-            State: state,
-            Revision: revision,
-            PcUuid: GetString(root, "pcUuid"),
-            PcName: Truncate(GetString(root, "pcName")),
-            CloudAccountHint: Truncate(GetString(root, "cloudAccountHint")),
-            BoundPcUuid: boundPcUuid,
-            UnknownPropertyNames: unknown)
+            deviceUuid: deviceUuid,
+            deviceName: Truncate(GetString(root, "deviceName")),
+            createdAt: GetString(root, "createdAt"),
+            rawState: stateWire,
+            state: state,
+            revision: revision,
+            pcUuid: GetString(root, "pcUuid"),
+            pcName: Truncate(GetString(root, "pcName")),
+            cloudAccountHint: Truncate(GetString(root, "cloudAccountHint")),
+            boundPcUuid: boundPcUuid,
+            unknownPropertyNames: unknown)
         {
             // Only documents with unknown properties carry a raw copy; without them
             // ComposePcResponse writes the known fields alone.
