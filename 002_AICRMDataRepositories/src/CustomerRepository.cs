@@ -137,12 +137,15 @@ public class CustomerRepository : ICustomerRepository
             CustomerSortColumn.Rank => desc
                 ? q.OrderByDescending(c => c.Rank)
                 : q.OrderBy(c => c.Rank),
-            CustomerSortColumn.LastContacted => desc
+            CustomerSortColumn.LastContactedAt => desc
                 ? q.OrderByDescending(c => c.LastContactedAt)
                 : q.OrderBy(c => c.LastContactedAt),
             CustomerSortColumn.CreatedAt => desc
                 ? q.OrderByDescending(c => c.CreatedAt)
                 : q.OrderBy(c => c.CreatedAt),
+            CustomerSortColumn.UpdatedAt => desc
+                ? q.OrderByDescending(c => c.UpdatedAt ?? c.CreatedAt)
+                : q.OrderBy(c => c.UpdatedAt ?? c.CreatedAt),
             _ => desc
                 ? q.OrderByDescending(c => c.LastName).ThenByDescending(c => c.FirstName)
                 : q.OrderBy(c => c.LastName).ThenBy(c => c.FirstName),

@@ -7,6 +7,7 @@
  * callers can check whether a capture still has a job.
  */
 using AI_CRM.Core.Domain.Entities;
+using AI_CRM.Core.Domain.Enums;
 using AI_CRM.Core.Interfaces;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -55,7 +56,7 @@ public class MobileImportJobRepository : IMobileImportJobRepository
 
     public async Task<IReadOnlyList<MobileImportJob>> GetResumableAsync()
     {
-        // Only jobs in these three statuses are returned; every other status, Completed and Failed
+        // Only jobs in these three statuses are returned; every other status, Imported and Failed
         // included, is left out.
         return await _context.MobileImportJobs
             .Where(j => j.Status == MobileImportJobStatus.ImportingCustomer
@@ -67,10 +68,10 @@ public class MobileImportJobRepository : IMobileImportJobRepository
 
     public async Task<IReadOnlyList<MobileImportJob>> GetUnsettledAsync()
     {
-        // For example, a Completed job whose CloudPublishPending is still set is returned. A
+        // For example, an Imported job whose CloudPublishPending is still set is returned. A
         // Failed job with no pending publish and no outstanding purge is not.
         return await _context.MobileImportJobs
-            .Where(j => (j.Status != MobileImportJobStatus.Completed
+            .Where(j => (j.Status != MobileImportJobStatus.Imported
                          && j.Status != MobileImportJobStatus.Failed)
                      || j.CloudPublishPending != null
                      // v0.9.46: 완료/실패 상태라도 purge 가 필요하지만 아직 수행되지 않은

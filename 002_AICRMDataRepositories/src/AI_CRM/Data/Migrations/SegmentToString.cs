@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace AI_CRM.Data.Migrations;
 
-public class SegmentToString : Migration
+public partial class SegmentToString : Migration
 {
     protected override void Up(MigrationBuilder migrationBuilder)
     {
