@@ -44,11 +44,15 @@ public class AppleContactsService : IAppleContactsService
     /// <summary>タグ → 連絡先グループ同期の設定。"0" の場合は無効。</summary>
     private const string TagGroupSyncKey = "apple_tag_group_sync";
 
+    /// <summary>CardDAV のルート URL の設定キー（空なら iCloud のホスト）。</summary>
+    private const string CardDavRootKey = "apple_carddav_root_url";
+
     /// <summary>
     /// Every href and stored path is resolved against this host, so paths are kept without scheme
     /// or host.
     /// </summary>
-    private static readonly Uri BaseUri = new("https://contacts.icloud.com");
+    private Uri BaseUri => Uri.TryCreate(_settings.Get(CardDavRootKey)?.Trim(), UriKind.Absolute, out var root)
+        ? root : new Uri("https://contacts.icloud.com");
     /// <summary>
     /// These namespaces are interpolated into the xmlns attributes of request bodies and also used
     /// to find elements in responses, so both sides agree.
@@ -523,7 +527,7 @@ public class AppleContactsService : IAppleContactsService
 
         if (string.IsNullOrWhiteSpace(cardImagePath)) return null;
 
-        return _photoBuilder.BuildSquarePhoto(cardImagePath, 500);
+        return _photoBuilder.BuildSquarePhoto(BusinessCardImagePaths.ResolvePath(cardImagePath), 500);
     }
 
     private async Task<(Dictionary<string, string> byEmail, Dictionary<string, string> pathToEtag, List<(string path, string vcard)> groupVCards)> FetchAllContactsAsync(CancellationToken ct)
@@ -766,7 +770,7 @@ public class AppleContactsService : IAppleContactsService
         }
     }
 
-    private static string ResolvePath(string href)
+    private string ResolvePath(string href)
     {
         // An empty href gives an empty path, which never matches a card path.
         if (string.IsNullOrEmpty(href)) return string.Empty;

@@ -335,7 +335,7 @@ public class GoogleContactsService : IGoogleContactsService
                 .FirstOrDefault();
             if (string.IsNullOrWhiteSpace(card?.ImagePath)) return;
 
-            var bytes = _photoBuilder.BuildSquarePhoto(card.ImagePath!, 500);   // 500px 四方
+            var bytes = _photoBuilder.BuildSquarePhoto(AI_CRM.Core.Services.BusinessCardImagePaths.ResolvePath(card.ImagePath!), 500);   // 500px 四方
             // A null or empty image uploads nothing and leaves the stored hash unchanged.
             if (bytes is null || bytes.Length == 0) return;
 

@@ -85,12 +85,12 @@ internal static class IspPresets
         ("biglobe.ne.jp", Biglobe),
         ("ocn.ne.jp", Ocn),
         ("ybb.ne.jp", new SmtpPreset("Yahoo! BB", "ybbsmtp.mail.yahoo.co.jp", 465, SmtpUsernameKind.SeparateId,
-            Note: "ユーザーIDには、お申し込み時に通知された Yahoo! JAPAN ID を小文字で入れてください。" +
+            Notice: "ユーザーIDには、お申し込み時に通知された Yahoo! JAPAN ID を小文字で入れてください。" +
                   "先に Yahoo!メールへログインし、BB 会員のマークが表示されることもご確認ください。")),
         ("asahi-net.or.jp", new SmtpPreset("ASAHIネット", "mail.asahi-net.or.jp", 465, SmtpUsernameKind.SeparateId,
-            Note: "ユーザーIDには ASAHIネットID（例: ab4t-ash）を入れてください。")),
+            Notice: "ユーザーIDには ASAHIネットID（例: ab4t-ash）を入れてください。")),
         ("odn.ne.jp", new SmtpPreset("ODN", "smtpssl.odn.ne.jp", 465, SmtpUsernameKind.SeparateId,
-            Note: "ユーザーIDには、ODN の登録証に書かれた「メールID」を入れてください。")),
+            Notice: "ユーザーIDには、ODN の登録証に書かれた「メールID」を入れてください。")),
         ("softbank.ne.jp", new SmtpPreset("ソフトバンク（S!メール）", "", 0, SmtpUsernameKind.Email, null,
             "ソフトバンクの S!メール（@softbank.ne.jp）は、メールソフトから送信することができません。Gmail や会社のメールアドレスをお使いください。",
             true)),

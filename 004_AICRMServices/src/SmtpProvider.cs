@@ -14,8 +14,8 @@ internal sealed record SmtpCandidate(
 	string Host,
 	int Port,
 	string Username,
-	string ProviderName,
-	bool Trusted,
+	string? ProviderName = null,
+	bool Trusted = false,
 	string? Notice = null);
 
 /// <summary>

@@ -291,7 +291,7 @@ public sealed class SmtpSetupService : ISmtpSetupService
             };
 
             using var client = await SmtpConnection.OpenAsync(settings.Host, settings.Port,
-                settings.Username, settings.Password, ct: ct);
+                settings.Username, settings.Password, SmtpConnection.SendTimeoutMs, ct);
             await client.SendAsync(message, ct);
             // Disconnects with quit set to true so the server gets a QUIT before the connection
             // closes.

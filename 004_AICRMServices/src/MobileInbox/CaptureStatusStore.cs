@@ -75,7 +75,7 @@ public sealed class CaptureStatusStore : ICaptureStatusStore
             var missingRoot = _paths.GetInboxRoot() is null;
             return new CaptureStatusWriteOutcome(
                 missingRoot ? CaptureStatusWriteResult.Unavailable : CaptureStatusWriteResult.EditRejected,
-                StatusWriteVerdict.CaptureMismatch,
+                StatusWriteVerdict.CaptureIdMismatch,
                 null);
         }
 
@@ -99,7 +99,7 @@ public sealed class CaptureStatusStore : ICaptureStatusStore
             // Any other failed decode is treated as a capture mismatch.
             if (decoded is not CaptureStatusOutcome.Success success)
             {
-                verdict = StatusWriteVerdict.CaptureMismatch;
+                verdict = StatusWriteVerdict.CaptureIdMismatch;
                 return null;
             }
 
@@ -138,7 +138,7 @@ public sealed class CaptureStatusStore : ICaptureStatusStore
             InboxFileWriteKind.FileMissing => new CaptureStatusWriteOutcome(
                 CaptureStatusWriteResult.NotFound, null, null),
             InboxFileWriteKind.TooLarge => new CaptureStatusWriteOutcome(
-                CaptureStatusWriteResult.EditRejected, StatusWriteVerdict.CaptureMismatch, null),
+                CaptureStatusWriteResult.EditRejected, StatusWriteVerdict.CaptureIdMismatch, null),
             InboxFileWriteKind.VerificationFailed => new CaptureStatusWriteOutcome(
                 CaptureStatusWriteResult.VerificationFailed, verdict, writtenRevision),
             _ => MapSkip(verdict, unreadable)
@@ -146,9 +146,9 @@ public sealed class CaptureStatusStore : ICaptureStatusStore
     }
 
     /// <summary>
-    /// An unreadable document takes precedence. Otherwise RevisionMismatch becomes Conflict,
-    /// AlreadyTerminal keeps its own result, and every other verdict, null included, becomes
-    /// EditRejected.
+    /// An unreadable document takes precedence. Otherwise Stale becomes RevisionConflict,
+    /// ImportedIsTerminal becomes AlreadyTerminal, AlreadyPublished becomes AlreadyAtOrAhead, and
+    /// every other verdict, null included, becomes EditRejected.
     /// </summary>
     private static CaptureStatusWriteOutcome MapSkip(StatusWriteVerdict? verdict, bool unreadable)
     {
@@ -159,10 +159,12 @@ public sealed class CaptureStatusStore : ICaptureStatusStore
 
         return verdict switch
         {
-            StatusWriteVerdict.RevisionMismatch => new CaptureStatusWriteOutcome(
-                CaptureStatusWriteResult.Conflict, StatusWriteVerdict.RevisionMismatch, null),
-            StatusWriteVerdict.AlreadyTerminal => new CaptureStatusWriteOutcome(
-                CaptureStatusWriteResult.AlreadyTerminal, StatusWriteVerdict.AlreadyTerminal, null),
+            StatusWriteVerdict.Stale => new CaptureStatusWriteOutcome(
+                CaptureStatusWriteResult.RevisionConflict, StatusWriteVerdict.Stale, null),
+            StatusWriteVerdict.ImportedIsTerminal => new CaptureStatusWriteOutcome(
+                CaptureStatusWriteResult.AlreadyTerminal, StatusWriteVerdict.ImportedIsTerminal, null),
+            StatusWriteVerdict.AlreadyPublished => new CaptureStatusWriteOutcome(
+                CaptureStatusWriteResult.AlreadyAtOrAhead, StatusWriteVerdict.AlreadyPublished, null),
             _ => new CaptureStatusWriteOutcome(
                 CaptureStatusWriteResult.EditRejected, verdict, null)
         };

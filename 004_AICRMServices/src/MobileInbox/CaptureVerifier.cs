@@ -50,7 +50,7 @@ public sealed class CaptureVerifier : ICaptureVerifier
         ArgumentNullException.ThrowIfNull(candidate);
 
         if (_fileSystem.IsLink(candidate.PendingFolderPath) || _fileSystem.IsLink(candidate.SidecarPath))
-            return new CaptureVerification.Rejected(RejectReason.LinkDetected);
+            return new CaptureVerification.Rejected(RejectReason.SymbolicLinkNotAllowed);
 
         // 1. Sidecar.
         var sidecarRead = ReadSidecar(candidate, out var reject);
@@ -60,7 +60,7 @@ public sealed class CaptureVerifier : ICaptureVerifier
         // The sidecar's own capture id must equal the candidate's exactly (ordinal comparison),
         // otherwise the capture is rejected as a mismatch.
         if (!string.Equals(reject!.CaptureId, candidate.CaptureId, StringComparison.Ordinal))
-            return new CaptureVerification.Rejected(RejectReason.SidecarMismatch);
+            return new CaptureVerification.Rejected(RejectReason.IdentifierInvalid);
 
         // 2. Resolve and confine every declared file.
         var paths = new List<(SidecarSide Side, string Path)>(reject.Sides.Count);
@@ -69,8 +69,8 @@ public sealed class CaptureVerifier : ICaptureVerifier
             // Any file name that resolves outside the pending folder rejects the whole capture
             // before any file is opened or hydrated.
             if (!InboxPathGuard.IsWithinPendingDirectory(candidate.PendingFolderPath, side.FileName, out var resolved))
-                return Reject(RejectReason.PathTraversal, reject);
-            if (_fileSystem.IsLink(resolved)) return Reject(RejectReason.LinkDetected, reject);
+                return Reject(RejectReason.FilePathOutsideInbox, reject);
+            if (_fileSystem.IsLink(resolved)) return Reject(RejectReason.SymbolicLinkNotAllowed, reject);
             paths.Add((side, resolved));
         }
 
@@ -80,7 +80,7 @@ public sealed class CaptureVerifier : ICaptureVerifier
             cancellationToken.ThrowIfCancellationRequested();
             // A missing file defers rather than rejects, since the phone may not have uploaded it
             // yet.
-            if (!_fileSystem.FileExists(path)) return new CaptureVerification.NotYet(NotYetReason.FileMissing);
+            if (!_fileSystem.FileExists(path)) return new CaptureVerification.NotYet(NotYetReason.ImageFileMissing);
             try
             {
                 // Hydration timeouts and IO errors both count as an upload still in progress, so
@@ -90,14 +90,14 @@ public sealed class CaptureVerifier : ICaptureVerifier
             }
             catch (TimeoutException)
             {
-                return new CaptureVerification.NotYet(NotYetReason.UploadInProgress);
+                return new CaptureVerification.NotYet(NotYetReason.PlaceholderNotHydrated);
             }
             catch (IOException)
             {
-                return new CaptureVerification.NotYet(NotYetReason.UploadInProgress);
+                return new CaptureVerification.NotYet(NotYetReason.PlaceholderNotHydrated);
             }
 
-            if (_fileSystem.IsLink(path)) return Reject(RejectReason.LinkDetected, reject);
+            if (_fileSystem.IsLink(path)) return Reject(RejectReason.SymbolicLinkNotAllowed, reject);
         }
 
         // 4. Stability.  Any change resets the window and defers; never accept half a capture.
@@ -106,7 +106,7 @@ public sealed class CaptureVerifier : ICaptureVerifier
         {
             var length = _fileSystem.GetFileLength(path);
             // A file that vanished between hydration and sizing defers as missing.
-            if (length is null) return new CaptureVerification.NotYet(NotYetReason.FileMissing);
+            if (length is null) return new CaptureVerification.NotYet(NotYetReason.ImageFileMissing);
             currentSizes[side.FileName] = length.Value;
         }
 
@@ -116,7 +116,7 @@ public sealed class CaptureVerifier : ICaptureVerifier
         var decision = CaptureStabilityPolicy.Decide(stability.FirstSeenSizes, stability.FirstSeenAt, currentSizes, _time.GetUtcNow());
         if (decision.Verdict != StabilityVerdict.Stable)
         {
-            return new CaptureVerification.NotYet(decision.Reason ?? NotYetReason.NotStable, decision.ObservationToPersist);
+            return new CaptureVerification.NotYet(decision.Reason ?? NotYetReason.AwaitingSizeStability, decision.ObservationToPersist);
         }
 
         // 5. Hash and inspect every file — and verify the size we declared.
@@ -125,12 +125,12 @@ public sealed class CaptureVerifier : ICaptureVerifier
         {
             cancellationToken.ThrowIfCancellationRequested();
             // The stable size must also equal the size the sidecar declared; a mismatch defers
-            // with FileChanged and no observation to persist.
+            // with SizeMismatch and no observation to persist.
             if (currentSizes[side.FileName] != side.DeclaredBytes)
-                return new CaptureVerification.NotYet(NotYetReason.FileChanged, null);
+                return new CaptureVerification.NotYet(NotYetReason.SizeMismatch, null);
 
             using var stream = _fileSystem.OpenExistingForRead(path);
-            if (stream is null) return new CaptureVerification.NotYet(NotYetReason.FileMissing, null);
+            if (stream is null) return new CaptureVerification.NotYet(NotYetReason.ImageFileMissing, null);
 
             // Keeps at most the first 64 KiB: a 10,000-byte file gets a 10,000-byte header buffer
             // and a 5 MB file a 65,536-byte one, so the cast to int cannot overflow.
@@ -149,7 +149,7 @@ public sealed class CaptureVerifier : ICaptureVerifier
                 // Stops early once more bytes arrive than declared, which means the file grew
                 // after the size check.
                 if (total > side.DeclaredBytes)
-                    return new CaptureVerification.NotYet(NotYetReason.FileChanged, null);
+                    return new CaptureVerification.NotYet(NotYetReason.SizeMismatch, null);
                 sha.TransformBlock(buffer, 0, read, null, 0);
                 // Only the unfilled part of the header is copied. With a 65,536-byte header and an
                 // 81,920-byte first chunk, 65,536 bytes are copied and later chunks copy nothing.
@@ -159,7 +159,7 @@ public sealed class CaptureVerifier : ICaptureVerifier
             sha.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
 
             // A read shorter than declared also means the file changed after sizing.
-            if (total != side.DeclaredBytes) return new CaptureVerification.NotYet(NotYetReason.FileChanged, null);
+            if (total != side.DeclaredBytes) return new CaptureVerification.NotYet(NotYetReason.SizeMismatch, null);
 
             // The hash is rendered as lowercase hex and compared ordinally, so the declared hash
             // matches only in that form; a mismatch defers rather than rejects.
@@ -189,7 +189,7 @@ public sealed class CaptureVerifier : ICaptureVerifier
         byte[] bytes;
         using (var stream = _fileSystem.OpenExistingForRead(candidate.SidecarPath))
         {
-            if (stream is null) return new CaptureVerification.NotYet(NotYetReason.SidecarMissing);
+            if (stream is null) return new CaptureVerification.NotYet(NotYetReason.SidecarUnreadable);
             using var buffer = new MemoryStream();
             var chunk = new byte[8192];
             int read;
@@ -199,19 +199,19 @@ public sealed class CaptureVerifier : ICaptureVerifier
                 // The buffered sidecar may not exceed 256 KiB; the check runs after each 8 KiB
                 // chunk, so reading stops within one chunk of the limit.
                 if (buffer.Length > 256 * 1024)
-                    return new CaptureVerification.Rejected(RejectReason.SidecarTooLarge);
+                    return new CaptureVerification.Rejected(RejectReason.JsonTooLarge);
             }
             bytes = buffer.ToArray();
         }
 
         var outcome = SidecarJsonReader.Read(bytes);
-        // A sidecar whose JSON fails only as schema-invalid is treated as still being written and
-        // defers as missing; any other read failure is a final reject.
+        // A sidecar whose JSON fails only as malformed is treated as still being written and
+        // defers as unreadable; any other read failure is a final reject.
         if (outcome is JsonReadOutcome.Rejected readReject)
         {
-            return readReject.Reason != RejectReason.SidecarSchemaInvalid
+            return readReject.Reason != RejectReason.JsonMalformed
                 ? new CaptureVerification.Rejected(readReject.Reason)
-                : new CaptureVerification.NotYet(NotYetReason.SidecarMissing); // half-written
+                : new CaptureVerification.NotYet(NotYetReason.SidecarUnreadable); // half-written
         }
 
         // The parsed JSON document is disposed when this method returns, after validation has run.
@@ -228,7 +228,7 @@ public sealed class CaptureVerifier : ICaptureVerifier
             case SidecarParseOutcome.Rejected rejected:
                 return new CaptureVerification.Rejected(rejected.Reason);
             default:
-                return new CaptureVerification.Rejected(RejectReason.SidecarSchemaInvalid);
+                return new CaptureVerification.Rejected(RejectReason.FieldTypeInvalid);
         }
     }
 

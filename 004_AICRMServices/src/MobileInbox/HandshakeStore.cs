@@ -68,7 +68,7 @@ internal sealed class HandshakeStore
                 // A handshake already past the device-requested state is left as it is and
                 // reported as superseded.
                 case HandshakeOutcome.Success success
-                    when success.Document.State is not HandshakeState.DeviceRequested:
+                    when success.Document.State is not HandshakeState.Waiting:
                     skipReason = HandshakeResponseResult.Superseded;
                     return null;
                 case HandshakeOutcome.Success success:

@@ -54,7 +54,7 @@ internal sealed class JobStatusPublisher
         {
             job.CloudStatus = MobileCaptureStatusWire.ToWire(status);
             if (outcome.Revision is { } revision)
-                job.CloudRevision = (int)revision;
+                job.CloudRevision = revision;
             job.CloudPublishPending = null;
             return true;
         }
@@ -65,7 +65,7 @@ internal sealed class JobStatusPublisher
             var current = _statusStore.Read(job.DeviceUuid, job.CaptureId);
             // The revision becomes null when the re-read fails, so the retry sends no revision.
             job.CloudRevision = current is { Result: CaptureStatusReadResult.Success, Document: { } doc }
-                ? (int)doc.Revision
+                ? doc.Revision
                 : null;
 
             // The retried call's result is returned directly, so a second failure is counted once,

@@ -70,13 +70,13 @@ public sealed class MobileInboxSweepService : IMobileInboxSweepService
 
     /// <inheritdoc />
     public async Task<Core.MobileInbox.Verification.SweepReport> SweepOnceAsync(
-        MobileInboxSweepMode mode = MobileInboxSweepMode.Live,
+        MobileInboxSweepMode mode = MobileInboxSweepMode.Full,
         CancellationToken cancellationToken = default)
     {
         // A dry run still lists, verifies, copies to the workspace and records received jobs. It
         // skips only the janitor, the healing pass and the importer's advance step for newly
         // verified captures.
-        var dryRun = mode == MobileInboxSweepMode.DryRun;
+        var dryRun = mode == MobileInboxSweepMode.DryRunStopAtReceived;
 
         var survey = await _scanner.GetDevicesAsync(cancellationToken).ConfigureAwait(false);
         // When the inbox is not configured, the sweep returns before any job row is read or
@@ -206,10 +206,10 @@ public sealed class MobileInboxSweepService : IMobileInboxSweepService
             job.ErrorCode = "unsupported_schema_expired";
             job.CompletedAt = now.UtcDateTime;
             job.RetryAfter = null;
-            // The expired job is flagged for a pending purge and a Failed publish, then saved
-            // before the importer reconciles it, so the importer works from the persisted state.
+            // The expired job is flagged for a pending purge and a verification_failed publish, then
+            // saved before the importer reconciles it, so the importer works from the persisted state.
             job.PendingPurgeRequired = 1;
-            job.CloudPublishPending = MobileCaptureStatusWire.ToWire(MobileCaptureStatus.Failed);
+            job.CloudPublishPending = MobileCaptureStatusWire.ToWire(MobileCaptureStatus.VerificationFailed);
             await _jobs.UpdateAsync(job).ConfigureAwait(false);
             await _importer.ReconcileAsync(job, device, cancellationToken).ConfigureAwait(false);
             tally.SchemaExpired++;
@@ -243,7 +243,7 @@ public sealed class MobileInboxSweepService : IMobileInboxSweepService
         if (verification is CaptureVerification.Unsupported
             or CaptureVerification.NotYet
             {
-                Reason: NotYetReason.SchemaInvalid
+                Reason: NotYetReason.SidecarUnreadable
             })
         {
             job.RetryAfter = (now + MobileImportPolicy.UnsupportedSchemaRecheckInterval).UtcDateTime;
@@ -252,8 +252,9 @@ public sealed class MobileInboxSweepService : IMobileInboxSweepService
         }
 
         // A resumed job goes back to Received. ReconcileAsync skips Received jobs, so the next
-        // candidate pass verifies it afresh.
+        // candidate pass verifies it afresh, with a verification window counted from now.
         job.Status = MobileImportJobStatus.Received;
+        job.CreatedAt = now.UtcDateTime;
         job.ErrorCode = null;
         job.RetryAfter = null;
         job.CompletedAt = null;
@@ -341,8 +342,8 @@ public sealed class MobileInboxSweepService : IMobileInboxSweepService
                 Terminate(job, "rejected", purgePending: true);
                 job.CloudPublishPending = MobileCaptureStatusWire.ToWire(MobileCaptureStatus.Rejected);
                 await _jobs.UpdateAsync(job).ConfigureAwait(false);
-                _publisher.Publish(job, MobileCaptureStatus.Rejected, write: false,
-                    error: RejectionMessages.ForUser(rejected.Reason));
+                _publisher.Publish(job, MobileCaptureStatus.Rejected, retryable: false,
+                    message: RejectionMessages.ForUser(rejected.Reason));
                 await _importer.ReconcileAsync(job, device, cancellationToken).ConfigureAwait(false);
                 tally.Rejected++;
                 return;
@@ -351,7 +352,7 @@ public sealed class MobileInboxSweepService : IMobileInboxSweepService
                 // Unsupported captures are held, not failed, so the healing pass can recheck them
                 // after RetryAfter.
                 HoldForUnsupportedSchema(job);
-                _publisher.Publish(job, MobileCaptureStatus.UnsupportedSchema, write: true);
+                _publisher.Publish(job, MobileCaptureStatus.UnsupportedSchema, retryable: true);
                 tally.UnsupportedSchema++;
                 break;
         }
@@ -374,10 +375,10 @@ public sealed class MobileInboxSweepService : IMobileInboxSweepService
         var materialize = await _workspace
             .MaterializeAsync(candidate.CaptureId, complete.Files, cancellationToken).ConfigureAwait(false);
         // A failed copy leaves the job non-terminal and counts it as pending under the copy's
-        // reason, or ReadFailed when none is given. A later sweep tries again.
+        // reason, or WorkspaceCopyFailed when none is given. A later sweep tries again.
         if (!materialize.Succeeded)
         {
-            tally.AddPending(materialize.Reason ?? NotYetReason.ReadFailed);
+            tally.AddPending(materialize.Reason ?? NotYetReason.WorkspaceCopyFailed);
             await _jobs.UpdateAsync(job).ConfigureAwait(false);
             return;
         }
@@ -389,7 +390,7 @@ public sealed class MobileInboxSweepService : IMobileInboxSweepService
 
         // If the Received publish fails, the job is saved and left for a later sweep, neither
         // counted as received nor advanced.
-        if (!_publisher.Publish(job, MobileCaptureStatus.Received, write: false))
+        if (!_publisher.Publish(job, MobileCaptureStatus.Received, retryable: false))
         {
             await _jobs.UpdateAsync(job).ConfigureAwait(false);
             return;
@@ -430,7 +431,7 @@ public sealed class MobileInboxSweepService : IMobileInboxSweepService
         {
             // A timed-out job keeps its pending files (purgePending false), unlike a rejected one.
             Terminate(job, "verification_failed", purgePending: false);
-            _publisher.Publish(job, MobileCaptureStatus.Failed, write: true);
+            _publisher.Publish(job, MobileCaptureStatus.VerificationFailed, retryable: true);
             tally.VerificationFailed++;
             return;
         }
@@ -565,11 +566,11 @@ public sealed class MobileInboxSweepService : IMobileInboxSweepService
         }
 
         /// <summary>
-        /// Completed is always true here, because the not-configured case returns its own report
+        /// InboxConfigured is always true here, because the not-configured case returns its own report
         /// before a Tally exists.
         /// </summary>
         public SweepReport ToReport(int boundDeviceCount, int publishFailures, int purged) => new(
-            Completed: true,
+            InboxConfigured: true,
             boundDeviceCount,
             Candidates,
             Received,

@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using AI_CRM.Core.Interfaces;
 using AI_CRM.Services.Platform.Windows;
 using AI_CRM.Services.Platform.MacOS;
+using AI_CRM.Services.Platform.Linux;
 
 namespace AI_CRM.Services.Platform;
 
@@ -31,12 +32,18 @@ public static class PlatformServiceCollectionExtensions
             services.AddSingleton<IMachineIdentityService, MacMachineIdentityService>();
             services.AddSingleton<IPlaceholderDetector, MacPlaceholderDetector>();
         }
+        else if (OperatingSystem.IsLinux())
+        {
+            services.AddSingleton<ISecureSettingsService, LinuxSecureSettingsService>();
+            services.AddSingleton<IMachineIdentityService, LinuxMachineIdentityService>();
+            services.AddSingleton<IPlaceholderDetector, LinuxPlaceholderDetector>();
+        }
         else
         {
-            // Any other OS, Linux included, fails here at registration, so the application cannot
-            // start without one of the two supported sets.
+            // Any other OS fails here at registration, so the application cannot start without
+            // one of the three supported sets.
             throw new PlatformNotSupportedException(
-                "AI-CRM がサポートするのは Windows / macOS のみです。");
+                "AI-CRM がサポートするのは Windows / macOS / Linux のみです。");
         }
 
         return services;

@@ -35,7 +35,7 @@ namespace AI_CRM.Core.MobileInbox
         public const int MaxShortTextLength = 200;
 
         // A real coverage guard against pathological JPEG padding, not just a
-        // remaining-length sanity check: MobileInboxImageValidator.Validate's
+        // remaining-length sanity check: ImageContentValidator.Inspect's
         // own segment walk can legitimately return success without ever
         // reaching the scan itself — once it has passed every marker segment
         // it needed and found length bytes — so without this cap a header

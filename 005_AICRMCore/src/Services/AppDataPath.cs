@@ -25,6 +25,6 @@ public static class AppDataPath
                 "Application Support");
         }
 
-        return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
     }
 }

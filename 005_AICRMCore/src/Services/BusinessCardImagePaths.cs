@@ -16,7 +16,7 @@ public static class BusinessCardImagePaths
                 return Path.Combine(AppDataPath.GetRoamingRoot(), "AI-CRM", "BusinessCards");
 
             return Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
                 "AI-CRM", "BusinessCards");
         }
     }
