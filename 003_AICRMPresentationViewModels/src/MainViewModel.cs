@@ -237,9 +237,9 @@ public partial class MainViewModel : ViewModelBase
     public void RefreshLicenseWarning()
     {
         var st = _license.GetStatus();
-        // Only the grace state on the cloud plan can show a warning. Every other state and plan
-        // falls through to the hide at the end.
-        if (st.State == LicenseState.Grace && st.Plan == LicensePlan.Cloud)
+        // Only an active subscription (the plan with an online-check grace period) can show a
+        // warning. Every other state and plan falls through to the hide at the end.
+        if (st.State == LicenseState.Active && st.Plan == LicensePlan.Subscription)
         {
             // The online-check requirement takes priority over the day count and is the only case
             // shown as an error.
@@ -305,7 +305,7 @@ public partial class MainViewModel : ViewModelBase
     /// Read from the feature gate each time the property is accessed. NavigateToIndividualEmailSend
     /// checks it before anything else.
     /// </summary>
-    public bool CanUseMassEmail => _featureGate.IsEnabled(FeatureKey.EmailBulkSend);
+    public bool CanUseMassEmail => _featureGate.IsEnabled(FeatureKey.MassEmail);
 
     /// <summary>クラウド同期状態バーの表示を最新化する。</summary>
     public void RefreshCloudStatus()
@@ -340,7 +340,7 @@ public partial class MainViewModel : ViewModelBase
 
         switch (status.Mode)
         {
-            case CloudSyncMode.Writing:
+            case CloudSyncMode.Normal:
                 CloudSyncIcon = "✏";
                 CloudSyncText = "編集中（このPC）";
                 CloudSyncBarBackground = "#E8F5E9";
@@ -358,7 +358,7 @@ public partial class MainViewModel : ViewModelBase
                 CloudSyncText = $"読み取り専用（{who}が編集中{since}）";
                 CloudSyncBarBackground = "#FFF8E1";
                 break;
-            case CloudSyncMode.Conflicted:
+            case CloudSyncMode.Blocked:
                 CloudSyncIcon = "⚠";
                 CloudSyncText = string.IsNullOrWhiteSpace(status.LastError) ? "競合あり（要確認）" : "競合あり: " + status.LastError;
                 CloudSyncBarBackground = "#FDECEA";
@@ -431,7 +431,7 @@ public partial class MainViewModel : ViewModelBase
             // A warning appears only when checkout did not reach Writing and also reported an
             // error. A non-writing result without an error is silent, and the refreshed bar shows
             // the resulting state.
-            if (checkoutStatus.Mode != CloudSyncMode.Writing && checkoutStatus.LastError is not null)
+            if (checkoutStatus.Mode != CloudSyncMode.Normal && checkoutStatus.LastError is not null)
             {
                 await _dialogService.WarnAsync(
                     $"編集モードへの切り替えに失敗しました。読み取り専用のまま続行します。\n\n{checkoutStatus.LastError}",
@@ -465,11 +465,16 @@ public partial class MainViewModel : ViewModelBase
         return CurrentView is not ILeaveGuard guard || await guard.ConfirmLeaveAsync(closingApp);
     }
 
+    /// <summary>The scope of the page shown last; CreatePage disposes it before the next page.</summary>
+    private IServiceScope? _pageScope;
+
     public T CreatePage<T>() where T : class
     {
-        // A new scope for each call gives each page its own instances of scoped services.
-        var scope = _serviceProvider.CreateScope();
-        return (T)scope.ServiceProvider.GetService(typeof(T))!;
+        // A new scope for each call gives each page its own instances of scoped services; the
+        // previous page's scope (and its DbContext) is disposed first.
+        _pageScope?.Dispose();
+        _pageScope = _serviceProvider.CreateScope();
+        return (T)_pageScope.ServiceProvider.GetService(typeof(T))!;
     }
 
     [RelayCommand]
@@ -515,6 +520,11 @@ public partial class MainViewModel : ViewModelBase
     private async Task NavigateToImportAsync()
     {
         if (!await CanLeaveCurrentViewAsync()) return;
+        NavigateToImportWizard();
+    }
+
+    public void NavigateToImportWizard()
+    {
         var vm = CreatePage<ViewModels.Import.ImportWizardViewModel>();
         _ = vm.InitializeAsync();
         CurrentView = vm;
@@ -619,6 +629,25 @@ public partial class MainViewModel : ViewModelBase
         // The settings page is assigned without any load call.
         if (!await CanLeaveCurrentViewAsync()) return;
         var vm = CreatePage<ViewModels.Settings.SettingsViewModel>();
+        CurrentView = vm;
+    }
+
+    /// <summary>設定画面を読み取り設定タブで開く。</summary>
+    public void NavigateToScanSettings()
+    {
+        var vm = CreatePage<ViewModels.Settings.SettingsViewModel>();
+        vm.ShowScanSettingsTab();
+        CurrentView = vm;
+    }
+
+    /// <summary>
+    /// Loads the detail before showing it. It is built in the current page's scope, so the page
+    /// the back action returns to keeps its services.
+    /// </summary>
+    public async Task NavigateToCustomerDetailAsync(int customerId, Action? back)
+    {
+        var vm = _pageScope!.ServiceProvider.GetRequiredService<ViewModels.Customers.CustomerDetailViewModel>();
+        await vm.LoadAsync(customerId, back);
         CurrentView = vm;
     }
 

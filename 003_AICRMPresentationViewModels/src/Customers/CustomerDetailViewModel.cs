@@ -684,7 +684,8 @@ public partial class CustomerDetailViewModel : ViewModelBase
                     Region = Region,
                     Prefecture = Prefecture,
                     City = City,
-                    Memo = Memo
+                    Memo = Memo,
+                    SnsAccounts = SnsAccounts.Select(a => new SnsAccount { Kind = a.Kind, HandleOrUrl = a.HandleOrUrl }).ToList()
                 };
                 ApplyAssigneeTo(customer);
                 var saved = await _customerService.CreateCustomerAsync(customer);
@@ -692,9 +693,12 @@ public partial class CustomerDetailViewModel : ViewModelBase
                 // straight to the database.
                 CustomerId = saved.Id;
 
-                // 保存前に追加したタグとイベントを反映
+                // 保存前に追加したタグとイベントを反映（タグは保存後の Id を控え、削除で使う）
                 foreach (var tag in Tags.ToList())
+                {
                     await _customerService.AddTagAsync(CustomerId, tag.Name, tag.Category);
+                    tag.Id = (await _tagRepository.FindByNormalizedNameAsync(tag.Name))!.Id;
+                }
                 // Events picked before the first save are linked now, all with the current UTC
                 // time.
                 foreach (var ev in this.Events.ToList())
@@ -722,6 +726,9 @@ public partial class CustomerDetailViewModel : ViewModelBase
                 customer.Prefecture = Prefecture;
                 customer.City = City;
                 customer.Memo = Memo;
+                // SNS は画面の一覧で丸ごと置き換える（外した行は保存時に削除される）。
+                customer.SnsAccounts.Clear();
+                foreach (var a in SnsAccounts) customer.SnsAccounts.Add(new SnsAccount { Kind = a.Kind, HandleOrUrl = a.HandleOrUrl });
                 ApplyAssigneeTo(customer);
                 customer.UpdatedAt = DateTime.UtcNow;
                 await _customerService.UpdateCustomerAsync(customer);
@@ -860,7 +867,7 @@ public partial class CustomerDetailViewModel : ViewModelBase
             SnsKind.Facebook => $"https://www.facebook.com/{handle}",
             SnsKind.Instagram => $"https://www.instagram.com/{handle.TrimStart('@')}",
             SnsKind.YouTube => $"https://www.youtube.com/@{handle}",
-            SnsKind.X => $"https://x.com/{handle.TrimStart('@')}",
+            SnsKind.Twitter => $"https://x.com/{handle.TrimStart('@')}",
             SnsKind.LinkedIn => $"https://www.linkedin.com/in/{handle}",
             _ => handle
         };
@@ -1097,10 +1104,11 @@ public partial class CustomerDetailViewModel : ViewModelBase
         }
         else
         {
-            // For a saved contact the link is written before the chip appears; the added TagVm
-            // carries only the name and category.
+            // For a saved contact the link is written before the chip appears; the chip carries
+            // the stored tag's Id, which RemoveTagAsync unlinks.
             await _customerService.AddTagAsync(CustomerId, name, NewTagCategory);
-            Tags.Add(new TagVm { Name = name, Category = NewTagCategory });
+            var saved = await _tagRepository.FindByNormalizedNameAsync(name);
+            Tags.Add(new TagVm { Id = saved!.Id, Name = name, Category = NewTagCategory });
         }
         NewTagName = "";
         // Needed because Tags.Add does not trigger OnTagsChanged.

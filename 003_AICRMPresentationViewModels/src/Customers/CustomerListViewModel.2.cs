@@ -104,13 +104,13 @@ public partial class CustomerListViewModel : Base.ViewModelBase
     public bool CanFilterMine => _currentUser.IsSignedIn;
 
     /// <summary>Google コンタクト同期が使えるか（Solo プラン以上）。</summary>
-    public bool CanUseGoogleSync => _featureGate.IsEnabled(FeatureKey.GoogleContactsSync);
+    public bool CanUseGoogleSync => _featureGate.IsEnabled(FeatureKey.GoogleContactSync);
 
     /// <summary>Apple コンタクト同期が使えるか（Solo プラン以上）。</summary>
-    public bool CanUseAppleSync => _featureGate.IsEnabled(FeatureKey.AppleContactsSync);
+    public bool CanUseAppleSync => _featureGate.IsEnabled(FeatureKey.AppleContactSync);
 
     /// <summary>CSV / Excel エクスポートが使えるか（Solo プラン以上）。</summary>
-    public bool CanUseExport => _featureGate.IsEnabled(FeatureKey.Export);
+    public bool CanUseExport => _featureGate.IsEnabled(FeatureKey.FullExport);
 
     // --- Master data for filters ---
 
@@ -141,13 +141,13 @@ public partial class CustomerListViewModel : Base.ViewModelBase
     private static readonly (TagCategory Category, string Label)[] TagFilterCategoryOrder =
     [
         (TagCategory.Industry,   "業種"),
-        (TagCategory.PersonType, "つながりたい人"),
+        (TagCategory.Needs,      "つながりたい人"),
         (TagCategory.Hobby,      "趣味"),
         (TagCategory.General,    "一般"),
     ];
 
     /// <summary>
-    /// Label of the extra industry option whose category is IndustryCategory.None.
+    /// Label of the extra industry option whose category is IndustryCategory.Unknown.
     /// IsInIndustryCategory maps that choice to Industry tags that have no industry category.
     /// </summary>
     internal const string UnclassifiedIndustryLabel = "未分類";
@@ -559,11 +559,11 @@ public partial class CustomerListViewModel : Base.ViewModelBase
                     {
                         // None is left out here and added once below as the unclassified bucket,
                         // so it never appears twice.
-                        if (cat == IndustryCategory.None) continue;
-                        options.Add(new TagFilterOption(null, name, industryCategory: cat));
+                        if (cat == IndustryCategory.Unknown) continue;
+                        options.Add(new TagFilterOption(null, name, IndustryCategory: cat));
                     }
                     // Unclassified bucket: tags with category=Industry but no industry_category
-                    options.Add(new TagFilterOption(null, UnclassifiedIndustryLabel, industryCategory: IndustryCategory.None));
+                    options.Add(new TagFilterOption(null, UnclassifiedIndustryLabel, IndustryCategory: IndustryCategory.Unknown));
 
                     // Skip the filter entirely if there are no Industry-category tags at all
                     bool hasIndustryTags = tagList.Any(t => t.Category == TagCategory.Industry);
@@ -573,7 +573,7 @@ public partial class CustomerListViewModel : Base.ViewModelBase
                     if (!hasIndustryTags) continue;
 
                     // The saved value is the industry category as an int. For example, a stored
-                    // (int)IndustryCategory.None selects the unclassified option. No saved value,
+                    // (int)IndustryCategory.Unknown selects the unclassified option. No saved value,
                     // or no match, selects "(すべて)".
                     int? prevId = prevSelected?.TryGetValue(category, out var v) == true ? v : (int?)null;
                     var selected = prevId != null
@@ -660,8 +660,8 @@ public partial class CustomerListViewModel : Base.ViewModelBase
     /// other category matches only its own tags.
     /// </summary>
     private static bool IsInIndustryCategory(Tag tag, IndustryCategory category)
-        => category == IndustryCategory.None
-            ? tag.IndustryCategory == null || tag.IndustryCategory == IndustryCategory.None
+        => category == IndustryCategory.Unknown
+            ? tag.IndustryCategory == null || tag.IndustryCategory == IndustryCategory.Unknown
             : tag.IndustryCategory == category;
 
     /// <summary>

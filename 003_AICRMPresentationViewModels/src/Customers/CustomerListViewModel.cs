@@ -4,13 +4,10 @@
  * handler unless SetOptOutSilently made it, which lets existing data fill the row without saving
  * it back. Two records describe the tag and event filter choices.
  */
-using AI_CRM.Core.Application.Customers;
 using AI_CRM.Core.Domain.Entities;
 using AI_CRM.Core.Domain.Enums;
-using AI_CRM.Presentation.Dialogs;
 using AI_CRM.Presentation.Services;
 using AI_CRM.Presentation.ViewModels;
-using AI_CRM.Presentation.Views.Customers;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.ComponentModel;

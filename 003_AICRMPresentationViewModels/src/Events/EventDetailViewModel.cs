@@ -125,6 +125,7 @@ public partial class EventDetailViewModel : ViewModelBase
                 existing.EventDate   = EventDate;
                 existing.Location    = Location;
                 existing.Description = Description;
+                await _eventService.UpdateEventAsync(existing);
             }
         }
         finally

@@ -439,7 +439,7 @@ public partial class ImportWizardViewModel : ViewModelBase, ILeaveGuard
         // A missing or unreadable setting falls back to WholeCard.
         PdfCardMode = Enum.TryParse<PdfCardImportMode>(
             _settingsService.Get("pdf_card_import_mode"),
-            out var mode) ? mode : PdfCardImportMode.WholeCard;
+            out var mode) ? mode : PdfCardImportMode.SingleDocument;
     }
 
     /// <summary>
@@ -1493,7 +1493,7 @@ public partial class ImportWizardViewModel : ViewModelBase, ILeaveGuard
     {
         // In the front/back mode each group is read as one person; a group with no back page is
         // read as a lone front.
-        if (PdfCardMode == PdfCardImportMode.FrontBackHalves)
+        if (PdfCardMode == PdfCardImportMode.FrontBackPair)
         {
             // Each group is the front and back of one card.
             await AnalyzeFrontBackAsync(pagePaths[group.FrontPage], group.BackPage is not null ? pagePaths[group.BackPage!.Value] : null);

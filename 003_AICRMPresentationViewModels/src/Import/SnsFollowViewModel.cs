@@ -19,8 +19,8 @@ public partial class SnsFollowItemVm : ObservableObject
     /// </summary>
     public string KindLabel => Kind switch
     {
-        SnsKind.LINE      => "LINE",
-        SnsKind.X         => "X (Twitter)",
+        SnsKind.Line      => "LINE",
+        SnsKind.Twitter   => "X (Twitter)",
         SnsKind.YouTube   => "YouTube",
         SnsKind.Facebook  => "Facebook",
         SnsKind.Instagram => "Instagram",

@@ -55,8 +55,8 @@ namespace AI_CRM.Presentation.ViewModels.Messages
         /// </summary>
         public string StatusText => Status switch
         {
-            DeliveryStatus.Success => "成功",
-            DeliveryStatus.Failure => "失敗",
+            DeliveryStatus.Sent => "成功",
+            DeliveryStatus.Failed => "失敗",
             _ => Status.ToString()
         };
         [ObservableProperty]

@@ -10,7 +10,6 @@ using System.Collections.ObjectModel;
 using System.Text.Json;
 using AI_CRM.Core.Domain.Entities;
 using AI_CRM.Core.Domain.Enums;
-using AI_CRM.Core.Common;
 using AI_CRM.Core.Interfaces;
 using AI_CRM.Presentation.Abstractions;
 using AI_CRM.Presentation.ViewModels.Base;
@@ -63,9 +62,8 @@ public partial class MessageTemplateEditorViewModel : ViewModelBase
         "{{会社名}}",
         "{{役職}}",
         "{{イベント名}}",
-        "{{イベント日時}}",
-        "{{イベント場所}}",
-        "{{担当者}}"
+        "{{開催日}}",
+        "{{開催場所}}"
     ];
 
     public MessageTemplateEditorViewModel(

@@ -442,7 +442,7 @@ public partial class SettingsViewModel : ViewModelBase
         ColumnSettings = columnSettings;
         IsAdmin = _currentUser.IsAdmin;
         // IsAdmin must be set first, because this condition reads it.
-        ShowTeamSettings = _featureGate.IsEnabled(FeatureKey.TeamManagement) && IsAdmin;
+        ShowTeamSettings = _featureGate.IsEnabled(FeatureKey.TeamUsers) && IsAdmin;
         if (ShowTeamSettings)
         {
             // Both loads start without being awaited, so the constructor returns before they
@@ -804,9 +804,9 @@ public partial class SettingsViewModel : ViewModelBase
         // as disabled, depending on CloudSyncEnabled.
         var modeText = status.Mode switch
         {
-            CloudSyncMode.Editing => "編集中（この端末がロックを保持）",
+            CloudSyncMode.Normal => "編集中（この端末がロックを保持）",
             CloudSyncMode.ReadOnly => "読み取り専用（他端末が編集中）",
-            CloudSyncMode.Conflict => "競合あり（要確認）",
+            CloudSyncMode.Blocked => "競合あり（要確認）",
             _ => CloudSyncEnabled ? "有効（未チェックアウト）" : "無効",
         };
         var lines = new System.Collections.Generic.List<string>
@@ -1133,7 +1133,7 @@ public partial class SettingsViewModel : ViewModelBase
             return;
         }
 
-        if (_cloudSync.Status.Mode != CloudSyncMode.Editing)
+        if (_cloudSync.Status.Mode != CloudSyncMode.Normal)
         {
             if (await _dialogService.ConfirmAsync(
                 "クラウド同期を開始するには、アプリの再起動が必要です。\n" +

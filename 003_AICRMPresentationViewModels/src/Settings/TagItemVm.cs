@@ -53,7 +53,7 @@ namespace AI_CRM.Presentation.ViewModels.Settings
         public string CategoryLabel => Category switch
         {
             TagCategory.Industry => "業種",
-            TagCategory.Interest => "つながりたい人",
+            TagCategory.Needs => "つながりたい人",
             TagCategory.Hobby => "趣味",
             _ => "一般"
         };

@@ -74,8 +74,8 @@ namespace AI_CRM.Presentation.ViewModels.Settings
         {
             new CategoryFilterOption(null, "全て"),
             new CategoryFilterOption(TagCategory.Industry, "業種"),
-            new CategoryFilterOption(TagCategory.PeopleWantToConnect, "つながりたい人"),
-            new CategoryFilterOption(TagCategory.Interest, "趣味"),
+            new CategoryFilterOption(TagCategory.Needs, "つながりたい人"),
+            new CategoryFilterOption(TagCategory.Hobby, "趣味"),
             new CategoryFilterOption(TagCategory.General, "一般")
         };
 
