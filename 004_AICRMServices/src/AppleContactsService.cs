@@ -777,7 +777,7 @@ public class AppleContactsService : IAppleContactsService
 
         // An absolute URL keeps only its path; a relative href is first combined with BaseUri, so
         // "/a/b.vcf" stays "/a/b.vcf".
-        if (Uri.TryCreate(href, UriKind.Absolute, out var absolute))
+        if (Uri.TryCreate(href, UriKind.Absolute, out var absolute) && !absolute.IsFile)
             return absolute.AbsolutePath;
 
         return new Uri(BaseUri, href).AbsolutePath;

@@ -1,0 +1,140 @@
+/*
+ * The jobs that leave the PC, through the program's own clients against the stand-ins of stubs/
+ * running as their own processes: a card photo drawn here is read by the web API host (tesseract)
+ * and imported as a customer; mail goes out by SMTP and by the relay and lands in the mailbox
+ * folder; two customers sync to radicale over CardDAV.
+ */
+using AI_CRM.Core.Domain.Entities;
+using AI_CRM.Core.Domain.Import;
+using AI_CRM.Core.Interfaces;
+using AI_CRM.Core.Services;
+using AI_CRM.Tests.Services;
+using Microsoft.Extensions.DependencyInjection;
+using MimeKit;
+using SkiaSharp;
+using Xunit;
+
+namespace AI_CRM.Tests.Stubs;
+
+[Collection(nameof(UserFoldersCollection))]
+public class StandInJobTests
+{
+    private static Task<List<Customer>> AddCustomersAsync(ServiceTestHost host, params (string Last, string First, string Email)[] rows)
+        => host.InScopeAsync(async sp =>
+        {
+            var list = new List<Customer>();
+            foreach (var (last, first, email) in rows)
+                list.Add(await sp.GetRequiredService<ICustomerRepository>().AddAsync(new Customer
+                {
+                    LastName = last, FirstName = first, Company = "えにし商事", CreatedAt = DateTime.Now,
+                    EmailAddresses = [new EmailAddress { Value = email, IsPrimary = true }],
+                }));
+            return list;
+        });
+
+    [Fact]
+    public async Task A_card_photo_read_by_the_web_api_becomes_a_customer()
+    {
+        using var folders = new UserFolders();
+        var dir = Directory.CreateTempSubdirectory("aicrm-stub-").FullName;
+        UserFolders.Use(dir);
+        await using var host = await ServiceTestHost.StartAsync(dir: dir);
+        await using var api = await StandIn.WebApiAsync(Path.Combine(dir, "mailbox"));
+        host.Get<ISecureSettingsService>().Set("aggregation_base_url", api.Url);
+        var photo = DrawCard(Path.Combine(dir, "card.jpg"), ("株式会社えにし商事", 40), ("営業部 部長", 36), ("山田 太郎", 64),
+            ("〒160-0023 東京都新宿区西新宿1-2-3", 26), ("TEL 03-1234-5678", 26), ("taro.yamada@enishi-shoji.co.jp", 26));
+
+        var card = (await host.Get<ICardScanService>().AnalyzeBusinessCardForImportAsync(photo, "capture-1"))!;
+        var id = await host.InScopeAsync(async sp => (await sp.GetRequiredService<CustomerCardImportService>().ImportAsync(new CardImportRequest
+        {
+            Customer = new CustomerDraft
+            {
+                LastName = card.LastName, FirstName = card.FirstName, LastNameKana = card.LastNameKana, FirstNameKana = card.FirstNameKana,
+                Company = card.Company, Title = card.Title, Address = card.Address, Prefecture = card.Prefecture, City = card.City,
+                Emails = string.Join(", ", card.Emails), Phones = string.Join(", ", card.Phones),
+            },
+            FrontImagePath = photo,
+        })).CustomerId);
+
+        var customer = (await host.InScopeAsync(sp => sp.GetRequiredService<ICustomerRepository>().GetByIdAsync(id)))!;
+        Assert.Equal(("山田", "太郎", "ヤマダ", "タロウ", "株式会社えにし商事", "営業部 部長"),
+            (customer.LastName, customer.FirstName, customer.LastNameKana, customer.FirstNameKana, customer.Company, customer.Title));
+        Assert.Equal(("東京都", "新宿区"), (customer.Prefecture, customer.City));
+        Assert.Equal("taro.yamada@enishi-shoji.co.jp", Assert.Single(customer.EmailAddresses).Value);
+        Assert.Equal("03-1234-5678", Assert.Single(customer.PhoneNumbers).Value);
+        Assert.Single(customer.BusinessCards);
+        Assert.Equal((99, 100), (host.Get<IScanQuotaState>().Remaining, host.Get<IScanQuotaState>().Limit));
+    }
+
+    [Fact]
+    public async Task Mail_sent_by_smtp_and_by_the_relay_lands_in_the_mailbox_folder()
+    {
+        await using var host = await ServiceTestHost.StartAsync(seats: 1);
+        var mailbox = Path.Combine(host.Dir, "mailbox");
+        await using var api = await StandIn.WebApiAsync(mailbox);
+        var settings = host.Get<ISecureSettingsService>();
+        foreach (var (key, value) in new[] { ("aggregation_base_url", api.Url), ("smtp_host", "127.0.0.1"), ("smtp_port", $"{api.SmtpPort}"),
+            ("smtp_username", "u"), ("smtp_password", "p"), ("smtp_from_email", "me@example.jp"), ("send_interval_ms", "0") })
+            settings.Set(key, value);
+        var customers = await AddCustomersAsync(host, ("山田", "太郎", "yamada@example.jp"));
+
+        foreach (var mode in new[] { "smtp", "relay" })
+        {
+            settings.Set("mail_send_mode", mode);
+            var history = await host.InScopeAsync(sp => sp.GetRequiredService<IEmailSendService>().SendBulkIndividualAsync(
+                customers, "{{姓}}様", "{{氏名}}様 こんにちは", false, [], null, null, new Progress<(int, int, string)>()));
+            Assert.Equal(1, history.SuccessCount);
+        }
+
+        var mails = Directory.GetFiles(mailbox, "*.eml").Select(f => MimeMessage.Load(f)).ToList();
+        Assert.Equal(["me@example.jp", "relay@example.jp"], mails.Select(m => m.From.Mailboxes.Single().Address).Order());
+        Assert.All(mails, m => Assert.Equal(("山田様", "yamada@example.jp"), (m.Subject, m.To.Mailboxes.Single().Address)));
+        Assert.All(mails, m => Assert.StartsWith("山田太郎様 こんにちは", m.TextBody));
+    }
+
+    [Fact]
+    public async Task Two_customers_sync_to_radicale_and_update_on_the_next_sync()
+    {
+        await using var host = await ServiceTestHost.StartAsync();
+        var storage = Path.Combine(host.Dir, "radicale");
+        await using var dav = await StandIn.RadicaleAsync(storage);
+        host.Get<ISecureSettingsService>().Set("apple_carddav_root_url", dav.Url);
+        await AddCustomersAsync(host, ("山田", "太郎", "yamada@example.jp"), ("佐藤", "花子", "sato@example.jp"));
+        var apple = host.Get<IAppleContactsService>();
+        var ct = TestContext.Current.CancellationToken;
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => apple.AuthorizeAsync("taro@example.jp", "wrong", ct));
+        await apple.AuthorizeAsync("taro@example.jp", "abcd-efgh-ijkl-mnop", ct);
+        var customers = await host.InScopeAsync(sp => sp.GetRequiredService<ICustomerRepository>().GetAllForContactSyncAsync());
+        var first = await apple.SyncCustomersAsync(customers, null, ct);
+        var second = await apple.SyncCustomersAsync(customers, null, ct);
+
+        Assert.Equal((2, 0, 0), (first.Added, first.Updated, first.Failed));
+        Assert.Equal((0, 2, 0), (second.Added, second.Updated, second.Failed));
+        var cards = Directory.GetFiles(storage, "*.vcf", SearchOption.AllDirectories).Where(f => !f.Contains(".Radicale")).Select(File.ReadAllText).ToList();
+        Assert.Equal(2, cards.Count);
+        Assert.Contains(cards, c => c.Contains("EMAIL;TYPE=INTERNET:sato@example.jp"));
+        Assert.All(await host.InScopeAsync(sp => sp.GetRequiredService<ICustomerRepository>().GetAllForContactSyncAsync()),
+            c => Assert.EndsWith($"/contacts/aicrm-{c.Id}@ai-crm.local.vcf", c.AppleContactHref));
+    }
+
+    /// <summary>Draws a white card with one line of text per (text, size) in Noto Sans CJK JP and saves it as JPEG.</summary>
+    private static string DrawCard(string path, params (string Text, float Size)[] lines)
+    {
+        using var bitmap = new SKBitmap(1000, 600);
+        using var canvas = new SKCanvas(bitmap);
+        canvas.Clear(SKColors.White);
+        using var typeface = SKTypeface.FromFamilyName("Noto Sans CJK JP");
+        using var paint = new SKPaint { Color = SKColors.Black, IsAntialias = true };
+        var y = 30f;
+        foreach (var (text, size) in lines)
+        {
+            using var font = new SKFont(typeface, size);
+            y += size * 1.7f;
+            canvas.DrawText(text, 60, y, SKTextAlign.Left, font, paint);
+        }
+        using var data = bitmap.Encode(SKEncodedImageFormat.Jpeg, 95);
+        File.WriteAllBytes(path, data.ToArray());
+        return path;
+    }
+}
