@@ -2,9 +2,12 @@
  * The jobs that leave the PC, through the program's own clients against the stand-ins of stubs/
  * running as their own processes: a card photo drawn here is read by the web API host (tesseract)
  * and imported as a customer; mail goes out by SMTP and by the relay and lands in the mailbox
- * folder; two customers sync to radicale over CardDAV.
+ * folder; two customers sync to radicale over CardDAV and to the Google People stand-in's store
+ * (signed in from a token file placed as a browser sign-in would leave it).
  */
+using System.Text.Json;
 using AI_CRM.Core.Domain.Entities;
+using AI_CRM.Core.Domain.Enums;
 using AI_CRM.Core.Domain.Import;
 using AI_CRM.Core.Interfaces;
 using AI_CRM.Core.Services;
@@ -116,6 +119,44 @@ public class StandInJobTests
         Assert.Contains(cards, c => c.Contains("EMAIL;TYPE=INTERNET:sato@example.jp"));
         Assert.All(await host.InScopeAsync(sp => sp.GetRequiredService<ICustomerRepository>().GetAllForContactSyncAsync()),
             c => Assert.EndsWith($"/contacts/aicrm-{c.Id}@ai-crm.local.vcf", c.AppleContactHref));
+    }
+
+    [Fact]
+    public async Task Two_customers_sync_to_the_google_store_with_their_tag_group_and_update_on_the_next_sync()
+    {
+        using var folders = new UserFolders();
+        var dir = Directory.CreateTempSubdirectory("aicrm-stub-").FullName;
+        UserFolders.Use(dir);   // the token folder and the stand-in's default store lie under <dir>/config/AI-CRM
+        await using var host = await ServiceTestHost.StartAsync(dir: dir);
+        var tokens = Directory.CreateDirectory(Path.Combine(AppDataPath.GetDir(), "google-token")).FullName;
+        File.WriteAllText(Path.Combine(tokens, "Google.Apis.Auth.OAuth2.Responses.TokenResponse-user"), """
+            {"access_token":"local-try","token_type":"Bearer","expires_in":3599,"refresh_token":"local-try","scope":"https://www.googleapis.com/auth/contacts https://www.googleapis.com/auth/userinfo.profile https://www.googleapis.com/auth/userinfo.email","IssuedUtc":"2025-01-01T00:00:00Z"}
+            """);
+        var settings = host.Get<ISecureSettingsService>();
+        settings.Set("google_client_id", "local-try.apps.googleusercontent.com");
+        settings.Set("google_client_secret", "local-try");
+        var customers = await AddCustomersAsync(host, ("山田", "太郎", "yamada@example.jp"), ("佐藤", "花子", "sato@example.jp"));
+        await host.InScopeAsync(async sp => { var vip = await sp.GetRequiredService<ITagRepository>().GetOrCreateAsync("VIP", TagCategory.General);
+            await sp.GetRequiredService<ICustomerRepository>().BulkAddTagAsync([customers[0].Id], vip.Id); return vip; });
+        var google = host.Get<IGoogleContactsService>();
+        var ct = TestContext.Current.CancellationToken;
+
+        Assert.True(await google.TryRestoreAuthAsync(settings.Get("google_client_id")!, settings.Get("google_client_secret")!));
+        var first = await google.SyncCustomersAsync(await host.InScopeAsync(sp => sp.GetRequiredService<ICustomerRepository>().GetAllForContactSyncAsync()), null, ct);
+        var second = await google.SyncCustomersAsync(await host.InScopeAsync(sp => sp.GetRequiredService<ICustomerRepository>().GetAllForContactSyncAsync()), null, ct);
+
+        Assert.Equal((2, 0, 0, 0), (first.Added, first.Updated, first.Failed, first.Errors.Count));
+        Assert.Equal((0, 2, 0, 0), (second.Added, second.Updated, second.Failed, second.Errors.Count));
+        var store = JsonDocument.Parse(File.ReadAllText(Path.Combine(AppDataPath.GetDir(), "google-people", "store.json"))).RootElement;
+        var people = store.GetProperty("people").EnumerateArray().ToDictionary(p => p.GetProperty("resourceName").GetString()!);
+        var linked = await host.InScopeAsync(sp => sp.GetRequiredService<ICustomerRepository>().GetAllForContactSyncAsync());
+        Assert.Equal(2, people.Count);
+        Assert.Equal(["sato@example.jp", "yamada@example.jp"], linked.Select(c => people[c.GoogleResourceName!].GetProperty("emailAddresses")[0].GetProperty("value").GetString()).Order());
+        var group = Assert.Single(store.GetProperty("contactGroups").EnumerateArray());
+        Assert.Equal(("VIP", 1), (group.GetProperty("name").GetString(), group.GetProperty("memberCount").GetInt32()));
+        var yamada = people[linked.Single(c => c.LastName == "山田").GoogleResourceName!];
+        Assert.Equal(group.GetProperty("resourceName").GetString(),
+            Assert.Single(yamada.GetProperty("memberships").EnumerateArray()).GetProperty("contactGroupMembership").GetProperty("contactGroupResourceName").GetString());
     }
 
     /// <summary>Draws a white card with one line of text per (text, size) in Noto Sans CJK JP and saves it as JPEG.</summary>
