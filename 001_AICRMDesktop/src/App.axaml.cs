@@ -18,6 +18,7 @@ using AI_CRM.Presentation;
 using AI_CRM.Presentation.Abstractions;
 using AI_CRM.Presentation.Services;
 using AI_CRM.Services;
+using AI_CRM.Services.Platform;
 using AI_CRM.Desktop.Services;
 using AI_CRM.Desktop.ViewModels.Spike;
 using AI_CRM.Desktop.Views.Auth;
@@ -64,6 +65,10 @@ public class App : Application
 
             _host = builder.Build();
             _host.Start();
+            // A SIGTERM (Linux) stops only the host and keeps the process alive, so the windows
+            // are shut down with it; OnExit then runs as for a normal close.
+            _host.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping
+                .Register(() => Dispatcher.UIThread.Post(() => desktop.Shutdown()));
 
             desktop.Exit += OnExit;
 
@@ -133,7 +138,7 @@ public class App : Application
         Trace.TraceError($"未観測のタスク例外: {args.Exception}");
     }
 
-    private void ConfigureServices(IServiceCollection services)
+    internal void ConfigureServices(IServiceCollection services)
     {
         var dbPath = Path.Combine(AppDataPath.GetDir(), "aicrm.db");
 

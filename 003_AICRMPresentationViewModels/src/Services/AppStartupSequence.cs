@@ -35,6 +35,7 @@ public sealed class AppStartupSequence : IDisposable
     private readonly IDialogService _dialog;
     private readonly CancellationTokenSource _stop = new();
     private readonly List<Task> _loops = new();
+    private bool _disposed;
 
     /// <summary>マイグレーション前に V1 の DB をバックアップするか。</summary>
     public bool CreateV1BackupBeforeMigration { get; set; }
@@ -188,8 +189,11 @@ public sealed class AppStartupSequence : IDisposable
         catch (AggregateException ex) { Trace.TraceWarning($"チェックインに失敗しました: {ex}"); }
     }
 
+    /// <summary>ホストの破棄と App.OnExit の両方から呼ばれるため、2 回目以降は何もしない。</summary>
     public void Dispose()
     {
+        if (_disposed) return;
+        _disposed = true;
         _stop.Cancel();
         _stop.Dispose();
     }

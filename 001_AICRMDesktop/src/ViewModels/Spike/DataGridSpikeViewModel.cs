@@ -115,7 +115,7 @@ public partial class DataGridSpikeViewModel : ViewModelBase
     /// </summary>
     private static string SortColumnDisplayName(CustomerSortColumn column) => column switch
     {
-        CustomerSortColumn.LastName => "姓",
+        CustomerSortColumn.FullName => "姓",
         CustomerSortColumn.Company => "会社名",
         CustomerSortColumn.Segment => "セグメント",
         _ => column.ToString(),

@@ -5,11 +5,7 @@
  * DataContext, so the bindings resolve against that item's Name, Kind, FieldName and Value. Button
  * and selection events go to the class's own handlers, and most delete buttons share one factory.
  */
-using AI_CRM.Core.Utils;
-using AI_CRM.Desktop.Utils;
 using AI_CRM.Presentation.ViewModels.Customers;
-using AI_CRM.Services.Customers;
-using AI_CRM.Services.Transcription;
 using CommunityToolkit.Mvvm.Input;
 using System;
 using System.Runtime.InteropServices;
@@ -25,9 +21,6 @@ using Avalonia.Media.Immutable;
 using Avalonia.Threading;
 using Markdown.Avalonia;
 using Avalonia.Markup.Xaml;
-using AI_CRM.Desktop.Platform;
-using AI_CRM.Services.Messaging;
-using AI_CRM.Desktop.Views.Interactions;
 
 namespace AI_CRM.Desktop.Views.Customers;
 

@@ -6,6 +6,7 @@
  * straight onto its row item.
  */
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Markdown.Avalonia.Utils;
 using AI_CRM.Core.Domain.Enums;
@@ -23,6 +24,18 @@ InitializeComponent();
 // Set after InitializeComponent, because the named viewer field is only assigned once the markup
 // has loaded.
 this.MeetingMarkdownViewer.Plugins.PathResolver = new MarkdownStorePathResolver();
+// Row templates built in code (.2 / .3); each template column is the last of its grid, the SNS kind
+// column the first.
+this.CompanyList.ItemTemplate = CreateNameTemplate();
+this.AvailableEventCombo.ItemTemplate = CreateNameTemplate();
+((DataGridTemplateColumn)this.PhoneNumberGrid.Columns[2]).CellTemplate = CreatePhoneNumberDeleteTemplate();
+((DataGridTemplateColumn)this.EmailAddressGrid.Columns[3]).CellTemplate = CreateEmailAddressDeleteTemplate();
+((DataGridTemplateColumn)this.SnsAccountGrid.Columns[0]).CellTemplate = CreateSnsKindTemplate();
+((DataGridTemplateColumn)this.SnsAccountGrid.Columns[2]).CellTemplate = CreateSnsActionsTemplate();
+((DataGridTemplateColumn)this.EventGrid.Columns[3]).CellTemplate = CreateEventDeleteTemplate();
+this.CustomFieldList.ItemTemplate = CreateCustomFieldTemplate();
+this.BusinessCardList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildBusinessCardItem());
+this.BusinessCardPreviewList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildBusinessCardPreview());
 }
 
 /// <summary>

@@ -24,7 +24,7 @@ public partial class IndividualEmailSendView : UserControl
     /// The factory ignores the item and name-scope arguments, so every realised group gets its own
     /// freshly built expander and no controls are shared between groups.
     /// </summary>
-    private IDataTemplate CreateTagGroupTemplate() =>
+    internal IDataTemplate CreateTagGroupTemplate() =>
         new FuncDataTemplate<object>((_, _) => BuildTagGroupExpander());
 
     private Control BuildTagGroupExpander()

@@ -4,6 +4,7 @@
  * IndividualEmailSendViewModel. The grid swallows bring-into-view requests, so selecting or
  * focusing a row does not scroll it.
  */
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;

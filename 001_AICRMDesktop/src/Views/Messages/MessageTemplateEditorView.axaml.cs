@@ -1,8 +1,8 @@
 /*
  * Code-behind for the template editor that turns a left press plus movement on a placeholder chip
  * into a text drag, and copies a chip's text to the clipboard on double-tap with a short
- * confirmation. Dropped text goes into the body box at the point under the cursor. _dragStart and
- * _pressedPlaceholder carry state from the press handler to the move handler. Attachment removal
+ * confirmation. Dropped text goes into the body box at the point under the cursor. _dragStart,
+ * _pressedPlaceholder and _pressEvent carry state from the press handler to the move handler. Attachment removal
  * is passed to the view model's command.
  */
 using System;
@@ -27,6 +27,8 @@ public partial class MessageTemplateEditorView : UserControl
     // placeholder chip の drag-and-drop 制御用
     private Point  _dragStart;
     private string? _pressedPlaceholder;
+    /// <summary>The press that may start a drag; DoDragDropAsync takes the press event.</summary>
+    private PointerPressedEventArgs? _pressEvent;
     /// <summary>
     /// A drag starts only after the pointer moves this far on either axis, so small jitter during a
     /// click or double-click is ignored.
@@ -58,6 +60,7 @@ public partial class MessageTemplateEditorView : UserControl
         // Each chip's DataContext is its placeholder string. If it is not a string, the result is
         // null and PointerMoved does nothing.
         _pressedPlaceholder = GetPlaceholderText(sender);
+        _pressEvent = e;
     }
 
     private async void Placeholder_PointerMoved(object? sender, PointerEventArgs e)
@@ -71,12 +74,13 @@ public partial class MessageTemplateEditorView : UserControl
             Math.Abs(pos.Y - _dragStart.Y) < DragThreshold) return;
 
         var ph = _pressedPlaceholder;
+        var press = _pressEvent!;
         // The field is cleared before awaiting, so moves during the drag cannot start a second
         // one.
         _pressedPlaceholder = null; // ドラッグは一度だけ開始する
         var data = new DataTransfer();
         data.Add(DataTransferItem.CreateText(ph));
-        await DragDrop.DoDragDropAsync(e, data, DragDropEffects.Copy);
+        await DragDrop.DoDragDropAsync(press, data, DragDropEffects.Copy);
     }
 
     // ダブルクリックで直接コピー

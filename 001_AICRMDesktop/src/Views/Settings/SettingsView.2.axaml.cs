@@ -1,7 +1,7 @@
 /*
  * Builds three item layouts in code for list controls on the settings screen. Each layout binds
  * its text to the item it is given as DataContext. Each action button finds its command on the
- * enclosing list's DataContext through a $parent binding and passes the item itself as the
+ * enclosing list's DataContext through an ancestor binding and passes the item itself as the
  * parameter, so the view model gets the exact entry. Theme values are applied through
  * ApplyResource.
  */
@@ -62,10 +62,10 @@ namespace AI_CRM.Desktop.Views.Settings
             };
             Grid.SetColumn(remove, 1);
             remove.Classes.Add("secondary");
-            // $parent[ItemsControl] walks up to the nearest ItemsControl, so the command comes
+            // The ancestor binding walks up to the nearest ItemsControl, so the command comes
             // from the list's view model, while the empty Binding on the next line passes the
             // row's own item.
-            remove.Bind(Button.CommandProperty, new Binding("$parent[ItemsControl].DataContext.RemoveIdleMobileDeviceCommand"));
+            remove.Bind(Button.CommandProperty, new Binding("DataContext.RemoveIdleMobileDeviceCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) } });
             remove.Bind(Button.CommandParameterProperty, new Binding());
             grid.Children.Add(remove);
 
@@ -83,7 +83,7 @@ namespace AI_CRM.Desktop.Views.Settings
                 HorizontalContentAlignment = HorizontalAlignment.Left
             };
             button.Classes.Add("secondary");
-            button.Bind(Button.CommandProperty, new Binding("$parent[ItemsControl].DataContext.UseCandidateCommand"));
+            button.Bind(Button.CommandProperty, new Binding("DataContext.UseCandidateCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) } });
             button.Bind(Button.CommandParameterProperty, new Binding());
 
             var content = new StackPanel();
@@ -132,7 +132,7 @@ namespace AI_CRM.Desktop.Views.Settings
             };
             remove.Classes.Add("ghost");
             // This lookup stops only at a ListBox ancestor, unlike the ItemsControl lookups above.
-            remove.Bind(Button.CommandProperty, new Binding("$parent[ListBox].DataContext.RemoveSegmentCommand"));
+            remove.Bind(Button.CommandProperty, new Binding("DataContext.RemoveSegmentCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ListBox) } });
             remove.Bind(Button.CommandParameterProperty, new Binding());
             remove.Padding = new Thickness(8, 2, 8, 2);
             row.Children.Add(remove);

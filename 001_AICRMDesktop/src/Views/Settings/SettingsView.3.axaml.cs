@@ -49,7 +49,7 @@ public partial class SettingsView : UserControl
             removeButton.Classes.Add("ghost");
             // The row's DataContext is the rank, so the command is reached through the nearest
             // ListBox ancestor's DataContext.
-            removeButton.Bind(Button.CommandProperty, new Binding("$parent[ListBox].DataContext.RemoveRankCommand"));
+            removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveRankCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ListBox) } });
             // Passes the rank of this row, so the command knows which one to remove.
             removeButton.Bind(Button.CommandParameterProperty, new Binding());
             removeButton.Padding = new Thickness(8, 2, 8, 2);

@@ -9,7 +9,7 @@ using Avalonia.Markup.Xaml;
 
 namespace AI_CRM.Desktop.Views.Settings;
 
-public class TeamUsersView : UserControl
+public partial class TeamUsersView : UserControl
 {
     public TeamUsersView()
     {

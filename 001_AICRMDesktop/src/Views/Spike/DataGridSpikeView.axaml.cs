@@ -163,19 +163,19 @@ public partial class DataGridSpikeView : UserControl
     }
 
     /// <summary>
-    /// Maps the clicked column to the server sort key; LastName maps to Name, and any other path
+    /// Maps the clicked column to the server sort key; LastName maps to FullName, and any other path
     /// yields null so no re-query happens.
     /// </summary>
     private static CustomerSortColumn? MapSortColumn(string? sortMemberPath) => sortMemberPath switch
     {
-        nameof(SpikeCustomerRow.LastName) => CustomerSortColumn.Name,
+        nameof(SpikeCustomerRow.LastName) => CustomerSortColumn.FullName,
         nameof(SpikeCustomerRow.Company) => CustomerSortColumn.Company,
         nameof(SpikeCustomerRow.Segment) => CustomerSortColumn.Segment,
         _ => null, // FirstName / Email はスパイク範囲外（メモリ上の並び替えは抑止のみ）
     };
 
     /// <summary>
-    /// Inverse of MapSortColumn for header display; Name and any other value fall back to LastName.
+    /// Inverse of MapSortColumn for header display; FullName and any other value fall back to LastName.
     /// </summary>
     private static string MapSortMemberPath(CustomerSortColumn column) => column switch
     {
