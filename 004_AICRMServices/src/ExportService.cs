@@ -47,7 +47,7 @@ namespace AI_CRM.Services
                 csv.WriteField(c.PhoneNumbers.FirstOrDefault()?.Value ?? "");
                 csv.WriteField(c.Address);
                 csv.WriteField(c.Segment.ToString());
-                csv.WriteField(c.Rank.ToString());
+                csv.WriteField(c.Rank?.ToString());
                 // The "/" in this custom format is swapped for the current culture's date
                 // separator, not the invariant one set for the writer.
                 csv.WriteField(c.LastContactedAt?.ToString("yyyy/MM/dd") ?? "");
@@ -85,7 +85,7 @@ namespace AI_CRM.Services
                 ws.Cell(row, 5).Value = c.PhoneNumbers.FirstOrDefault()?.Value ?? "";
                 ws.Cell(row, 6).Value = c.Address;
                 ws.Cell(row, 7).Value = c.Segment.ToString();
-                ws.Cell(row, 8).Value = c.Rank.ToString();
+                ws.Cell(row, 8).Value = c.Rank?.ToString();
                 // Dates are stored as text in this format, not as spreadsheet date values.
                 ws.Cell(row, 9).Value = c.LastContactedAt?.ToString("yyyy/MM/dd") ?? "";
                 ws.Cell(row, 10).Value = c.CreatedAt.ToString("yyyy/MM/dd");

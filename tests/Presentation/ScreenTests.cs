@@ -134,6 +134,7 @@ public sealed class ScreenTests : IAsyncLifetime
         foreach (var tag in detail.Tags.ToList()) await detail.RemoveTagCommand.ExecuteAsync(tag);
         var edit = Page<CustomerDetailViewModel>();
         await edit.LoadAsync(detail.CustomerId);
+        Assert.NotEmpty(edit.CreatedAtDisplay);
         edit.SnsAccounts[0].HandleOrUrl = "taro2";
         edit.AddSnsAccountCommand.Execute(null);
         (edit.SnsAccounts[1].Kind, edit.SnsAccounts[1].HandleOrUrl) = (SnsKind.Facebook, "yamada");
@@ -220,6 +221,7 @@ public sealed class ScreenTests : IAsyncLifetime
         (page.SelectedCustomer, page.EditingTitle) = (page.FilteredCustomers.Single(), "初回訪問");
         await page.SaveRecordCommand.ExecuteAsync(null);
         await page.EditRecordCommand.ExecuteAsync(page.Records.Single());
+        Assert.Contains(page.SelectedCustomer!, page.FilteredCustomers);
         page.EditingTitle = "再訪";
         await page.SaveRecordCommand.ExecuteAsync(null);
 

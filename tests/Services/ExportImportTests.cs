@@ -28,7 +28,9 @@ public class ExportImportTests
         var (csv, xlsx) = await host.InScopeAsync(async sp =>
         {
             var export = sp.GetRequiredService<IExportService>();
-            return (await export.ExportToCsvAsync([Sample()]), await export.ExportToExcelAsync([Sample()]));
+            // The second customer has no rank, as imported customers have.
+            Customer[] rows = [Sample(), new() { LastName = "佐藤", Segment = "" }];
+            return (await export.ExportToCsvAsync(rows), await export.ExportToExcelAsync(rows));
         });
 
         Assert.Equal(Encoding.UTF8.GetPreamble(), csv[..3]);

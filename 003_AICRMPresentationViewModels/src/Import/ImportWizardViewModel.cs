@@ -141,6 +141,7 @@ public partial class ImportWizardViewModel : ViewModelBase, ILeaveGuard
     [NotifyPropertyChangedFor(nameof(DisplayTotalSteps))]
     [NotifyPropertyChangedFor(nameof(DisplayStepTitle))]
     [NotifyPropertyChangedFor(nameof(NextButtonText))]
+    [NotifyPropertyChangedFor(nameof(RegisteredProgressText))]
     private ImportType _selectedImportType;
 
     /// <summary>

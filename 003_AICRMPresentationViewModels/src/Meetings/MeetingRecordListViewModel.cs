@@ -267,11 +267,12 @@ public partial class MeetingRecordListViewModel : ViewModelBase
             FilteredCustomers = new ObservableCollection<MeetingCustomerPickItem>(_allCustomers);
             return;
         }
-        // Case-insensitive substring match on name or company; for example, "abc" matches a
-        // company "ABC Corp".
+        // Case-insensitive substring match on name, company or the shown text (EditRecord filters
+        // by Display); for example, "abc" matches a company "ABC Corp".
         var filtered = _allCustomers
             .Where(c => c.Name.Contains(value, System.StringComparison.OrdinalIgnoreCase) ||
-                        c.Company.Contains(value, System.StringComparison.OrdinalIgnoreCase));
+                        c.Company.Contains(value, System.StringComparison.OrdinalIgnoreCase) ||
+                        c.Display.Contains(value, System.StringComparison.OrdinalIgnoreCase));
         FilteredCustomers = new ObservableCollection<MeetingCustomerPickItem>(filtered);
     }
 

@@ -1982,6 +1982,9 @@ public partial class SettingsViewModel : ViewModelBase
         {
             var progress = new Progress<(int done, int total)>(p =>
             {
+                // Reports are posted to the UI thread and may arrive after the run has ended;
+                // those are dropped so they don't overwrite the final message.
+                if (!IsKanaBackfillRunning) return;
                 KanaBackfillProgress = p.done;
                 KanaBackfillTotal = p.total;
                 KanaBackfillStatus = $"読み仮名を生成中 {p.done} / {p.total} 件...";

@@ -39,7 +39,7 @@ public class Customer
     /// <summary>メール配信の対象外。</summary>
     public bool IsOptedOut { get; set; }
     public DateTime? LastContactedAt { get; set; }
-    public DateTime CreatedAt { get; set; }
+    public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
     public DateTime? UpdatedAt { get; set; }
     /// <summary>Google 連絡先のリソース名（people/…）。</summary>
     public string? GoogleResourceName { get; set; }
