@@ -87,6 +87,7 @@ public sealed class TestUi : IDialogService, IFilePickerService, IClipboardServi
     public Task RunWithSplashAsync(SyncSplashViewModel viewModel, Func<Task> work) => work();
 }
 
+/// <summary>An SMTP server on a free loopback port; its message store keeps what it receives.</summary>
 public sealed class MailSink : MessageStore, IAsyncDisposable
 {
     private readonly CancellationTokenSource _stop = new();

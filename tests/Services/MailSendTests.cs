@@ -4,9 +4,7 @@
  * left out, a customer without address recorded as failed), the daily limit leaving the rest queued until the
  * start-up sends them, and auto mode going through the relay when the server says it is configured.
  */
-using System.Buffers;
 using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using AI_CRM.Core.Domain.Entities;
 using AI_CRM.Core.Domain.Enums;
@@ -14,9 +12,7 @@ using AI_CRM.Core.Interfaces;
 using AI_CRM.Core.Services;
 using Microsoft.Extensions.DependencyInjection;
 using MimeKit;
-using SmtpServer;
-using SmtpServer.Protocol;
-using SmtpServer.Storage;
+using AI_CRM.Tests.Presentation;
 using Xunit;
 
 namespace AI_CRM.Tests.Services;
@@ -40,7 +36,7 @@ public class MailSendTests
             return list;
         });
 
-    private static void UseSmtp(ISecureSettingsService settings, SmtpSink sink, int maxPerDay = 500)
+    private static void UseSmtp(ISecureSettingsService settings, MailSink sink, int maxPerDay = 500)
     {
         settings.Set("smtp_host", "127.0.0.1");
         settings.Set("smtp_port", sink.Port.ToString());
@@ -56,7 +52,7 @@ public class MailSendTests
         using var folders = new UserFolders();
         await using var host = await ServiceTestHost.StartAsync();
         UserFolders.Use(host.Dir);
-        await using var sink = await SmtpSink.StartAsync();
+        await using var sink = await MailSink.StartAsync();
         var settings = host.Get<ISecureSettingsService>();
         UseSmtp(settings, sink);
         settings.Set("mail_signature", "えにし 署名");
@@ -92,7 +88,7 @@ public class MailSendTests
     public async Task Over_the_daily_limit_the_rest_is_queued_and_sent_by_the_next_start()
     {
         await using var host = await ServiceTestHost.StartAsync();
-        await using var sink = await SmtpSink.StartAsync();
+        await using var sink = await MailSink.StartAsync();
         var settings = host.Get<ISecureSettingsService>();
         UseSmtp(settings, sink, maxPerDay: 1);
         var customers = await AddCustomersAsync(host, ("一", "a@example.jp", false), ("二", "b@example.jp", false), ("三", "c@example.jp", false));
@@ -143,47 +139,6 @@ public class MailSendTests
                 Sent.Add(JsonDocument.Parse(await request.Content!.ReadAsStringAsync(ct)).RootElement.Clone());
             var json = request.RequestUri.AbsolutePath == "/v1/mail/status" ? """{"configured":true}""" : """{"messageId":"m1"}""";
             return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json) };
-        }
-    }
-
-    /// <summary>An SMTP server on a free loopback port; its message store keeps what it receives.</summary>
-    private sealed class SmtpSink : MessageStore, IAsyncDisposable
-    {
-        private readonly CancellationTokenSource _stop = new();
-        private Task _running = Task.CompletedTask;
-        public int Port { get; private set; }
-        public List<MimeMessage> Messages { get; } = [];
-
-        public static async Task<SmtpSink> StartAsync()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var sink = new SmtpSink { Port = ((IPEndPoint)probe.LocalEndpoint).Port };
-            probe.Stop();
-            var options = new SmtpServerOptionsBuilder().ServerName("localhost")
-                .Endpoint(b => b.Endpoint(new IPEndPoint(IPAddress.Loopback, sink.Port))).Build();
-            var services = new SmtpServer.ComponentModel.ServiceProvider();
-            services.Add(sink);
-            sink._running = new SmtpServer.SmtpServer(options, services).StartAsync(sink._stop.Token);
-            for (var i = 0; ; i++)
-            {
-                try { using var c = new TcpClient(); await c.ConnectAsync(IPAddress.Loopback, sink.Port); return sink; }
-                catch (SocketException) when (i < 50) { await Task.Delay(100); }
-            }
-        }
-
-        public override async Task<SmtpResponse> SaveAsync(ISessionContext context, IMessageTransaction transaction,
-            ReadOnlySequence<byte> buffer, CancellationToken ct)
-        {
-            var message = await MimeMessage.LoadAsync(new MemoryStream(buffer.ToArray()), ct);
-            lock (Messages) Messages.Add(message);
-            return SmtpResponse.Ok;
-        }
-
-        public async ValueTask DisposeAsync()
-        {
-            _stop.Cancel();
-            try { await _running; } catch (OperationCanceledException) { }
         }
     }
 }
