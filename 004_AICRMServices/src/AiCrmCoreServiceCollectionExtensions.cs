@@ -41,7 +41,7 @@ public static class AiCrmCoreServiceCollectionExtensions
         services.AddScoped<AuditSaveChangesInterceptor>();
         services.AddDbContext<AppDbContext>(
             (sp, options) => options
-                .UseSqlite($"Data Source={dbPath}")
+                .UseSqlite($"Data Source={dbPath};Pooling=False")
                 .AddInterceptors(sp.GetRequiredService<AuditSaveChangesInterceptor>()),
             ServiceLifetime.Scoped,
             ServiceLifetime.Scoped);

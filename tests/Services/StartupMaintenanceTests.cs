@@ -1,6 +1,7 @@
 /*
  * The database steps of the start-up over two runs of the program: the first backs up the old
- * database before migrating it, the second swaps in a backup staged as pending_restore.db.
+ * database before migrating it, the second swaps in a backup (copied while the program ran)
+ * staged as pending_restore.db.
  */
 using AI_CRM.Core.Domain.Entities;
 using AI_CRM.Core.Interfaces;
@@ -19,7 +20,7 @@ public class StartupMaintenanceTests
         {
             await source.InScopeAsync(sp => sp.GetRequiredService<ICustomerRepository>()
                 .AddAsync(new Customer { LastName = "山田", FirstName = "太郎", CreatedAt = DateTime.Now }));
-            staged = Path.Combine(source.Dir, "aicrm.db");
+            File.Copy(Path.Combine(source.Dir, "aicrm.db"), staged = Path.Combine(source.Dir, "backup.db"));
         }
         var dir = Directory.CreateTempSubdirectory("aicrm-restore-").FullName;
         File.WriteAllBytes(Path.Combine(dir, "aicrm.db"), []);

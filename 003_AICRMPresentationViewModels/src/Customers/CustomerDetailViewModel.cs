@@ -456,7 +456,7 @@ public partial class CustomerDetailViewModel : ViewModelBase
                 var detail = h.Details.FirstOrDefault();
                 return new CustomerMessageHistoryVm
                 {
-                    SentAt = h.SentAt,
+                    SentAt = h.SentAt.ToLocalTime(),
                     Subject = h.Subject,
                     Body = h.Body,
                     Status = detail?.Status ?? default,

@@ -170,7 +170,7 @@ namespace AI_CRM.Presentation.ViewModels.Messages
                         TotalCount = h.TotalCount,
                         SuccessCount = h.SuccessCount,
                         FailureCount = h.FailureCount,
-                        SentAt = h.SentAt,
+                        SentAt = h.SentAt.ToLocalTime(),
                         Details = new ObservableCollection<MessageSendDetailVm>(
                             h.Details.Select(d => new MessageSendDetailVm
                             {
@@ -178,7 +178,7 @@ namespace AI_CRM.Presentation.ViewModels.Messages
                                 RecipientEmail = d.RecipientEmail,
                                 Status = d.Status,
                                 ErrorMessage = d.ErrorMessage,
-                                SentAt = d.SentAt
+                                SentAt = d.SentAt.ToLocalTime()
                             }))
                     }));
             }
