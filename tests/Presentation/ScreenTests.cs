@@ -49,7 +49,7 @@ public sealed class ScreenTests : IAsyncLifetime
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _dir);
         _registrations = new ServiceCollection()
-            .AddAiCrmCore(Path.Combine(_dir, "aicrm.db")).AddAiCrmViewModels().AddPlatformServices()
+            .AddAiCrmCore(Path.Combine(AppDataPath.GetDir(), "aicrm.db")).AddAiCrmViewModels().AddPlatformServices()
             .AddSingleton<ISecureSettingsService, MemorySettings>()
             .AddSingleton<ILicenseService>(sp => new LicenseService(sp.GetRequiredService<ISecureSettingsService>(),
                 sp.GetRequiredService<IMachineIdentityService>(), [Convert.ToBase64String(Signer.ExportSubjectPublicKeyInfo())]));
@@ -108,6 +108,24 @@ public sealed class ScreenTests : IAsyncLifetime
         list.ApplySort(CustomerSortColumn.Rank);
         await list.SearchCommand.ExecuteAsync(null);
         Assert.Equal(new[] { "鈴木 一郎", "山田 太郎" }, list.Customers.Select(c => c.FullName));
+    }
+
+    [Fact]
+    public async Task CustomerListPagesAtTheChosenPageSize()
+    {
+        for (var i = 0; i < 51; i++) await AddCustomerAsync("顧客", $"{i}");
+        var list = Page<CustomerListViewModel>();
+        await list.LoadAsync();
+        // The 次へ button asks again only when the command says its state changed.
+        var enabled = false;
+        list.NextPageCommand.CanExecuteChanged += (_, _) => enabled = list.NextPageCommand.CanExecute(null);
+
+        list.PageSize = 50;
+        await list.SearchCommand.ExecuteAsync(null);
+        Assert.True(enabled);
+        await list.NextPageCommand.ExecuteAsync(null);
+        Assert.Equal("2 / 2 ページ（全 51 件）", list.PaginationLabel);
+        Assert.Single(list.Customers);
     }
 
     [Fact]
@@ -185,16 +203,18 @@ public sealed class ScreenTests : IAsyncLifetime
         editor.InitForCreate();
         editor.Name = "株式会社えにし";
         await editor.SaveCommand.ExecuteAsync(null);
-        var list = Page<CompanyListViewModel>();
-        await list.LoadCompanies();
+        // A company the program makes from a customer's company name opens, is renamed and saved.
+        var made = await Page<ICompanyService>().GetOrCreateAsync("えにし商店");
         var edit = Page<CompanyEditorViewModel>();
-        await edit.LoadAsync(list.Companies.Single().Id);
-        edit.PhoneNumber = "03-0000-0000";
+        await edit.LoadAsync(made.Id);
+        (edit.Name, edit.PhoneNumber) = ("えにし商店 本店", "03-0000-0000");
         await edit.SaveCommand.ExecuteAsync(null);
 
+        var list = Page<CompanyListViewModel>();
         list.SearchKeyword = "えにし";
         await list.LoadCompanies();
-        Assert.Equal("03-0000-0000", (await Page<ICompanyService>().GetByIdAsync(list.Companies.Single().Id))!.PhoneNumber);
+        Assert.Equal(new[] { "えにし商店 本店", "株式会社えにし" }, list.Companies.Select(c => c.Name).Order());
+        Assert.Equal("03-0000-0000", (await Page<ICompanyService>().GetByIdAsync(made.Id))!.PhoneNumber);
     }
 
     [Fact]
@@ -265,6 +285,9 @@ public sealed class ScreenTests : IAsyncLifetime
         (send.Subject, send.Body) = ("ご案内", "{{姓}}様");
         await send.SendCommand.ExecuteAsync(null);
         Assert.StartsWith("山田様", sink.Messages.Single().TextBody);
+        // The reset form searches again, so the customer is listed for the next mail.
+        for (var i = 0; i < 50 && send.FilteredRecipients.Count == 0; i++) await Task.Delay(100);
+        Assert.Equal("山田 太郎", send.FilteredRecipients.Single().FullName);
 
         var history = Page<MessageHistoryViewModel>();
         await history.LoadHistoriesCommand.ExecuteAsync(null);
@@ -324,6 +347,22 @@ public sealed class ScreenTests : IAsyncLifetime
         var detail = Page<CustomerDetailViewModel>();
         Assert.Contains("VIP", detail.Segments);
         Assert.Contains("S", detail.RankOptions);
+    }
+
+    [Fact]
+    public void BackupLandsInTheDocumentsFolder()
+    {
+        // A Documents folder that doesn't exist yet, as on a fresh Linux user.
+        var documents = Path.Combine(_dir, "Documents");
+        Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", documents);
+        try
+        {
+            var settings = Page<SettingsViewModel>();
+            settings.BackupDatabaseCommand.Execute(null);
+            Assert.StartsWith($"バックアップ完了: {documents}/aicrm_backup_", settings.StatusMessage);
+            Assert.Single(Directory.GetFiles(documents));
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", null); }
     }
 
     [Fact]

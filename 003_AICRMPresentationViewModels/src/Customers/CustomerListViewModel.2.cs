@@ -177,6 +177,8 @@ public partial class CustomerListViewModel : Base.ViewModelBase
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(TotalPages))]
     [NotifyPropertyChangedFor(nameof(PaginationLabel))]
+    [NotifyCanExecuteChangedFor(nameof(PrevPageCommand))]
+    [NotifyCanExecuteChangedFor(nameof(NextPageCommand))]
     private int _pageSize = 100;
 
     public int[] PageSizeOptions { get; } = [50, 100, 200, 500];
@@ -227,7 +229,7 @@ public partial class CustomerListViewModel : Base.ViewModelBase
     }
 
     /// <summary>
-    /// CanExecute is re-evaluated whenever CurrentPage or TotalCount changes, through the
+    /// CanExecute is re-evaluated whenever CurrentPage, PageSize or TotalCount changes, through the
     /// NotifyCanExecuteChangedFor attributes on those fields, so the buttons disable at the first
     /// and last page.
     /// </summary>

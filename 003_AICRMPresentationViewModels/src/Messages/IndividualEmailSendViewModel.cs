@@ -943,6 +943,7 @@ namespace AI_CRM.Presentation.ViewModels.Messages
                 ? await _eventRepository.GetByIdAsync(eventId)
                 : null;
 
+            var resetForm = false;
             try
             {
                 // Customers are loaded one by one with a progress count; IDs that no longer
@@ -981,11 +982,9 @@ namespace AI_CRM.Presentation.ViewModels.Messages
                 }
 
                 // The form resets only if at least one mail succeeded, so a total failure keeps
-                // recipients and text for a retry.
-                if (history.SuccessCount > 0)
-                {
-                    ResetForm();
-                }
+                // recipients and text for a retry. It resets after the finally block clears
+                // IsBusy, so the search it starts is not dropped by the busy guard.
+                resetForm = history.SuccessCount > 0;
             }
             finally
             {
@@ -993,6 +992,10 @@ namespace AI_CRM.Presentation.ViewModels.Messages
                 IsBusy = false;
                 StatusMessage = string.Empty;
                 SendCommand.NotifyCanExecuteChanged();
+            }
+            if (resetForm)
+            {
+                ResetForm();
             }
         }
 

@@ -1272,7 +1272,7 @@ public partial class SettingsViewModel : ViewModelBase
             return;
         }
         var backupPath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create),
             $"aicrm_backup_{DateTime.Now:yyyyMMdd_HHmmss}.db");
         File.Copy(src, backupPath);
         StatusMessage = $"バックアップ完了: {backupPath}";
@@ -1322,7 +1322,7 @@ public partial class SettingsViewModel : ViewModelBase
             if (File.Exists(dbPath))
             {
                 var safetyPath = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+                    Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create),
                     $"aicrm_before_restore_{DateTime.Now:yyyyMMdd_HHmmss}.db");
                 File.Copy(dbPath, safetyPath, true);
             }

@@ -1,5 +1,6 @@
 /*
  * The company master: one row per company that customers can be linked to via Customer.CompanyId.
+ * The optional text fields start empty, since the company editor reads and trims them as strings.
  */
 namespace AI_CRM.Core.Domain.Entities;
 
@@ -8,10 +9,10 @@ public class Company
 {
     public int Id { get; set; }
     public string Name { get; set; } = string.Empty;
-    public string? PhoneNumber { get; set; }
-    public string? Address { get; set; }
-    public string? Website { get; set; }
-    public string? Industry { get; set; }
-    public string? Notes { get; set; }
+    public string? PhoneNumber { get; set; } = string.Empty;
+    public string? Address { get; set; } = string.Empty;
+    public string? Website { get; set; } = string.Empty;
+    public string? Industry { get; set; } = string.Empty;
+    public string? Notes { get; set; } = string.Empty;
     public DateTime? UpdatedAt { get; set; }
 }
