@@ -993,6 +993,7 @@ namespace AI_CRM.Presentation.ViewModels.Messages
                 StatusMessage = string.Empty;
                 SendCommand.NotifyCanExecuteChanged();
             }
+
             if (resetForm)
             {
                 ResetForm();
