@@ -124,7 +124,7 @@ public partial class MessageTemplateEditorView : UserControl
 
         var body     = BodyTextBox.Text ?? string.Empty;
         // Falls back to the caret if no presenter is found. For example, with body "Hello", a drop
-        // on the trailing half of 'o' gives 4+1=5, which inserts at the end.
+        // on the trailing half of 'o' gives 5, which inserts at the end.
         var insertAt = GetCharacterIndexFromPoint(e) ?? BodyTextBox.CaretIndex;
         insertAt     = Math.Clamp(insertAt, 0, body.Length);
 
@@ -142,8 +142,8 @@ public partial class MessageTemplateEditorView : UserControl
 
         var pos    = e.GetPosition(presenter);
         var result = presenter.TextLayout.HitTestPoint(pos);
-        // A trailing-half hit means the point lies after the character, hence the +1.
-        return result.TextPosition + (result.IsTrailing ? 1 : 0);
+        // TextPosition already counts a trailing-half hit as the point after the character.
+        return result.TextPosition;
     }
 
     // ── 添付削除 ──
