@@ -1,8 +1,8 @@
 /*
  * Converts Customers.Segment and MessageTemplates.TargetSegment from number codes to text labels.
  * For each column it adds a TEXT column, fills it from the old column through a CASE mapping,
- * drops the old column and renames the new one into place. Down turns both columns back to INTEGER
- * with AlterColumn.
+ * drops the old column and renames the new one into place. Down maps the labels back to their codes
+ * and turns both columns back to INTEGER with AlterColumn.
  */
 using Microsoft.EntityFrameworkCore.Migrations;
 
@@ -59,6 +59,14 @@ public partial class SegmentToString : Migration
 
     protected override void Down(MigrationBuilder migrationBuilder)
     {
+        migrationBuilder.Sql(@"
+            UPDATE Customers SET Segment = CASE Segment
+                WHEN '一般' THEN '0'
+                WHEN 'SES' THEN '1'
+                ELSE Segment
+            END
+        ");
+
         migrationBuilder.AlterColumn<int>(
             name: "Segment",
             table: "Customers",
@@ -66,6 +74,15 @@ public partial class SegmentToString : Migration
             nullable: false,
             oldClrType: typeof(string),
             oldType: "TEXT");
+
+        migrationBuilder.Sql(@"
+            UPDATE MessageTemplates SET TargetSegment = CASE TargetSegment
+                WHEN '一般' THEN '0'
+                WHEN 'SES' THEN '1'
+                WHEN '全顧客共通' THEN '2'
+                ELSE TargetSegment
+            END
+        ");
 
         migrationBuilder.AlterColumn<int>(
             name: "TargetSegment",
