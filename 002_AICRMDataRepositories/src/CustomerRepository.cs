@@ -460,8 +460,8 @@ public class CustomerRepository : ICustomerRepository
     public async Task<IEnumerable<Customer>> GetByNameAndCompanyAsync(string name, string company) =>
         await _context.Customers
             .Where(c => c.IsActive &&
-                        ((c.LastName + c.FirstName).Contains(name) ||
-                         c.Company.Contains(company)))
+                        ((!string.IsNullOrEmpty(name) && (c.LastName + c.FirstName).Contains(name)) ||
+                         (!string.IsNullOrEmpty(company) && c.Company.Contains(company))))
             .ToListAsync();
 
     /// <summary>
