@@ -488,6 +488,7 @@ public partial class CustomerListViewModel : Base.ViewModelBase
         // Returning to page 1 keeps the page inside the new page count. For example, page 5 at 50
         // per page would lie past the end at 500 per page.
         CurrentPage = 1;
+        if (_suppressSearch) return;
         _ = SearchAsync();
     }
 
@@ -788,6 +789,8 @@ public partial class CustomerListViewModel : Base.ViewModelBase
             RegionAreaFilter = null;
             PrefectureFilter = null;
             CityFilter = null;
+            RebuildPrefectureOptions();
+            RebuildCityOptions();
             MineOnly = false;
         }
         finally
