@@ -806,15 +806,25 @@ public partial class ImportWizardViewModel : ViewModelBase, ILeaveGuard
 
         if (RegistersWhileReading)
         {
-            // Resolved once, before the first card, so every card registered in this run shares
-            // one event and contact date.
-            var (eventId, contactDate) = await ResolveImportTargetAsync();
-            _instantEventId   = eventId;
-            _instantContactDate = contactDate;
+            try
+            {
+                // Resolved once, before the first card, so every card registered in this run shares
+                // one event and contact date.
+                var (eventId, contactDate) = await ResolveImportTargetAsync();
+                _instantEventId   = eventId;
+                _instantContactDate = contactDate;
 
-            // Worked out before the first card is read, so that files done in an earlier run
-            // are skipped.
-            await PrepareProgressAsync();
+                // Worked out before the first card is read, so that files done in an earlier run
+                // are skipped.
+                await PrepareProgressAsync();
+            }
+            catch
+            {
+                IsAnalyzing = false;
+                _analysisCts?.Dispose();
+                _analysisCts = null;
+                throw;
+            }
         }
 
         // Front-and-back photos are read in pairs by their own loop, which does its own progress
@@ -1020,10 +1030,11 @@ public partial class ImportWizardViewModel : ViewModelBase, ILeaveGuard
         DuplicateChecks   = new ObservableCollection<DuplicateCheckVm>();
         SelectAllNewCustomers = true; // default: all are new customers
 
-        // The next registration resolves its event afresh.
-        _createdEventId = null;
+        // The next registration resolves its event afresh, unless rows were already registered to it.
+        if (!ExtractedCustomers.Any(e => e.IsImported))
+            _createdEventId = null;
 
-        foreach (var extracted in ExtractedCustomers.Where(e => e.IsSelected))
+        foreach (var extracted in ExtractedCustomers.Where(e => e.IsSelected && !e.IsImported))
         {
             // Emails is one comma-separated string; "a, , b" becomes two entries, with blanks and
             // spaces removed.
@@ -2297,6 +2308,23 @@ public partial class ImportWizardViewModel : ViewModelBase, ILeaveGuard
         SelectedFilePaths  = new ObservableCollection<string>();
         ExtractedCustomers = new ObservableCollection<ExtractedCustomerVm>();
         AnalyzeErrors      = new ObservableCollection<string>();
+
+        // A new event created by the finished reading is selected as an existing one, so the
+        // next reading joins it rather than creating another.
+        if (IsCreatingNewEvent && _createdEventId is int createdId)
+        {
+            var createdEvent = new EventVm
+            {
+                Id        = createdId,
+                Name      = NewEventName,
+                EventDate = NewEventDate,
+                Location  = NewEventLocation,
+                Label     = $"{NewEventName}　({NewEventDate:yyyy/MM/dd})",
+            };
+            AvailableEvents.Add(createdEvent);
+            IsCreatingNewEvent = false;
+            SelectedEvent      = createdEvent;
+        }
 
         _analysisCompleted = false;
         // Resetting ImportCompleted brings the last-step actions back for the next reading, whose
