@@ -446,8 +446,9 @@ public partial class MainViewModel : ViewModelBase
         {
             await _dialogService.WarnAsync("切り替えに失敗しました。\n\n" + ex.Message, "このPCで編集する");
         }
-        catch (InvalidOperationException)
+        catch (InvalidOperationException ex)
         {
+            await _dialogService.WarnAsync("切り替えに失敗しました。\n\n" + ex.Message, "このPCで編集する");
         }
         finally
         {
