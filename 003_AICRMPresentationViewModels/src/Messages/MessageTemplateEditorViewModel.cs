@@ -36,6 +36,11 @@ public partial class MessageTemplateEditorViewModel : ViewModelBase
     /// </summary>
     private int _editingId;
 
+    /// <summary>
+    /// Stored files removed in the editor; they are deleted only after a successful Save.
+    /// </summary>
+    private readonly List<string> _pendingDeletions = new();
+
     public IEnumerable<TemplateType> TemplateTypes { get; } = Enum.GetValues<TemplateType>();
     /// <summary>
     /// Replaced in the constructor by LoadTargetSegments, so this one-entry default lasts only
@@ -115,6 +120,7 @@ public partial class MessageTemplateEditorViewModel : ViewModelBase
         Body = string.Empty;
         IsHtml = false;
         Attachments.Clear();
+        _pendingDeletions.Clear();
     }
 
     /// <summary>
@@ -132,6 +138,7 @@ public partial class MessageTemplateEditorViewModel : ViewModelBase
         Body = source.Body;
         IsHtml = source.IsHtml;
         Attachments.Clear();
+        _pendingDeletions.Clear();
     }
 
     public async Task LoadAsync(int templateId)
@@ -142,6 +149,7 @@ public partial class MessageTemplateEditorViewModel : ViewModelBase
         if (template == null) return;
 
         _editingId = template.Id;
+        _pendingDeletions.Clear();
         TemplateName = template.Name;
         TemplateType = template.TemplateType;
         TargetSegment = template.TargetSegment;
@@ -205,6 +213,8 @@ public partial class MessageTemplateEditorViewModel : ViewModelBase
                     await _messageTemplateService.UpdateTemplateAsync(existing);
                 }
             }
+            foreach (var path in _pendingDeletions) _attachmentService.DeleteAttachment(path);
+            _pendingDeletions.Clear();
             // Reached only when no exception is thrown; the finally block clears IsBusy on both
             // paths and lets any exception propagate.
             _navigationService.NavigateToMessageTemplates();
@@ -270,9 +280,8 @@ public partial class MessageTemplateEditorViewModel : ViewModelBase
     private void RemoveAttachment(AttachmentItemVm? item)
     {
         if (item == null) return;
-        // The stored file is deleted at once, before and independently of any later Save or
-        // Cancel.
-        _attachmentService.DeleteAttachment(item.FilePath);
+        // The stored file is deleted only once a later Save succeeds; Cancel keeps it.
+        _pendingDeletions.Add(item.FilePath);
         Attachments.Remove(item);
     }
 }
