@@ -1274,7 +1274,20 @@ public partial class SettingsViewModel : ViewModelBase
         var backupPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create),
             $"aicrm_backup_{DateTime.Now:yyyyMMdd_HHmmss}.db");
-        File.Copy(src, backupPath);
+        try
+        {
+            File.Copy(src, backupPath);
+        }
+        catch (IOException ex)
+        {
+            StatusMessage = $"バックアップに失敗しました: {ex.Message}";
+            return;
+        }
+        catch (UnauthorizedAccessException ex)
+        {
+            StatusMessage = $"バックアップに失敗しました: {ex.Message}";
+            return;
+        }
         StatusMessage = $"バックアップ完了: {backupPath}";
     }
 
@@ -1373,6 +1386,10 @@ public partial class SettingsViewModel : ViewModelBase
             return header.SequenceEqual("SQLite format 3\0"u8);
         }
         catch (IOException)
+        {
+            return false;
+        }
+        catch (UnauthorizedAccessException)
         {
             return false;
         }
