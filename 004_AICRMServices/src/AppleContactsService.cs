@@ -110,10 +110,19 @@ public class AppleContactsService : IAppleContactsService
             throw new ArgumentException("Apple ID と App用パスワードを入力してください");
 
         // The header must be set before discovery, because discovery requests carry it.
+        var previousHeader = _authHeader;
         SetCredentials(appleId, appPassword);
 
         // 認証とアドレス帳検出を同時に行う（検出できない場合は失敗 → 再度入力を促す）
-        _addressbookPath = await DiscoverAddressbookAsync(cancellationToken);
+        try
+        {
+            _addressbookPath = await DiscoverAddressbookAsync(cancellationToken);
+        }
+        catch
+        {
+            _authHeader = previousHeader;
+            throw;
+        }
         AuthenticatedAppleId = appleId;
 
         // Settings are written only after discovery returns, so a failed sign-in leaves the stored
@@ -255,6 +264,12 @@ public class AppleContactsService : IAppleContactsService
         // The address book is listed only once. ETags may go stale before a PUT, and
         // UpdateWithRetryAsync handles that case through 412.
         var (byEmail, pathToEtag, groupVCards) = await FetchAllContactsAsync(cancellationToken);
+        // Card paths are compared unescaped, since the book may list "%40" where a stored href
+        // has "@".
+        var claimedPaths = new HashSet<string>(
+            list.Where(c => !string.IsNullOrEmpty(c.AppleContactHref))
+                .Select(c => Uri.UnescapeDataString(ResolvePath(c.AppleContactHref!))),
+            StringComparer.Ordinal);
 
         for (var i = 0; i < list.Count; i++)
         {
@@ -302,16 +317,18 @@ public class AppleContactsService : IAppleContactsService
                 {
                     // Addresses are lowercased because byEmail uses the default, case-sensitive
                     // comparer and ParseEmails lowercases its keys. The customer's first address
-                    // found in the book wins.
+                    // found in the book on a card not linked to another customer wins.
                     var emails = customer.EmailAddresses?
                         .Where(e => !string.IsNullOrWhiteSpace(e.Value))
                         .Select(e => e.Value.ToLower())
                         .ToList() ?? [];
 
-                    var matchedEmail = emails.FirstOrDefault(byEmail.ContainsKey);
+                    var matchedEmail = emails.FirstOrDefault(e =>
+                        byEmail.TryGetValue(e, out var p) && !claimedPaths.Contains(Uri.UnescapeDataString(p)));
                     if (matchedEmail != null)
                     {
                         targetPath = byEmail[matchedEmail];
+                        claimedPaths.Add(Uri.UnescapeDataString(targetPath));
                         // If the path has no ETag, targetEtag stays null and the PUT is sent
                         // without If-Match, so it overwrites unconditionally.
                         pathToEtag.TryGetValue(targetPath, out targetEtag);
