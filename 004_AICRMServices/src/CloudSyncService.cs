@@ -672,8 +672,13 @@ public sealed class CloudSyncService : ICloudSyncService
             return;
         }
 
+        await _pushLock.WaitAsync(ct).ConfigureAwait(false);
         try
         {
+            if (Status.Mode != CloudSyncMode.Normal)
+            {
+                return;
+            }
             var existing = await _vault.ReadLockAsync(vaultRoot, ct).ConfigureAwait(false);
             // A missing lock is re-created with now as the acquisition time, so this device keeps
             // ownership after the file disappears.
@@ -713,6 +718,10 @@ public sealed class CloudSyncService : ICloudSyncService
         }
         catch (TimeoutException)
         {
+        }
+        finally
+        {
+            _pushLock.Release();
         }
     }
 
