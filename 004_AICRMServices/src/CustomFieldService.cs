@@ -71,7 +71,10 @@ public class CustomFieldService : ICustomFieldService
         var values = await _db.CustomFieldValues.Include(v => v.Definition)
             .Where(v => v.CustomerId == customerId).ToListAsync();
         // Keys come from each definition's FieldKey, and values of inactive definitions are
-        // included; two values whose definitions share a FieldKey make ToDictionary throw.
-        return values.ToDictionary(v => v.Definition.FieldKey, v => v.Value);
+        // included; when two definitions share a FieldKey, the active one, then the newest,
+        // supplies the value.
+        return values.GroupBy(v => v.Definition.FieldKey)
+            .ToDictionary(g => g.Key, g => g.OrderByDescending(v => v.Definition.IsActive)
+                .ThenByDescending(v => v.Definition.Id).First().Value);
     }
 }
