@@ -48,10 +48,10 @@ namespace AI_CRM.Services
                 csv.WriteField(c.Address);
                 csv.WriteField(c.Segment.ToString());
                 csv.WriteField(c.Rank?.ToString());
-                // The "/" in this custom format is swapped for the current culture's date
-                // separator, not the invariant one set for the writer.
-                csv.WriteField(c.LastContactedAt?.ToString("yyyy/MM/dd") ?? "");
-                csv.WriteField(c.CreatedAt.ToString("yyyy/MM/dd"));
+                // The invariant culture is passed so the "/" in this custom format stays a slash
+                // rather than becoming the current culture's date separator.
+                csv.WriteField(c.LastContactedAt?.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture) ?? "");
+                csv.WriteField(c.CreatedAt.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture));
                 csv.NextRecord();
             }
             // Both flushes are needed before ToArray, or rows still held in the buffers would be
@@ -87,8 +87,8 @@ namespace AI_CRM.Services
                 ws.Cell(row, 7).Value = c.Segment.ToString();
                 ws.Cell(row, 8).Value = c.Rank?.ToString();
                 // Dates are stored as text in this format, not as spreadsheet date values.
-                ws.Cell(row, 9).Value = c.LastContactedAt?.ToString("yyyy/MM/dd") ?? "";
-                ws.Cell(row, 10).Value = c.CreatedAt.ToString("yyyy/MM/dd");
+                ws.Cell(row, 9).Value = c.LastContactedAt?.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture) ?? "";
+                ws.Cell(row, 10).Value = c.CreatedAt.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture);
                 row++;
             }
 
