@@ -314,10 +314,18 @@ public sealed class LocalFolderVault : ICloudVault
         var dir = Path.GetDirectoryName(destPath);
         Directory.CreateDirectory(dir!);
         var tmp = Path.Combine(dir!, $"{Path.GetFileName(destPath)}.{Guid.NewGuid():N}.tmp");
-        await using (var src = new FileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 65536, useAsync: true))
-        await using (var dst = new FileStream(tmp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, useAsync: true))
+        try
         {
-            await src.CopyToAsync(dst, ct).ConfigureAwait(false);
+            await using (var src = new FileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 65536, useAsync: true))
+            await using (var dst = new FileStream(tmp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, useAsync: true))
+            {
+                await src.CopyToAsync(dst, ct).ConfigureAwait(false);
+            }
+        }
+        catch
+        {
+            TryDelete(tmp);
+            throw;
         }
         ReplaceOrMove(tmp, destPath);
     }
