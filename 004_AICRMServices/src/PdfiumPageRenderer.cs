@@ -50,37 +50,53 @@ public sealed class PdfiumPageRenderer : IPdfPageRenderer
             "pdf-pages",
             Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(tempDir);
-
-        using var stream = File.OpenRead(pdfPath);
-        var pageCount = Conversion.GetPageCount(stream, true, null);
-
-        var opts = new RenderOptions(
-            300,
-            width,
-            null,
-            false,
-            false,
-            true,
-            PdfRotation.Rotate0,
-            PdfAntiAliasing.All,
-            null,
-            null,
-            false,
-            false,
-            false);
-
-        for (var p = 0; p < pageCount; p++)
+        try
         {
-            ct.ThrowIfCancellationRequested();
-            // Names are 1-based and zero-padded to three digits: index 0 becomes page_001.png and
-            // index 11 becomes page_012.png, so they sort in page order.
-            var pageOut = Path.Combine(tempDir, $"page_{p + 1:D3}.png");
-            using var fileStream = File.Create(pageOut);
-            Conversion.SavePng(fileStream, stream, p, true, null, opts);
-            results.Add(pageOut);
-        }
+            using var stream = File.OpenRead(pdfPath);
+            var pageCount = Conversion.GetPageCount(stream, true, null);
 
-        return results;
+            var opts = new RenderOptions(
+                300,
+                width,
+                null,
+                false,
+                false,
+                true,
+                PdfRotation.Rotate0,
+                PdfAntiAliasing.All,
+                null,
+                null,
+                false,
+                false,
+                false);
+
+            for (var p = 0; p < pageCount; p++)
+            {
+                ct.ThrowIfCancellationRequested();
+                // Names are 1-based and zero-padded to three digits: index 0 becomes page_001.png
+                // and index 11 becomes page_012.png, so they sort in page order.
+                var pageOut = Path.Combine(tempDir, $"page_{p + 1:D3}.png");
+                using var fileStream = File.Create(pageOut);
+                Conversion.SavePng(fileStream, stream, p, true, null, opts);
+                results.Add(pageOut);
+            }
+
+            return results;
+        }
+        catch
+        {
+            try
+            {
+                Directory.Delete(tempDir, recursive: true);
+            }
+            catch (IOException)
+            {
+            }
+            catch (UnauthorizedAccessException)
+            {
+            }
+            throw;
+        }
     }
 
     /// <summary>
