@@ -215,9 +215,12 @@ public sealed class SkiaBusinessCardImageStore : IBusinessCardImageStore
         var pixelWidth = (int)Math.Round((x2 - x1) * sourceWidth);
         var pixelHeight = (int)Math.Round((y2 - y1) * sourceHeight);
 
-        // Left and top are clamped into the image, then width and height are cut so the region
-        // ends at the right or bottom edge at most. A region lying wholly outside leaves a width
-        // or height below 1 and yields null.
+        // Width and height lose any part before the left or top edge, left and top are clamped
+        // into the image, then width and height are cut so the region ends at the right or bottom
+        // edge at most. A region lying wholly outside leaves a width or height below 1 and yields
+        // null.
+        pixelWidth += Math.Min(pixelLeft, 0);
+        pixelHeight += Math.Min(pixelTop, 0);
         pixelLeft = Math.Clamp(pixelLeft, 0, sourceWidth);
         pixelTop = Math.Clamp(pixelTop, 0, sourceHeight);
         if (pixelLeft + pixelWidth > sourceWidth) pixelWidth = sourceWidth - pixelLeft;
