@@ -256,7 +256,17 @@ public sealed class ScreenTests : IAsyncLifetime
         editor.InitForCreate();
         (editor.TemplateName, editor.Subject) = ("御礼", "{{イベント名}}の御礼");
         editor.Body = string.Join("\n", MessageTemplateEditorViewModel.Placeholders);
+        _ui.NextFile = Path.Combine(_dir, "案内.pdf");
+        await File.WriteAllTextAsync(_ui.NextFile, "%PDF-1.4");
+        await editor.AddAttachmentCommand.ExecuteAsync(null);
         await editor.SaveCommand.ExecuteAsync(null);
+        // An attachment removed in the editor keeps its file when the edit is cancelled.
+        var edit = Page<MessageTemplateEditorViewModel>();
+        await edit.LoadAsync((await Page<IMessageTemplateService>().GetAllTemplatesAsync()).Single().Id);
+        var attached = edit.Attachments.Single();
+        edit.RemoveAttachmentCommand.Execute(attached);
+        edit.CancelCommand.Execute(null);
+        Assert.True(File.Exists(attached.FilePath));
         var list = Page<MessageTemplateListViewModel>();
         await list.LoadTemplatesCommand.ExecuteAsync(null);
         await list.CopyTemplateCommand.ExecuteAsync(list.Templates.Single());

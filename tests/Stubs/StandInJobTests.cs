@@ -2,8 +2,9 @@
  * The jobs that leave the PC, through the program's own clients against the stand-ins of stubs/
  * running as their own processes: a card photo drawn here is read by the web API host (tesseract)
  * and imported as a customer; mail goes out by SMTP and by the relay and lands in the mailbox
- * folder; two customers sync to radicale over CardDAV and to the Google People stand-in's store
- * (signed in from a token file placed as a browser sign-in would leave it).
+ * folder; two customers sync to radicale over CardDAV (a third sharing an address gets its own card)
+ * and to the Google People stand-in's store (signed in from a token file placed as a browser sign-in
+ * would leave it). Signing in again with a mistyped password keeps the account that worked.
  */
 using System.Text.Json;
 using AI_CRM.Core.Domain.Entities;
@@ -108,6 +109,8 @@ public class StandInJobTests
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => apple.AuthorizeAsync("taro@example.jp", "wrong", ct));
         await apple.AuthorizeAsync("taro@example.jp", "abcd-efgh-ijkl-mnop", ct);
+        // A mistyped password on signing in again leaves the signed-in account working.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => apple.AuthorizeAsync("taro@example.jp", "wrong", ct));
         var customers = await host.InScopeAsync(sp => sp.GetRequiredService<ICustomerRepository>().GetAllForContactSyncAsync());
         var first = await apple.SyncCustomersAsync(customers, null, ct);
         var second = await apple.SyncCustomersAsync(customers, null, ct);
@@ -119,6 +122,12 @@ public class StandInJobTests
         Assert.Contains(cards, c => c.Contains("EMAIL;TYPE=INTERNET:sato@example.jp"));
         Assert.All(await host.InScopeAsync(sp => sp.GetRequiredService<ICustomerRepository>().GetAllForContactSyncAsync()),
             c => Assert.EndsWith($"/contacts/aicrm-{c.Id}@ai-crm.local.vcf", c.AppleContactHref));
+
+        // A customer sharing 山田's address gets a card of their own instead of taking over his.
+        await AddCustomersAsync(host, ("山田", "花子", "yamada@example.jp"));
+        var third = await apple.SyncCustomersAsync(
+            await host.InScopeAsync(sp => sp.GetRequiredService<ICustomerRepository>().GetAllForContactSyncAsync()), null, ct);
+        Assert.Equal((1, 2, 0), (third.Added, third.Updated, third.Failed));
     }
 
     [Fact]
