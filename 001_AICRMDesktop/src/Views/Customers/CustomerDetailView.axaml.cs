@@ -24,8 +24,8 @@ InitializeComponent();
 // Set after InitializeComponent, because the named viewer field is only assigned once the markup
 // has loaded.
 this.MeetingMarkdownViewer.Plugins.PathResolver = new MarkdownStorePathResolver();
-// Row templates built in code (.2 / .3); each template column is the last of its grid, the SNS kind
-// column the first.
+// Row templates built in code (RowTemplates / BusinessCards); each template column is the last of
+// its grid, the SNS kind column the first.
 this.CompanyList.ItemTemplate = CreateNameTemplate();
 this.AvailableEventCombo.ItemTemplate = CreateNameTemplate();
 ((DataGridTemplateColumn)this.PhoneNumberGrid.Columns[2]).CellTemplate = CreatePhoneNumberDeleteTemplate();

@@ -14,7 +14,7 @@ public partial class SettingsView : UserControl
     public SettingsView()
     {
         InitializeComponent();
-        // 一覧の行はコードで組み立てる（.2 / .3）。
+        // 一覧の行はコードで組み立てる（ListRows / RankCleanupTemplates）。
         IdleMobileDeviceList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildIdleMobileDeviceItem());
         VaultCandidateList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildVaultCandidateItem());
         SegmentList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildSegmentItem());

@@ -1,8 +1,9 @@
 /*
- * The data templates the customer list asks for while it builds itself (CustomerListView.2): the
- * filter-pane item templates and the grid's template cells. Each wraps a content factory of
- * CustomerListView.3 or builds a small cell of its own. The factories are handed a service
- * provider whose root object is this view, so a detail button can reach the view's click handler.
+ * The data templates the customer list asks for while it builds itself (CustomerListView.Layout):
+ * the filter-pane item templates and the grid's template cells. Each wraps a content factory of
+ * CustomerListView.TemplateControls or builds a small cell of its own. The factories are handed a
+ * service provider whose root object is this view, so a detail button can reach the view's click
+ * handler.
  * Segment and rank cells list the choices of the list's view model (found through the grid) and
  * show the row's value; their SelectionChanged handlers write a user's pick back to the row.
  */
