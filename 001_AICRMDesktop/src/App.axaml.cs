@@ -168,7 +168,7 @@ public class App : Application
         services.AddTransient<LoginWindow>();
         services.AddTransient<SyncSplashWindow>();
 
-        // Milestone 2 Spike
+        // Spike
         services.AddTransient<DataGridSpikeViewModel>();
         services.AddTransient<MarkdownSpikeViewModel>();
     }

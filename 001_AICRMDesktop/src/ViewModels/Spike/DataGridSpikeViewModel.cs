@@ -17,7 +17,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Data.Sqlite;
 
-// フェーズ0-6: DataGrid 本番採用のスパイク用 ViewModel。採用判断（実測）のための使い捨て。
+// DataGrid 本番採用のスパイク用 ViewModel。採用判断（実測）のための使い捨て。
 // スパイク専用 DB（spike-datagrid.db）にスキーマを適用し、件数が足りない分は
 // 同じスキーマ・同じリポジトリ経由でシードデータを流し込む（本番 DB は触らない）。
 namespace AI_CRM.Desktop.ViewModels.Spike;

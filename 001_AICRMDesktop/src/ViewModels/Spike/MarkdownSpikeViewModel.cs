@@ -16,7 +16,7 @@ using System.Text;
 
 namespace AI_CRM.Desktop.ViewModels.Spike;
 
-/// <summary>M-05 スパイク画面（捨て画面）の VM。</summary>
+/// <summary>スパイク画面（捨て画面）の VM。</summary>
 public partial class MarkdownSpikeViewModel : ViewModelBase
 {
     // 決定版サンプル: WPF レンダラが対応する記法 + ギャップ確認用の記法。
@@ -161,7 +161,7 @@ public partial class MarkdownSpikeViewModel : ViewModelBase
 
     private const int RealMemoCount = 5;
 
-    // T-06-D-01: 実 AppDbContext は AsNoTracking のリードオンリー取得のみ。ConnectionString の
+    // 実 AppDbContext は AsNoTracking のリードオンリー取得のみ。ConnectionString の
     // Mode=ReadOnly は読み取り専用で、DB を誤って書き換えない保険として重ねている（実データ汚染回避）。
     private static async Task<(List<SpikeMemoItem> Items, string Status)> LoadRealMeetingRecordsAsync()
     {

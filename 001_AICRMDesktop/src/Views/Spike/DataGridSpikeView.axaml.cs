@@ -19,7 +19,7 @@ using AI_CRM.Desktop.ViewModels.Spike;
 namespace AI_CRM.Desktop.Views.Spike;
 
 /// <summary>
-/// 課題⑥ DataGrid スパイク View。本番の CustomerListView に混ぜない専用画面。
+/// DataGrid スパイク View。本番の CustomerListView に混ぜない専用画面。
 /// - サーバー側ソート後のリストを ApplyItems で DataGridCollectionView に包んで ItemsSource に差し込む
 /// - 列ソートは Sorting を横取りして ORDER BY 再検索を発火する（クライアントソートはしない）
 /// - 列の表示/非表示は ViewModel の Show* プロパティに追従する
