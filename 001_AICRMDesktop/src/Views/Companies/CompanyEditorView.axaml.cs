@@ -30,7 +30,7 @@ public partial class CompanyEditorView : UserControl
         if (e.Source is not Avalonia.Visual visual) return;
         // Taps on headers or empty grid space have no cell ancestor and are ignored.
         if (visual.FindAncestorOfType<DataGridCell>(includeSelf: true) is null) return;
-        if (EmployeeDataGrid.SelectedItem is CompanyCustomerItemVm vm)
-            await Vm.NavigateToCustomerCommand.ExecuteAsync(vm);
+        if (EmployeeDataGrid.SelectedItem is CompanyCustomerItemVm item)
+            await Vm.NavigateToCustomerCommand.ExecuteAsync(item);
     }
 }

@@ -50,7 +50,7 @@ public partial class IndividualEmailSendView : UserControl
         };
         deselectGroupButton.Click += DeselectGroupButton_Click;
 
-        var expander = new Expander
+        return new Expander
         {
             [!Expander.IsExpandedProperty] = new Binding("IsExpanded") { Mode = BindingMode.TwoWay },
             [!Visual.IsVisibleProperty] = new Binding("IsGroupVisible"),
@@ -127,7 +127,6 @@ public partial class IndividualEmailSendView : UserControl
                 }
             }
         };
-        return expander;
     }
 
     /// <summary>

@@ -141,9 +141,8 @@ public partial class MessageTemplateEditorView : UserControl
         if (presenter == null) return null;
 
         var pos    = e.GetPosition(presenter);
-        var result = presenter.TextLayout.HitTestPoint(pos);
         // TextPosition already counts a trailing-half hit as the point after the character.
-        return result.TextPosition;
+        return presenter.TextLayout.HitTestPoint(pos).TextPosition;
     }
 
     // ── 添付削除 ──
