@@ -49,7 +49,7 @@ public partial class MainViewModel : ViewModelBase
     [ObservableProperty]
     private ViewModelBase _currentView;
 
-    /// <summary>クラウド同期が有効なときだけ表示するバー（ADR-0024）。</summary>
+    /// <summary>クラウド同期が有効なときだけ表示するバー。</summary>
     [ObservableProperty]
     private bool _cloudSyncBarVisible;
 
@@ -70,11 +70,11 @@ public partial class MainViewModel : ViewModelBase
     [ObservableProperty]
     private string _cloudSyncBarBackground = "#F0FAF5";
 
-    /// <summary>管理者（ロール=admin）かどうか。メニュー等の案内表示に使用（実際の権限はサービス/DB側で判定）。V3-03。</summary>
+    /// <summary>管理者（ロール=admin）かどうか。メニュー等の案内表示に使用（実際の権限はサービス/DB側で判定）。</summary>
     [ObservableProperty]
     private bool _isAdmin = true;
 
-    /// <summary>サインイン中のユーザー名テキスト（サインインしている場合のみ。V3-02 §15.23.3）。</summary>
+    /// <summary>サインイン中のユーザー名テキスト（サインインしている場合のみ）。</summary>
     [ObservableProperty]
     private string _currentUserText = string.Empty;
 
@@ -85,7 +85,7 @@ public partial class MainViewModel : ViewModelBase
     [ObservableProperty]
     private bool _currentUserVisible;
 
-    // ----- 画像のクラウド同期の進捗表示（ADR-0027） -----
+    // ----- 画像のクラウド同期の進捗表示 -----
     [ObservableProperty]
     private bool _isImageSyncing;
 
@@ -149,7 +149,7 @@ public partial class MainViewModel : ViewModelBase
     [ObservableProperty]
     private bool _scanQuotaIsLow;
 
-    // ----- モバイル連絡先インポート（ADR-0028）：起動時スイープ結果 -----
+    // ----- モバイル連絡先インポート：起動時スイープ結果 -----
 
     /// <summary>新着抽出が検出されたか。true のとき案内バーを出す。</summary>
     [ObservableProperty]
@@ -393,12 +393,12 @@ public partial class MainViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private void RefreshCloudStatusCommand()
+    private void RefreshCloudStatusBar()
     {
         RefreshCloudStatus();
     }
 
-    /// <summary>モバイル経由同期の起動時スイープ結果をバーに反映する（ADR-0028）。</summary>
+    /// <summary>モバイル経由同期の起動時スイープ結果をバーに反映する。</summary>
     public void SetMobileInboxReport(SweepReport report)
     {
         // MobileInboxBanner.From computes the icon, text, background and visibility. The bar is
@@ -629,8 +629,7 @@ public partial class MainViewModel : ViewModelBase
     {
         // The settings page is assigned without any load call.
         if (!await CanLeaveCurrentViewAsync()) return;
-        var vm = CreatePage<ViewModels.Settings.SettingsViewModel>();
-        CurrentView = vm;
+        CurrentView = CreatePage<ViewModels.Settings.SettingsViewModel>();
     }
 
     /// <summary>設定画面を読み取り設定タブで開く。</summary>

@@ -734,7 +734,7 @@ public partial class CustomerDetailViewModel : ViewModelBase
                 await _customerService.UpdateCustomerAsync(customer);
             }
 
-            // CRM-004: 電話番号置換（編集画面の一覧を DB にまとめて反映）
+            // 電話番号置換（編集画面の一覧を DB にまとめて反映）
             var phoneEntities = PhoneNumbers.Select(p => new PhoneNumber { Value = p.Value, Label = p.Label });
             // Phones and e-mails replace the stored sets wholesale from the screen lists; the view
             // model Ids are not passed, only values, labels and the primary flag.

@@ -707,10 +707,9 @@ public partial class CustomerListViewModel : Base.ViewModelBase
     {
         _debounceTokenSource?.Cancel();
         _debounceTokenSource = new CancellationTokenSource();
-        var token = _debounceTokenSource.Token;
         try
         {
-            await Task.Delay(300, token);
+            await Task.Delay(300, _debounceTokenSource.Token);
             await SearchAsync();
         }
         catch (TaskCanceledException) { }

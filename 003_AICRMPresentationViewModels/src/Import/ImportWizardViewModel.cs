@@ -1057,7 +1057,7 @@ public partial class ImportWizardViewModel : ViewModelBase, ILeaveGuard
 
             // A row with no candidates defaults to a new customer; one with candidates defaults to
             // the existing one.
-            var vm2 = new DuplicateCheckVm
+            var duplicateCheck = new DuplicateCheckVm
             {
                 Extracted          = extracted,
                 Candidates         = candidates,
@@ -1068,10 +1068,10 @@ public partial class ImportWizardViewModel : ViewModelBase, ILeaveGuard
             {
                 // The service's first candidate is preselected, so the default for a match is to
                 // add the card to that customer.
-                vm2.SelectedCandidate = candidates[0];
+                duplicateCheck.SelectedCandidate = candidates[0];
             }
 
-            DuplicateChecks.Add(vm2);
+            DuplicateChecks.Add(duplicateCheck);
         }
 
         // The command's availability depends on DuplicateChecks, which has just been replaced.
@@ -1353,7 +1353,7 @@ public partial class ImportWizardViewModel : ViewModelBase, ILeaveGuard
         var files = SelectedFilePaths.ToList();
         // Files are taken two at a time as front then back. An odd one at the end is read as a
         // front with no back.
-        for (var i = 0; i < files.Count; i += 2)
+        for (var i = 0; i < files.Count; i += FrontBackPhotoCount)
         {
             if (ct.IsCancellationRequested) break;
 
@@ -1999,9 +1999,9 @@ public partial class ImportWizardViewModel : ViewModelBase, ILeaveGuard
         if (emails.Length > 0)
         {
             // An e-mail address already on a customer record marks the very same person.
-            var reading = (await _customerService.GetDuplicateCandidatesAsync(
+            var byEmail = (await _customerService.GetDuplicateCandidatesAsync(
                     "", "", "", emails)).OrderBy(c => c.Id).FirstOrDefault();
-            if (reading is not null) return reading.Id;
+            if (byEmail is not null) return byEmail.Id;
         }
 
         // Without a company or a name there is nothing safe to match on.

@@ -224,8 +224,7 @@ public partial class MeetingRecordListViewModel : ViewModelBase
 
         if (savedId.HasValue)
         {
-            var saved = Records.FirstOrDefault(r => r.Id == savedId.Value);
-            SelectedRecord = saved;
+            SelectedRecord = Records.FirstOrDefault(r => r.Id == savedId.Value);
         }
     }
 

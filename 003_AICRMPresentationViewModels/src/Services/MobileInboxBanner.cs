@@ -7,7 +7,7 @@ using AI_CRM.Core.MobileInbox.Verification;
 
 namespace AI_CRM.Presentation.Services;
 
-/// <summary>スマホ受信箱の案内バーの内容（ADR-0028）。</summary>
+/// <summary>スマホ受信箱の案内バーの内容。</summary>
 public sealed record MobileInboxBanner(string Icon, string Text, string Background, bool Visible)
 {
     private static readonly MobileInboxBanner Hidden = new(string.Empty, string.Empty, "#FFF8E1", false);

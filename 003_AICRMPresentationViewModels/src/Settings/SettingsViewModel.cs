@@ -815,12 +815,12 @@ public partial class SettingsViewModel : ViewModelBase
         };
         // Shows only the device name when the lock has no user name, and otherwise the user name
         // with the device in parentheses. The heartbeat time is converted to local time.
-        if (status.LockInfo is { } lock_)
+        if (status.LockInfo is { } lockInfo)
         {
-            var holder = string.IsNullOrWhiteSpace(lock_.UserName)
-                ? lock_.DeviceName
-                : $"{lock_.UserName}さん（{lock_.DeviceName}）";
-            lines.Add($"編集中: {holder}（更新: {lock_.HeartbeatAtUtc.ToLocalTime():yyyy/MM/dd HH:mm}）");
+            var holder = string.IsNullOrWhiteSpace(lockInfo.UserName)
+                ? lockInfo.DeviceName
+                : $"{lockInfo.UserName}さん（{lockInfo.DeviceName}）";
+            lines.Add($"編集中: {holder}（更新: {lockInfo.HeartbeatAtUtc.ToLocalTime():yyyy/MM/dd HH:mm}）");
         }
         if (status.LastSyncedAtUtc is { } last)
         {
@@ -1007,8 +1007,7 @@ public partial class SettingsViewModel : ViewModelBase
     [RelayCommand]
     private void DetectFolders()
     {
-        var candidates = _cloudFolders.DetectCandidates();
-        DetectedCandidates = new ObservableCollection<CloudFolderCandidate>(candidates);
+        DetectedCandidates = new ObservableCollection<CloudFolderCandidate>(_cloudFolders.DetectCandidates());
         HasDetectedCandidates = DetectedCandidates.Count > 0;
         DetectMessage = HasDetectedCandidates
             ? "見つかったクラウドフォルダから選ぶだけで準備できます。2台目のPCでも同じ OneDrive のフォルダを選んでください。"
@@ -1837,8 +1836,7 @@ public partial class SettingsViewModel : ViewModelBase
     private void SaveSegments()
     {
         // Stored as a JSON array of strings that LoadMastersAsync reads back.
-        var json = JsonSerializer.Serialize(Segments.ToList());
-        _settings.Set("segment_list", json);
+        _settings.Set("segment_list", JsonSerializer.Serialize(Segments.ToList()));
         StatusMessage = "分類の設定を保存しました";
     }
 
@@ -1864,8 +1862,7 @@ public partial class SettingsViewModel : ViewModelBase
     private void SaveRanks()
     {
         // Same JSON array format as the segment list, under its own key.
-        var json = JsonSerializer.Serialize(Ranks.ToList());
-        _settings.Set("rank_list", json);
+        _settings.Set("rank_list", JsonSerializer.Serialize(Ranks.ToList()));
         StatusMessage = "重要度の設定を保存しました";
     }
 
