@@ -771,8 +771,7 @@ public class AppleContactsService : IAppleContactsService
     /// <summary>vCard 本文から EMAIL:値 行を抽出し、必ず小文字に正規化する。</summary>
     private static IEnumerable<string> ParseEmails(string vcard)
     {
-        var lines = vcard.Split('\n');
-        foreach (var raw in lines)
+        foreach (var raw in vcard.Split('\n'))
         {
             var line = raw.TrimEnd('\r');
             if (!line.StartsWith("EMAIL", StringComparison.OrdinalIgnoreCase)) continue;

@@ -105,7 +105,7 @@ public sealed class CloudSyncService : ICloudSyncService
     private string DeviceName =>
         _settings.Get(SettingDeviceName) is { } name && !string.IsNullOrWhiteSpace(name) ? name : Environment.MachineName;
 
-    /// <summary>現在の org_user 表示名。未ログインならエントリ画面で前回ログインしたユーザー名を使用。</summary>
+    /// <summary>現在のユーザーの表示名。未ログインならエントリ画面で前回ログインしたユーザー名を使用。</summary>
     private string? LockUserName =>
         _currentUser.CurrentUser?.DisplayName is { } n && !string.IsNullOrWhiteSpace(n) ? n
         : _settings.Get(SettingLastSignInUser) is { } last && !string.IsNullOrWhiteSpace(last) ? last

@@ -549,9 +549,9 @@ public class GoogleContactsService : IGoogleContactsService
         // A label member needs a contact resource name, so customers that were never linked are
         // left out.
         if (string.IsNullOrEmpty(customer.GoogleResourceName)) return;
-        foreach (var ct in customer.CustomerTags ?? [])
+        foreach (var customerTag in customer.CustomerTags ?? [])
         {
-            var name = ct?.Tag?.Name;
+            var name = customerTag?.Tag?.Name;
             if (string.IsNullOrWhiteSpace(name)) continue;
             // Tags are grouped by exact name here. "VIP" and "vip" are separate entries, although
             // TryFindGroup may map both to the same group.
@@ -630,9 +630,9 @@ public class GoogleContactsService : IGoogleContactsService
     private static bool TryFindGroup(Dictionary<string, string> groups, string tagName, out string resourceName)
     {
         if (groups.TryGetValue(tagName, out var direct)) { resourceName = direct; return true; }
-        var nT = tagName.Trim();
+        var trimmedTagName = tagName.Trim();
         foreach (var (name, res) in groups)
-            if (string.Equals(name.Trim(), nT, StringComparison.OrdinalIgnoreCase)) { resourceName = res; return true; }
+            if (string.Equals(name.Trim(), trimmedTagName, StringComparison.OrdinalIgnoreCase)) { resourceName = res; return true; }
         resourceName = string.Empty; return false;
     }
 

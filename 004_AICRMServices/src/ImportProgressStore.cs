@@ -8,7 +8,7 @@ using AI_CRM.Core.Interfaces;
 
 namespace AI_CRM.Services;
 
-/// <summary>取り込みの中断再開メモ（Q13）。</summary>
+/// <summary>取り込みの中断再開メモ。</summary>
 public sealed class ImportProgressStore : IImportProgressStore
 {
     private readonly AppDataJsonFile<ImportProgress> _file;

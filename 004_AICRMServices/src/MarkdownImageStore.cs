@@ -107,7 +107,6 @@ public static class MarkdownImageStore
         // Cutting at 24 keeps the first 4 hex digits of the GUID, so two saves in the same
         // millisecond still differ by chance.
         var raw = $"{DateTime.Now:yyyyMMdd_HHmmss_fff}_{Guid.NewGuid():N}";
-        var trimmed = raw[..24];
-        return trimmed + ext;
+        return raw[..24] + ext;
     }
 }

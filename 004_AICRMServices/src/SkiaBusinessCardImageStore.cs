@@ -109,7 +109,7 @@ public sealed class SkiaBusinessCardImageStore : IBusinessCardImageStore
                 return sourcePath;
             }
 
-            SKBitmap oriented = cropped;
+            SKBitmap toEncode = cropped;
             SKBitmap? resized = null;
             // A maxWidth of zero or less disables resizing, and only crops wider than the limit
             // shrink, with height following the aspect ratio. Example: a 540×259 crop with
@@ -121,13 +121,13 @@ public sealed class SkiaBusinessCardImageStore : IBusinessCardImageStore
                 // If the resize yields null, the full-size crop is encoded instead.
                 if (resized is not null)
                 {
-                    oriented = resized;
+                    toEncode = resized;
                 }
             }
 
             try
             {
-                using var image = SKImage.FromBitmap(oriented);
+                using var image = SKImage.FromBitmap(toEncode);
                 using var encoded = image.Encode(SKEncodedImageFormat.Png, 100);
                 if (encoded is null)
                 {
@@ -145,7 +145,7 @@ public sealed class SkiaBusinessCardImageStore : IBusinessCardImageStore
             finally
             {
                 // Only resized is disposed here; cropped has its own using declaration, and
-                // oriented just refers to one of the two.
+                // toEncode just refers to one of the two.
                 resized?.Dispose();
             }
         }

@@ -59,9 +59,9 @@ public sealed class SkiaContactPhotoBuilder : IContactPhotoBuilder
             var drawX = (edge - drawW) / 2f;
             var drawY = (edge - drawH) / 2f;
 
-            using var croppedImage = SKImage.FromBitmap(source);
+            using var image = SKImage.FromBitmap(source);
             canvas.DrawImage(
-                croppedImage,
+                image,
                 SKRect.Create(drawX, drawY, drawW, drawH),
                 new SKSamplingOptions(SKCubicResampler.Mitchell));
             canvas.Flush();

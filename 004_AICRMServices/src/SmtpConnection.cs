@@ -80,12 +80,12 @@ internal static class SmtpConnection
         // A null password is treated as empty. For a host ending in gmail.com, "abcd efgh ijkl
         // mnop" becomes "abcdefghijklmnop", with both ASCII spaces and full-width U+3000 spaces
         // removed. For any other host the password is returned exactly as given.
-        var trimmed = password ?? string.Empty;
+        var value = password ?? string.Empty;
         if (!host.EndsWith("gmail.com", StringComparison.OrdinalIgnoreCase))
         {
-            return trimmed;
+            return value;
         }
 
-        return trimmed.Replace(" ", string.Empty).Replace("\u3000", string.Empty);
+        return value.Replace(" ", string.Empty).Replace("\u3000", string.Empty);
     }
 }

@@ -413,8 +413,7 @@ public sealed class SmtpSetupService : ISmtpSetupService
     /// </summary>
     internal static IEnumerable<SmtpCandidate> ParseAutoconfig(string xml, string email, string local, string domain)
     {
-        // The parameter named ct here is a string, the template being filled.
-        string Sub(string ct) => ct
+        string Sub(string template) => template
             .Replace("%EMAILADDRESS%", email)
             .Replace("%EMAILLOCALPART%", local)
             .Replace("%EMAILDOMAIN%", domain)

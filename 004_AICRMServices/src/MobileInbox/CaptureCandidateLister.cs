@@ -58,8 +58,8 @@ public sealed class CaptureCandidateLister : ICaptureCandidateLister
 
             // The status file is looked up under the same name, extension included, in the status
             // folder instead of the pending one.
-            var datFilePath = Path.Combine(device.StatusFolderPath, name);
-            if (!_fileSystem.FileExists(datFilePath))
+            var statusFilePath = Path.Combine(device.StatusFolderPath, name);
+            if (!_fileSystem.FileExists(statusFilePath))
             {
                 continue;
             }

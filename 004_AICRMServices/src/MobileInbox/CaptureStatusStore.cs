@@ -55,8 +55,7 @@ public sealed class CaptureStatusStore : ICaptureStatusStore
                 return new CaptureStatusReadOutcome(CaptureStatusReadResult.InvalidDocument, null);
         }
 
-        var outcome = CaptureStatusJson.Read(bytes);
-        return outcome switch
+        return CaptureStatusJson.Read(bytes) switch
         {
             CaptureStatusOutcome.Success success =>
                 new CaptureStatusReadOutcome(CaptureStatusReadResult.Success, success.Document),

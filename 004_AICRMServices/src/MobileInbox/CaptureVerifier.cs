@@ -53,24 +53,24 @@ public sealed class CaptureVerifier : ICaptureVerifier
             return new CaptureVerification.Rejected(RejectReason.SymbolicLinkNotAllowed);
 
         // 1. Sidecar.
-        var sidecarRead = ReadSidecar(candidate, out var reject);
+        var sidecarRead = ReadSidecar(candidate, out var sidecar);
         // ReadSidecar returns null only after a successful parse, and then its out parameter holds
         // the sidecar document; the null-forgiving use below relies on that pairing.
         if (sidecarRead is not null) return sidecarRead;
         // The sidecar's own capture id must equal the candidate's exactly (ordinal comparison),
         // otherwise the capture is rejected as a mismatch.
-        if (!string.Equals(reject!.CaptureId, candidate.CaptureId, StringComparison.Ordinal))
+        if (!string.Equals(sidecar!.CaptureId, candidate.CaptureId, StringComparison.Ordinal))
             return new CaptureVerification.Rejected(RejectReason.IdentifierInvalid);
 
         // 2. Resolve and confine every declared file.
-        var paths = new List<(SidecarSide Side, string Path)>(reject.Sides.Count);
-        foreach (var side in reject.Sides)
+        var paths = new List<(SidecarSide Side, string Path)>(sidecar.Sides.Count);
+        foreach (var side in sidecar.Sides)
         {
             // Any file name that resolves outside the pending folder rejects the whole capture
             // before any file is opened or hydrated.
             if (!InboxPathGuard.IsWithinPendingDirectory(candidate.PendingFolderPath, side.FileName, out var resolved))
-                return Reject(RejectReason.FilePathOutsideInbox, reject);
-            if (_fileSystem.IsLink(resolved)) return Reject(RejectReason.SymbolicLinkNotAllowed, reject);
+                return Reject(RejectReason.FilePathOutsideInbox, sidecar);
+            if (_fileSystem.IsLink(resolved)) return Reject(RejectReason.SymbolicLinkNotAllowed, sidecar);
             paths.Add((side, resolved));
         }
 
@@ -97,7 +97,7 @@ public sealed class CaptureVerifier : ICaptureVerifier
                 return new CaptureVerification.NotYet(NotYetReason.PlaceholderNotHydrated);
             }
 
-            if (_fileSystem.IsLink(path)) return Reject(RejectReason.SymbolicLinkNotAllowed, reject);
+            if (_fileSystem.IsLink(path)) return Reject(RejectReason.SymbolicLinkNotAllowed, sidecar);
         }
 
         // 4. Stability.  Any change resets the window and defers; never accept half a capture.
@@ -153,8 +153,8 @@ public sealed class CaptureVerifier : ICaptureVerifier
                 sha.TransformBlock(buffer, 0, read, null, 0);
                 // Only the unfilled part of the header is copied. With a 65,536-byte header and an
                 // 81,920-byte first chunk, 65,536 bytes are copied and later chunks copy nothing.
-                var capture = Math.Min(header.Length - headerLength, read);
-                if (capture > 0) { Array.Copy(buffer, 0, header, headerLength, capture); headerLength += capture; }
+                var copyLength = Math.Min(header.Length - headerLength, read);
+                if (copyLength > 0) { Array.Copy(buffer, 0, header, headerLength, copyLength); headerLength += copyLength; }
             }
             sha.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
 
@@ -170,13 +170,13 @@ public sealed class CaptureVerifier : ICaptureVerifier
             // Only the collected leading bytes are inspected; an image the validator refuses
             // rejects the capture with the validator's own reason.
             var image = ImageContentValidator.Inspect(header.AsSpan(0, headerLength));
-            if (!image.IsAccepted) return Reject(image.Reason!.Value, reject);
+            if (!image.IsAccepted) return Reject(image.Reason!.Value, sidecar);
 
             verified.Add(VerifiedFile.From(side, path, total, image));
         }
 
         // Complete carries the sidecar document and one VerifiedFile per side, in sidecar order.
-        return new CaptureVerification.Complete(reject, verified);
+        return new CaptureVerification.Complete(sidecar, verified);
     }
 
     /// <summary>
@@ -198,7 +198,7 @@ public sealed class CaptureVerifier : ICaptureVerifier
                 buffer.Write(chunk, 0, read);
                 // The buffered sidecar may not exceed 256 KiB; the check runs after each 8 KiB
                 // chunk, so reading stops within one chunk of the limit.
-                if (buffer.Length > 256 * 1024)
+                if (buffer.Length > MobileInboxLimits.MaxSidecarJsonBytes)
                     return new CaptureVerification.Rejected(RejectReason.JsonTooLarge);
             }
             bytes = buffer.ToArray();
@@ -216,8 +216,7 @@ public sealed class CaptureVerifier : ICaptureVerifier
 
         // The parsed JSON document is disposed when this method returns, after validation has run.
         using var doc = ((JsonReadOutcome.Success)outcome).Document;
-        var parsed = SidecarSchemaValidator.Validate(doc);
-        switch (parsed)
+        switch (SidecarSchemaValidator.Validate(doc))
         {
             case SidecarParseOutcome.Accepted accepted:
                 return Accept(accepted, out document!);

@@ -12,8 +12,9 @@ using AI_CRM.Core.MobileInbox;
 namespace AI_CRM.Services.MobileInbox;
 
 /// <summary>
-/// Shared job-status publication policy for <see cref="MobileInboxWorker"/>.  Every status file write
-/// carries the job's last-read revision and advances it only on a successful commit.
+/// Shared job-status publication policy for <see cref="MobileInboxSweepService"/> and
+/// <see cref="MobileCaptureImporter"/>.  Every status file write carries the job's last-read
+/// revision and advances it only on a successful commit.
 /// </summary>
 internal sealed class JobStatusPublisher
 {
