@@ -7,7 +7,7 @@ namespace AI_CRM.Core.MobileInbox
 {
     // Ordinal order is the legal forward publication order; `purged` is not a
     // value here because it is stamped on an ordinary row rather than used as
-    // a status (ADR-008, ADR-014 Task 7.0a).
+    // a status.
     public enum MobileCaptureStatus
     {
         Uploading = 0,

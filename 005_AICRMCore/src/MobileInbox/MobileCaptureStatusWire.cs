@@ -6,8 +6,8 @@
 namespace AI_CRM.Core.MobileInbox;
 
 /// <summary>
-/// 取込状況のワイヤ表現（json-schemas.md：「既定は lowerCamelCase、状態だけ snake_case
-/// 固定」）。ドメイン側は .NET 既定の PascalCase で持つため、変換規約はここだけに置く。
+/// 取込状況のワイヤ表現（既定は lowerCamelCase、状態だけ snake_case
+/// 固定）。ドメイン側は .NET 既定の PascalCase で持つため、変換規約はここだけに置く。
 /// </summary>
 /// <remarks>
 /// 和文ラベルは本ファイルに置かない。

@@ -6,15 +6,15 @@
 namespace AI_CRM.Core.MobileInbox;
 
 /// <summary>
-/// 受信箱のファイル配置（設計規範 MobileF0.md §E）。
-/// フォルダ名定数は MobileF0 の規範契約に準拠する。
+/// 受信箱のファイル配置。
+/// フォルダ名定数は規範契約に準拠する。
 /// </summary>
 public static class MobileInboxLayout
 {
-    /// <summary>端末ごとのフォルダを束ねるフォルダ名（MobileF0 §E）。</summary>
+    /// <summary>端末ごとのフォルダを束ねるフォルダ名。</summary>
     public const string DevicesFolderName = "devices";
 
-    /// <summary>取込待ちキャプチャの置き場フォルダ名（設計規範 MobileF0.md §E）。</summary>
+    /// <summary>取込待ちキャプチャの置き場フォルダ名。</summary>
     public const string PendingFolderName = "pending";
 
     public const string StatusFolderName = "status";

@@ -4,7 +4,7 @@
  */
 namespace AI_CRM.Core.MobileInbox
 {
-    // Conservative hard caps shared by validation and scanning, per ADR-008 §7.
+    // Conservative hard caps shared by validation and scanning.
     public static class MobileInboxLimits
     {
         /// <summary>

@@ -14,7 +14,7 @@ using AI_CRM.Core.Interfaces;
 namespace AI_CRM.Core.Services;
 
 /// <summary>
-/// Issue #153: 紙の名刺取込で「顧客登録」と「対面イベント参加」の2つを一度で行うアプリケーションサービスの土台。
+/// 紙の名刺取込で「顧客登録」と「対面イベント参加」の2つを一度で行うアプリケーションサービスの土台。
 /// 既存名刺検索(ExistingCustomerId 指定)なら既存顧客に追加、新規なら顧客登録→紐付けの順で行う。
 /// </summary>
 public class CustomerCardImportService

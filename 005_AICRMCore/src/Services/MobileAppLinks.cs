@@ -6,16 +6,15 @@
  */
 namespace AI_CRM.Core.Services
 {
-    // ADR-014 §11: the Settings screen links out to the *latest* connection
+    // The Settings screen links out to the *latest* connection
     // build rather than whatever APK this PC version last shipped — Play's own
     // update mechanism can advance the app independently of a PC upgrade, so
     // a hardcoded version-stamped app-assets path would silently go stale.
     //
     // AndroidUrl is the Play Store details page for the published mobile app
     // (package com.valvaren.enishi_mobile), not a direct APK download — Play,
-    // not this PC build, is the canonical distribution channel now (see
-    // docs/architecture/mobile-connection/provisioning-integration-plan.md
-    // §6). Update this URL if the package id, displayed name, or developer
+    // not this PC build, is the canonical distribution channel now.
+    // Update this URL if the package id, displayed name, or developer
     // account on Play Console ever changes.
     //
     // IOS is deliberately empty, not a placeholder that looks real —
@@ -26,7 +25,7 @@ namespace AI_CRM.Core.Services
     // needs to change.
     //
     // The JSON connection-document schema version is NOT here — that is a
-    // fixed protocol contract, not a downloadable release (ADR-009).
+    // fixed protocol contract, not a downloadable release.
     public static class MobileAppLinks
     {
         /// <summary>

@@ -15,7 +15,6 @@ namespace AI_CRM.Core.Services;
 /// <summary>
 /// Customer エンティティを iPhone と相互運用可能な vCard 3.0 形式にシリアライズする静的ビルダー。
 /// 副作用なし（DB / I/O なし）で、単体テストから直接検証できる。
-/// 詳細仕様は carddav-sync-spec.md §5.2 を参照。
 /// </summary>
 public static class VCardBuilder
 {
@@ -29,7 +28,7 @@ public static class VCardBuilder
     /// 顧客エンティティから vCard 文字列を生成する。
     /// プロパティの出力順は N, FN, X-PHONETIC-LAST-NAME, X-PHONETIC-FIRST-NAME,
     /// ORG/TITLE, EMAIL, TEL, ADR, PHOTO, UID, END:VCARD の順で固定する
-    /// （A-08 のキーワード含有検査を安定させるため）。
+    /// （キーワード含有検査を安定させるため）。
     /// </summary>
     /// <param name="c">対象顧客</param>
     /// <param name="uid">
@@ -130,7 +129,7 @@ public static class VCardBuilder
     /// 空メンバー（0 件）でも正常に出力する。
     /// プロパティの出力順は N, FN, X-ADDRESSBOOKSERVER-KIND,
     /// X-ADDRESSBOOKSERVER-MEMBER×n, UID, END:VCARD の順で固定する
-    /// （VCard.Parse の再パースや A-08 の特性文字列検査を安定させるため）。
+    /// （ParseGroup による再パースや特性文字列検査を安定させるため）。
     /// </summary>
     /// <param name="groupName">部署名。N / FN の双方に同一値を出力する。</param>
     /// <param name="uid">事前採番済みの確定 UID（サーバ採番は行わない）。</param>
@@ -140,8 +139,6 @@ public static class VCardBuilder
     /// 0 件の場合は MEMBER 行を出力しない。
     /// </param>
     /// <remarks>
-    /// 仕様: docs/department-group-contact-spec.md §6.2「グループ vCard の既定形状」
-    /// および §9.2「CardDavGroupVCardBuilder — 設計メモ」。
     /// 戻り値の末尾は "\r\n"（END:VCARD の直後）を保証する。
     /// </remarks>
     public static string BuildGroup(string groupName, string uid, IEnumerable<string> memberUids)
@@ -186,7 +183,6 @@ public static class VCardBuilder
     /// 前後の空白を trim した上で行う。
     /// </summary>
     /// <remarks>
-    /// 仕様: docs/department-group-contact-spec.md §6.2「グループ vCard の既定形状」。
     /// 行折り返しを先に解除してから走査する。
     /// </remarks>
     public static bool IsGroupVCard(string? vcardText)
@@ -224,8 +220,7 @@ public static class VCardBuilder
     /// UID は X-ADDRESSBOOKSERVER-MEMBER の urn:uuid: プレフィックスを除去した値を採る。
     /// </summary>
     /// <remarks>
-    /// 仕様: docs/department-group-contact-spec.md §6.2「グループ vCard の既定形状」および
-    /// §9.2「CardDavGroupVCardBuilder — 設計メモ」。I/O・副作用なし。
+    /// I/O・副作用なし。
     /// グループ判定の偽陽性は呼び出し側が IsGroupVCard を先に確かめることで防ぐ。
     /// </remarks>
     public static (string DepartmentName, List<string> MemberUids) ParseGroup(string vcardText)

@@ -7,7 +7,7 @@ namespace AI_CRM.Core.Interfaces.MobileInbox;
 /// orchestrator reads both freshly each Worker tick rather than snapping either from a one-shot enumeration.
 /// </summary>
 /// <param name="DeviceUuid">The device's <c>DeviceUuid</c> — the grouping key the orchestrator uses to seed/refresh each device's serialized processing chain.</param>
-/// <param name="CaptureId">The folder's own name — the capture identity ADR-0007's <c>captures/pending/&lt;captureId&gt;/</c> convention assigns it.</param>
-/// <param name="PendingFolderPath">Absolute path to the capture folder itself (<c>&lt;TransferRoot&gt;/&lt;deviceUuid&gt;/captures/pending/&lt;captureId&gt;</c>).</param>
+/// <param name="CaptureId">The folder's own name — the capture identity the <c>devices/&lt;deviceUuid&gt;/pending/&lt;captureId&gt;/</c> convention assigns it.</param>
+/// <param name="PendingFolderPath">Absolute path to the capture folder itself (<c>&lt;inboxRoot&gt;/devices/&lt;deviceUuid&gt;/pending/&lt;captureId&gt;</c>).</param>
 /// <param name="SidecarPath">Absolute path to its own <c>sidecar.json</c>.</param>
 public sealed record CaptureCandidate(string DeviceUuid, string CaptureId, string PendingFolderPath, string SidecarPath);

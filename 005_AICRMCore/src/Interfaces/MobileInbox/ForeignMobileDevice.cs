@@ -2,7 +2,7 @@ namespace AI_CRM.Core.Interfaces.MobileInbox;
 
 /// <summary>
 /// One <see cref="IMobileInboxDeviceDiscovery"/> finding from the registered branch: an <c>approved</c> device whose roster
-/// record names a different PC — so the caller shows it on a read-only "assigned to another PC" screen (ADR-0007 §7)
+/// record names a different PC — so the caller shows it on a read-only "assigned to another PC" screen
 /// instead of binding the mobile inbox to it.
 /// </summary>
 /// <param name="DeviceName">The device's own configured name.</param>

@@ -20,7 +20,7 @@ namespace AI_CRM.Core.Interfaces.MobileInbox
         bool IsLink(string path);
         Stream? OpenExistingForUpdate(string path);
         Stream? OpenExistingForRead(string path);
-        // ADR-013 (Task 8.3b): force the read handle's content onto
+        // Force the read handle's content onto
         // durable storage so the in-place zero-fill overwrite is not
         // only in the OS page cache when it is later renamed away. This
         // makes the final-prefix-pass durability claim actually true.

@@ -7,7 +7,7 @@ using AI_CRM.Core.MobileInbox;
 namespace AI_CRM.Core.Interfaces.MobileInbox
 {
     // Discovers bound mobile devices and the captures waiting in each
-    // pc_inbox_<uuid>/ subtree. Read-only: it never changes any status and never
+    // devices/<uuid>/ subtree. Read-only: it never changes any status and never
     // writes into the inbox, so it is safe to run on a bare NAS.
     public interface IMobileInboxScanner
     {

@@ -7,13 +7,13 @@ using AI_CRM.Core.MobileInbox.Verification;
 
 namespace AI_CRM.Core.Interfaces.MobileInbox
 {
-    // ADR-013 (Task 8.0): a single arbiter-guarded sweep over the one
+    // A single arbiter-guarded sweep over the one
     // ready selected path. Full = observation + stat-only verification
     // (never copies, prefix-hashes, or resolves placeholders); its
     // verbose results are observation-only.
-    // DryRunStopAtReceived = ADR-013's observe-only fallback when the
-    // selected path lacks a demonstrated read boundary (MOBILE-
-    // INBOX-037): the same sweep runs up to (not past) the received
+    // DryRunStopAtReceived = the observe-only fallback when the
+    // selected path lacks a demonstrated read boundary: the same sweep
+    // runs up to (not past) the received
     // boundary — observation, candidate explanation, and status
     // Received publish as always, but no sealed-snapshot work.
     // Whether a given user's provisioning level permits any sweeping

@@ -5,7 +5,7 @@
  */
 namespace AI_CRM.Core.Interfaces.MobileInbox
 {
-    // The work_<bound uuid>/ subtree the PC owns (ADR-008, ADR-014). A
+    // The work_<bound uuid>/ subtree the PC owns. A
     // separate interface from IMobileInboxFileSystem, deliberately: the
     // import path copies *out of* the inbox but must never write, resize,
     // or touch a hash anywhere near it — a second seam is what makes that
@@ -29,11 +29,11 @@ namespace AI_CRM.Core.Interfaces.MobileInbox
 
         // Delete the directory and everything under it — only ever called on
         // a work_ directory this PC already proved the ownership marker for,
-        // never on anything else (ADR-014).
+        // never on anything else.
         void DeleteDirectory(string path);
 
         // Create a new empty file for writing, truncating any existing one of
-        // the right name — never a touch to anything under pc_inbox_.
+        // the right name — never a touch to anything under the inbox.
         Stream CreateFile(string path);
 
         // Read-only, for the PC's own record hash and cold row refresh.

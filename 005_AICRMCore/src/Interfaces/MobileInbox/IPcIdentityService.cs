@@ -8,7 +8,7 @@ namespace AI_CRM.Core.Interfaces.MobileInbox
     {
         // This PC's identity, replicated through ordinary sync so every
         // team member sees the same avatar/name for a given bound device,
-        // independent of which PC was opened (ADR-014 OI-06/OI-21).
+        // independent of which PC was opened.
         string PcUuid { get; }
         string PcName { get; }
     }

@@ -3,7 +3,7 @@ using AI_CRM.Core.Domain.Entities;
 namespace AI_CRM.Core.Interfaces.MobileInbox
 {
     // Plans the non-importable cleanup decision for one pending job —
-    // pure, no I/O — so tests can pin the ADR-009 purge rules (rejected
+    // pure, no I/O — so tests can pin the purge rules (rejected
     // off immediately, the 90-day unsupported_schema expiry boundary)
     // without a file system, like IUnsupportedSchemaScanner's split.
     public interface IPendingPurger

@@ -1,5 +1,5 @@
 /*
- * Holds the values read from capture_status.json. The internal constructor means instances come
+ * Holds the values read from a capture's status file (status/<captureId>.json). The internal constructor means instances come
  * only from inside this assembly. An unrecognised status keeps its text in RawStatus while Status
  * is null. Unknown property names are listed, and RawRoot can carry the whole root element.
  */
@@ -8,7 +8,7 @@ using System.Text.Json;
 namespace AI_CRM.Core.MobileInbox.Documents;
 
 /// <summary>
-/// `capture_status.json` とその直下の未知プロパティを含む妥当な JSON 値。
+/// `status/<captureId>.json` とその直下の未知プロパティを含む妥当な JSON 値。
 /// </summary>
 public sealed record CaptureStatusDocument
 {
@@ -41,7 +41,7 @@ public sealed record CaptureStatusDocument
     /// </summary>
     public string RawStatus { get; }
 
-    /// <summary>0008 で定まった状態への接続。未知値は null。</summary>
+    /// <summary>既知の状態への対応。未知値は null。</summary>
     public MobileCaptureStatus? Status { get; }
 
     public long Revision { get; }

@@ -5,7 +5,7 @@
 namespace AI_CRM.Core.MobileInbox.Documents
 {
     // Absolute path, deviceUuid, append token, and PC token confirmation are
-    // mandatory for PC_RESPONDED and BOUND (ADR-009).
+    // mandatory for PC_RESPONDED and BOUND.
     public enum HandshakeState
     {
         Waiting = 0,

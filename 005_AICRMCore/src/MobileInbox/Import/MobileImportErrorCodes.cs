@@ -6,7 +6,7 @@
 namespace AI_CRM.Core.MobileInbox.Import
 {
     // Plain strings rather than an enum only because SyncChange.Operation and
-    // pcspec-sync/README.md document these names exact-case (ADR-009 OI-21),
+    // the sync protocol documentation spell these names exact-case,
     // and an enum's name (e.g. "Rejected") would need an explicit, easily-
     // missed case conversion to match. These are constants, not an open-ended
     // set — they only ever come from one place (TryApplyOne and its own
@@ -23,7 +23,7 @@ namespace AI_CRM.Core.MobileInbox.Import
         // Distinct from plain unsupported_schema: after 90 days the PC
         // deletes the pending pair itself and marks the row this, so the
         // mobile app can tell its own retry-wizard action apart from a
-        // silently-vanished file (ADR-009 unsupported-schema thresholds).
+        // silently-vanished file.
         public const string UnsupportedSchemaExpired = "unsupported_schema_expired";
         public const string PcUpdateRequired = "pc_update_required";
         /// <summary>

@@ -14,7 +14,7 @@ using AI_CRM.Core.MobileInbox.Validation;
 namespace AI_CRM.Core.MobileInbox.Import;
 
 /// <summary>
-/// 取り込み時に「解析結果の数値」へ付加する ADR 0010 の人間補助情報
+/// 取り込み時に「解析結果の数値」へ付加する人間補助情報
 /// （メモ・タグ・打合せ日）の検証済み・サニタイズ済み形。原情報と取り違えて
 /// 信頼されないよう専用の型で持つ。
 /// </summary>

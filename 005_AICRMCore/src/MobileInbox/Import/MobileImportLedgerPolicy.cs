@@ -12,7 +12,7 @@ namespace AI_CRM.Core.MobileInbox.Import;
 
 /// <summary>
 /// 取り込み台帳（<see cref="MobileImportJob"/>）の純粋判定。
-/// DB を触らない契約をテストで直接押さえる（同梱 SPEC §6.3）。
+/// DB を触らない契約をテストで直接押さえる。
 /// </summary>
 public static class MobileImportLedgerPolicy
 {
@@ -77,7 +77,7 @@ public static class MobileImportLedgerPolicy
     }
 
     /// <summary>
-    /// 保留画像の削除を実行してよいかの確認ゲート本体（0012 §4.3・0011 §5.2）。
+    /// 保留画像の削除を実行してよいかの確認ゲート本体。
     /// <paramref name="job"/> の <see cref="MobileImportJob.PendingPurgeRequired"/>=1・
     /// <see cref="MobileImportJob.PendingPurgedAt"/> 未設定・
     /// <see cref="MobileImportJob.CloudPublishPending"/> なし、かつ

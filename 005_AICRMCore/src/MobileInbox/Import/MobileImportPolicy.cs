@@ -1,11 +1,11 @@
 namespace AI_CRM.Core.MobileInbox.Import;
 
 /// <summary>
-/// モバイル取り込みの一時障害まわりの時間方針（ADR 0010・0006）。
+/// モバイル取り込みの一時障害まわりの時間方針。
 /// </summary>
 /// <remarks>
 /// 時刻判定の基準は端末が送る撮影日時<b>ではなく</b>受信側（この PC）の現在時刻
-/// （0010 不変条件）。<c>ScanFailed</c>（一時障害）→ 既定の間隔で再試行、
+/// とする。<c>ScanFailed</c>（一時障害）→ 既定の間隔で再試行、
 /// 最大 5 回。
 /// </remarks>
 public static class MobileImportPolicy
@@ -38,12 +38,12 @@ public static class MobileImportPolicy
     /// <summary>一時障害の再試行上限。6 回目の試行は行わず人間対応（`ScanFailed`）へ送る。</summary>
     public const int MaxScanAttempts = 5;
 
-    /// <summary>営業メモの上限文字数（ADR 0010・0003）。</summary>
+    /// <summary>営業メモの上限文字数。</summary>
     public const int MaxNoteLength = 2000;
 
-    /// <summary>タグ 1 件の上限文字数（ADR 0010・0003）。</summary>
+    /// <summary>タグ 1 件の上限文字数。</summary>
     public const int MaxTagLength = 50;
 
-    /// <summary>タグの上限件数（ADR 0010・0003）。</summary>
+    /// <summary>タグの上限件数。</summary>
     public const int MaxTagCount = 10;
 }

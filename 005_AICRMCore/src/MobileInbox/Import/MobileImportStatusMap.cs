@@ -7,7 +7,7 @@ namespace AI_CRM.Core.MobileInbox.Import;
 /// </summary>
 public static class MobileImportStatusMap
 {
-    /// <summary>ボタンで再試行できる状態（同梱 SPEC §7.5）。</summary>
+    /// <summary>ボタンで再試行できる状態。</summary>
     public static bool IsRetryable(MobileCaptureStatus status)
         => status is
             MobileCaptureStatus.WaitingForQuotaReset

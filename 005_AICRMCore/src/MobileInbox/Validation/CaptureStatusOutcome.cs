@@ -6,7 +6,7 @@ namespace AI_CRM.Core.MobileInbox.Validation;
 /// CaptureStatus の OpenFor 判定結果（<see cref="HandshakeOutcome"/> と対称な分類）。
 ///
 /// 取り込みエンジン（<see cref="IIngestSession.OpenFor"/>）の入力分類にだけ使う内部語彙で、
-/// カウンタ座標ルールからは独立している（R-2-B fix-04）。旧コードが CaptureStatus の Incomplete
+/// カウンタ座標ルールからは独立している。旧コードが CaptureStatus の Incomplete
 /// を <see cref="JsonMalformed"/> へ潰して Rejected カウントに加算していた不整合の修正点：
 /// Incomplete は「取得不完全・次でやり直し」であり異常入力ではない。
 ///

@@ -13,7 +13,7 @@ using AI_CRM.Core.MobileInbox.Documents;
 namespace AI_CRM.Core.MobileInbox.Validation;
 
 /// <summary>
-/// ハンドシェイク文書の JSON 読み書き（schemas/handshake.schema.json）。
+/// ハンドシェイク文書の JSON 読み書き。
 /// <see cref="CaptureStatusJson"/> と同じ方針：モバイル側必須フィールド
 /// （deviceUuid・revision）を検証し、<c>boundPcUuid</c> があればその形式も検証する。
 /// 未知プロパティはラウンドトリップ用に保持する
@@ -89,7 +89,7 @@ public static class HandshakeJson
             return new HandshakeOutcome.Rejected(RejectReason.IdentifierInvalid);
         }
 
-        // revision はモバイルが所有する非減少整数（handshake.schema.json で必須）。
+        // revision はモバイルが所有する非減少整数（必須）。
         if (!root.TryGetProperty("revision", out var revisionElement) ||
             revisionElement.ValueKind != JsonValueKind.Number ||
             !revisionElement.TryGetInt64(out var revision) ||

@@ -11,7 +11,7 @@ public readonly record struct StabilityDecision(
     NotYetReason? Reason,                      // RecordAndWait / Wait のときの理由のみ。Stable のときは null
     string? ObservationToPersist);             // RecordAndWait のみ呼出し側が記録する観察文字列
 
-/// <summary>安定性判定ポリシー。SDK 非依存（設計書 MobileF0.md §I.3）。
+/// <summary>安定性判定ポリシー。SDK 非依存。
 /// 書き込み途中のキャプチャを取り込まないよう、ファイルサイズが一定時間変わらないことを確かめる。</summary>
 public static class CaptureStabilityPolicy
 {

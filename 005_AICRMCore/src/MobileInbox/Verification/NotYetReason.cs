@@ -15,23 +15,23 @@ namespace AI_CRM.Core.MobileInbox.Verification
         PlaceholderNotHydrated,
         SizeMismatch,
         HashMismatch,
-        // Without ADR-013, only the literally first cycle after an
+        // Without a demonstrated read boundary, only the literally first cycle after an
         // upload may report this; with the boundary demonstrated, no
         // production caller derives this value anymore. Retained for
-        // the transition contract and negative tests (Task 8.1).
+        // the transition contract and negative tests.
         AwaitingSizeStability,
         SizeChanged,
-        // ADR-014 OI-21: the PC work-copy step failed in a way that won't
+        // The PC work-copy step failed in a way that won't
         // necessarily resolve on its own (unlike every other reason here
         // — those are all transient "the file isn't there/done-being-
         // written yet" states). DISCONNECTED does not surface this
         // directly — it maps to the pre-existing SweepReport.DISCONNECTED
         // reason rather than a NotYetVerified code, so NarrowWirePhrase
         // never sees this value; it is here only so the reason is still
-        // observation-only and named in one place (REVIEW-INBOX-001 W10).
+        // observation-only and named in one place.
         WorkspaceCopyFailed,
         // A copy had somehow differed from the inbox even though it looked
-        // right while being made (REVIEW-INBOX-001 W06) — retry fresh next
+        // right while being made — retry fresh next
         // cycle rather than trust NotYetVerified's normal "just wait"
         // meaning, since the copy itself may be the problem.
         CopyVerificationFailed,
