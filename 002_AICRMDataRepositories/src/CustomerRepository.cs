@@ -231,21 +231,20 @@ public class CustomerRepository : ICustomerRepository
         // AND: 指定タグを全て持つ顧客
         foreach (var tagId in query.RequiredTagIds)
         {
-            var id = tagId;
             // Each required tag adds its own Any condition, so a customer must have every listed
             // tag; an empty list adds nothing.
-            q = q.Where(c => c.CustomerTags.Any(ct => ct.TagId == id));
+            q = q.Where(c => c.CustomerTags.Any(ct => ct.TagId == tagId));
         }
 
         // 業種＝カテゴリ 3 のタグが持つ IndustryCategory で絞る。
         // Unknown 指定時は IndustryCategory 未設定のタグも対象にする。
         if (query.IndustryCategory == IndustryCategory.Unknown)
         {
-            // Only tags whose Category casts to 3 are considered, and a customer passes if at
-            // least one of them matches the industry condition.
+            // Only industry tags are considered, and a customer passes if at least one of them
+            // matches the industry condition.
             q = q.Where(c =>
                 c.CustomerTags.Any(ct =>
-                    (int)ct.Tag.Category == 3 &&
+                    ct.Tag.Category == TagCategory.Industry &&
                     (ct.Tag.IndustryCategory == null || ct.Tag.IndustryCategory == IndustryCategory.Unknown)));
         }
         else if (query.IndustryCategory != null)
@@ -255,7 +254,7 @@ public class CustomerRepository : ICustomerRepository
             var ic = query.IndustryCategory.Value;
             q = q.Where(c =>
                 c.CustomerTags.Any(ct =>
-                    (int)ct.Tag.Category == 3 && ct.Tag.IndustryCategory == ic));
+                    ct.Tag.Category == TagCategory.Industry && ct.Tag.IndustryCategory == ic));
         }
 
         // 業種＝従来のタグID指定

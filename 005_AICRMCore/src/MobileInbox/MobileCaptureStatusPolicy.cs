@@ -4,15 +4,16 @@
  * the first match wins, so an earlier rule can mask a later one.
  */
 using AI_CRM.Core.MobileInbox.Documents;
+using AI_CRM.Core.MobileInbox.Validation;
 
 namespace AI_CRM.Core.MobileInbox;
 
 /// <summary>
-/// モバイル側ステータス書き戻し判定（仕様：docs/managed-inbox-sync-status-spec.md §3.2 / §3.3）。
+/// モバイル側ステータス書き戻し判定。
 /// SDK 非依存の純粋関数。
 /// </summary>
 /// <remarks>
-/// M5.2: 純粋ロジックを描画層から Core へ移送（NXT-001）。
+/// 純粋ロジックを描画層から Core へ移送。
 /// </remarks>
 public static class MobileCaptureStatusPolicy
 {
@@ -48,7 +49,7 @@ public static class MobileCaptureStatusPolicy
 
         // Only schema version 1 passes; any other version is refused before revision or status is
         // examined.
-        if (current.SchemaVersion != 1)
+        if (current.SchemaVersion != CaptureStatusJson.SupportedSchemaVersion)
         {
             return StatusWriteVerdict.UnsupportedSchemaVersion;
         }

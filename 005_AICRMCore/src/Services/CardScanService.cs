@@ -53,7 +53,7 @@ public class CardScanService : ICardScanService
     /// </summary>
     private const string DefaultAggregationBaseUrl = "https://api.cardscan.example";
 
-    /// <summary>App_MachineSettings の設定キー: コンシューマAPI（Aggregation）のベースURL。</summary>
+    /// <summary>ISecureSettingsService の設定キー: コンシューマAPI（Aggregation）のベースURL。</summary>
     private const string AggregationBaseUrlSetting = "aggregation_base_url";
 
     // AI 読取回数の記録用 scanType。AI-CRM-Aggregation 側の scanType と一致させる。
@@ -527,7 +527,7 @@ public class CardScanService : ICardScanService
 
     /// <summary>
     /// 解析用の送信先ベースURL を返す（AI-CRM-Aggregation）。
-    /// App_MachineSettings の設定を優先し、未設定なら既定値を使う。
+    /// ISecureSettingsService の設定を優先し、未設定なら既定値を使う。
     /// </summary>
     private string ResolveAggregationBaseUrl()
     {
@@ -948,7 +948,7 @@ public class CardScanService : ICardScanService
         var depth = 0;
         var inString = false;
         var escaped = false;
-        var firstElementEnd = -1;
+        var lastElementEnd = -1;
 
         for (var i = 0; i < arrayText.Length; i++)
         {
@@ -983,19 +983,19 @@ public class CardScanService : ICardScanService
                     // depth 1 は外側の配列自身。トップレベルのオブジェクトが閉じるたびに、
                     // 閉じ括弧の直後の位置を記録する。
                     if (depth == 1)
-                        firstElementEnd = i + 1;
+                        lastElementEnd = i + 1;
                     break;
             }
         }
 
         // Null means not even one element closed. The caller then rethrows the original
         // JsonException.
-        if (firstElementEnd < 0)
+        if (lastElementEnd < 0)
             return null;
 
         // Example: '[{"a":1},{"b":2},{"c":' is cut after the second element, giving
         // '[{"a":1},{"b":2}]'.
-        return arrayText[..firstElementEnd] + "]";
+        return arrayText[..lastElementEnd] + "]";
     }
 
     /// <summary>

@@ -430,7 +430,7 @@ public class CustomerService
     /// 重複候補の顧客ペアのコレクションを返却するタスク。
     /// 検出結果は顧客リポジトリから取得した全顧客と、除外ペアに基づいて算出されます。
     /// </returns>
-    public async Task<IEnumerable<(Customer Original, Customer Missing)>> DetectDuplicatesAsync()
+    public async Task<IEnumerable<(Customer Original, Customer Duplicate)>> DetectDuplicatesAsync()
     {
         // One snapshot of every customer is taken and grouped in memory, so the cost grows with
         // the whole customer table.
@@ -438,7 +438,7 @@ public class CustomerService
         // The set is empty when no exclusion repository is configured, so every pair found is
         // reported.
         var excluded = await GetExcludedPairsAsync();
-        var results = new List<(Customer Original, Customer Missing)>();
+        var results = new List<(Customer Original, Customer Duplicate)>();
 
         // Exact: group by LastName+FirstName
         var exactGroups = all.GroupBy(c => (c.LastName + c.FirstName).Trim())

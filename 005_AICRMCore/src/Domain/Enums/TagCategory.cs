@@ -1,5 +1,5 @@
 /*
- * Kinds of tag. Stored as an integer; the customer search's SQL relies on Industry being 3.
+ * Kinds of tag. Stored as an integer, so the numbers must not change.
  */
 namespace AI_CRM.Core.Domain.Enums;
 

@@ -17,8 +17,8 @@ namespace AI_CRM.Core.MobileInbox.Import;
 /// 補助情報付き解析結果の格納形（解析結果の JSON フィールド 1 本に載る）。
 /// </summary>
 /// <remarks>
-/// 数値は Card の LLM 解析で、メモ・タグ・打合せ日は取り込み時に付加する
-/// （ADR 0010）。BusinessCardExtractResult 内部への拡張は
+/// 数値は Card の LLM 解析で、メモ・タグ・打合せ日は取り込み時に付加する。
+/// BusinessCardExtractResult 内部への拡張は
 /// しない（逆シリアル化の継ぎ目を増やさない）。
 /// </remarks>
 public sealed record MobileAnalysisEnvelope
@@ -67,7 +67,7 @@ public sealed record MobileAnalysisEnvelope
     /// <summary>撮影日時（厳格解析済みの rfc3339）。</summary>
     public DateTime? CapturedAt { get; }
 
-    /// <summary>撮影ロットの安定 ID（uuid_v7、ADR 0012）。不正値・欠落は null。</summary>
+    /// <summary>撮影ロットの安定 ID（uuid_v7）。不正値・欠落は null。</summary>
     public string? BatchId { get; }
 
     /// <summary>撮影ロットの表示名（サニタイズ済み）。</summary>
@@ -88,9 +88,9 @@ public sealed record MobileAnalysisEnvelope
         // A missing batch passes null for the name and location; both are limited to 200
         // characters, and an empty result is stored as null below.
         var batchName = QuotedDataSanitizer.ToQuotedData(
-            batch?.Name, 200);
+            batch?.Name, MobileInboxLimits.MaxShortTextLength);
         var batchLocation = QuotedDataSanitizer.ToQuotedData(
-            batch?.Location, 200);
+            batch?.Location, MobileInboxLimits.MaxShortTextLength);
 
         // The batch ID is kept only when the batch exists and IsValidUuidV7 accepts it; an invalid
         // ID is dropped on its own while the name and location are still kept.

@@ -13,7 +13,7 @@ using AI_CRM.Core.MobileInbox.Documents;
 namespace AI_CRM.Core.MobileInbox.Validation;
 
 /// <summary>
-/// 配送用ストレージ上の<c>.capture-status.json</c>。
+/// 配送用ストレージ上の<c>&lt;captureId&gt;.json</c>（status フォルダ内）。
 ///
 /// <para>
 /// PC が書き直すときは、前の版にあった未知キーを保ったまま書き戻す。
@@ -65,8 +65,8 @@ public static class CaptureStatusJson
         {
             return new CaptureStatusOutcome.Rejected(RejectReason.RequiredFieldMissing);
         }
-        string? captureIdLower = idElement.GetString();
-        if (!MobileIdentifier.IsValidUuidV7(captureIdLower))
+        string? captureId = idElement.GetString();
+        if (!MobileIdentifier.IsValidUuidV7(captureId))
         {
             return new CaptureStatusOutcome.Rejected(RejectReason.IdentifierInvalid);
         }
@@ -96,11 +96,11 @@ public static class CaptureStatusJson
             }
         }
 
-        CaptureStatusDocument document2 = new(schemaVersion, captureIdLower!, statusWire, parsed, revision, updatedBy, unknown)
+        CaptureStatusDocument statusDocument = new(schemaVersion, captureId!, statusWire, parsed, revision, updatedBy, unknown)
         {
             RawRoot = unknown.Count > 0 ? root.Clone() : null,
         };
-        return new CaptureStatusOutcome.Success(document2);
+        return new CaptureStatusOutcome.Success(statusDocument);
     }
 
     /// <summary>
@@ -170,14 +170,9 @@ public static class CaptureStatusJson
     private static void WriteUnknownProperties(Utf8JsonWriter writer, CaptureStatusDocument? previous)
     {
         // 未知キーは root の残像から取り出して保つだけ。値を読んで別のことを決めない。
-        JsonElement root;
         // Nothing is added when there is no previous document or no captured root, which is the
         // case whenever Read found no unknown keys.
-        if (previous?.RawRoot is { } captured)
-        {
-            root = captured;
-        }
-        else
+        if (previous?.RawRoot is not { } root)
         {
             return;
         }

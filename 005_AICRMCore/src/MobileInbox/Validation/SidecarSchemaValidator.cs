@@ -114,7 +114,7 @@ public static class SidecarSchemaValidator
 
         // capturedTimeZone is free text of at most 200 characters. It is not matched against any
         // zone list and does not affect how capturedAt is parsed.
-        if (!TryGetOptionalString(root, "capturedTimeZone", 200, out var capturedTimeZone, out reason))
+        if (!TryGetOptionalString(root, "capturedTimeZone", MobileInboxLimits.MaxShortTextLength, out var capturedTimeZone, out reason))
         {
             return Reject(reason);
         }
@@ -190,7 +190,7 @@ public static class SidecarSchemaValidator
         var length = sidesElement.GetArrayLength();
         // An empty array or one with three or more entries gives SideCountInvalid before any entry
         // is parsed.
-        if (length < 1 || length > 2)
+        if (length < 1 || length > MobileInboxLimits.MaxSideCount)
         {
             return Reject(RejectReason.SideCountInvalid);
         }
@@ -289,7 +289,7 @@ public static class SidecarSchemaValidator
 
         // Only 0 or 1 is allowed, matching the limit of two sides; a sequence of 2 gives
         // SequenceInvalid.
-        if (sequence is < 0 or >= 2)
+        if (sequence is < 0 or >= MobileInboxLimits.MaxSideCount)
         {
             return Reject(RejectReason.SequenceInvalid);
         }
@@ -301,7 +301,7 @@ public static class SidecarSchemaValidator
 
         // The 128-character cap is applied first, and the name is then passed to
         // InboxPathGuard.IsSafeBaseName. Either failure gives FileNameUnsafe.
-        if (file!.Length > 128 || !InboxPathGuard.IsSafeBaseName(file))
+        if (file!.Length > MobileInboxLimits.MaxFileNameLength || !InboxPathGuard.IsSafeBaseName(file))
         {
             return Reject(RejectReason.FileNameUnsafe);
         }
@@ -331,13 +331,13 @@ public static class SidecarSchemaValidator
 
         // The accepted range is 1 to 8388608 inclusive. Zero, a negative value or anything larger
         // gives DeclaredSizeExceeded.
-        if (bytes <= 0 || bytes > 8388608L)
+        if (bytes <= 0 || bytes > MobileInboxLimits.MaxImageBytes)
         {
             return Reject(RejectReason.DeclaredSizeExceeded);
         }
 
         // mediaType may be any string up to 200 characters; it is not matched against a list.
-        if (!TryGetOptionalString(element, "mediaType", 200, out var mediaType, out reason))
+        if (!TryGetOptionalString(element, "mediaType", MobileInboxLimits.MaxShortTextLength, out var mediaType, out reason))
         {
             return Reject(reason);
         }
@@ -355,7 +355,7 @@ public static class SidecarSchemaValidator
         // A missing width or height is null, and null matches no relational pattern, so only
         // present values are range-checked. For example, a width of 0 or 2001 fails, while a null
         // width with a height of 1500 passes.
-        if (width is <= 0 or > 2000 || height is <= 0 or > 2000)
+        if (width is <= 0 or > MobileInboxLimits.MaxImageLongEdge || height is <= 0 or > MobileInboxLimits.MaxImageLongEdge)
         {
             return Reject(RejectReason.DeclaredDimensionExceeded);
         }
@@ -366,7 +366,7 @@ public static class SidecarSchemaValidator
         if (width.HasValue && height.HasValue)
         {
             var pixels = (long)width.Value * height.Value;
-            if (pixels > 4000000L)
+            if (pixels > MobileInboxLimits.MaxImagePixels)
             {
                 return Reject(RejectReason.DeclaredDimensionExceeded);
             }
@@ -427,10 +427,10 @@ public static class SidecarSchemaValidator
 
         // The calls are chained with ||, so the first failing call sets reason and the rest are
         // skipped. The out variables are used below only when every call succeeded.
-        if (!TryGetOptionalString(deviceElement, "name", 200, out var name, out reason) ||
-            !TryGetOptionalString(deviceElement, "platform", 200, out var platform, out reason) ||
-            !TryGetOptionalString(deviceElement, "osVersion", 200, out var osVersion, out reason) ||
-            !TryGetOptionalString(deviceElement, "appVersion", 200, out var appVersion, out reason))
+        if (!TryGetOptionalString(deviceElement, "name", MobileInboxLimits.MaxShortTextLength, out var name, out reason) ||
+            !TryGetOptionalString(deviceElement, "platform", MobileInboxLimits.MaxShortTextLength, out var platform, out reason) ||
+            !TryGetOptionalString(deviceElement, "osVersion", MobileInboxLimits.MaxShortTextLength, out var osVersion, out reason) ||
+            !TryGetOptionalString(deviceElement, "appVersion", MobileInboxLimits.MaxShortTextLength, out var appVersion, out reason))
         {
             return Reject(reason);
         }
@@ -478,8 +478,8 @@ public static class SidecarSchemaValidator
             }
         }
 
-        if (!TryGetOptionalString(batchElement, "name", 200, out var name, out reason) ||
-            !TryGetOptionalString(batchElement, "location", 200, out var location, out reason))
+        if (!TryGetOptionalString(batchElement, "name", MobileInboxLimits.MaxShortTextLength, out var name, out reason) ||
+            !TryGetOptionalString(batchElement, "location", MobileInboxLimits.MaxShortTextLength, out var location, out reason))
         {
             return Reject(reason);
         }
@@ -552,9 +552,9 @@ public static class SidecarSchemaValidator
             return null;
         }
 
-        if (!TryGetOptionalString(ocrElement, "engine", 200, out var engine, out reason) ||
-            !TryGetOptionalString(ocrElement, "engineVersion", 200, out var engineVersion, out reason) ||
-            !TryGetOptionalString(ocrElement, "lang", 200, out var lang, out reason))
+        if (!TryGetOptionalString(ocrElement, "engine", MobileInboxLimits.MaxShortTextLength, out var engine, out reason) ||
+            !TryGetOptionalString(ocrElement, "engineVersion", MobileInboxLimits.MaxShortTextLength, out var engineVersion, out reason) ||
+            !TryGetOptionalString(ocrElement, "lang", MobileInboxLimits.MaxShortTextLength, out var lang, out reason))
         {
             return Reject(reason);
         }
@@ -601,7 +601,7 @@ public static class SidecarSchemaValidator
             return false;
         }
 
-        return TryGetOptionalString(sideElement, "text", 8000, out text, out reason);
+        return TryGetOptionalString(sideElement, "text", MobileInboxLimits.MaxOcrTextLength, out text, out reason);
     }
 
     /// <summary>
@@ -622,8 +622,8 @@ public static class SidecarSchemaValidator
             return null;
         }
 
-        if (!TryGetOptionalString(hintsElement, "meetingDate", 200, out var meetingDate, out reason) ||
-            !TryGetOptionalString(hintsElement, "note", 2000, out var note, out reason))
+        if (!TryGetOptionalString(hintsElement, "meetingDate", MobileInboxLimits.MaxShortTextLength, out var meetingDate, out reason) ||
+            !TryGetOptionalString(hintsElement, "note", MobileInboxLimits.MaxNoteLength, out var note, out reason))
         {
             return Reject(reason);
         }
@@ -646,7 +646,7 @@ public static class SidecarSchemaValidator
                 return Reject(RejectReason.FieldTypeInvalid);
             }
 
-            if (!TryGetOptionalString(perCardElement, "note", 2000, out perCardNote, out reason))
+            if (!TryGetOptionalString(perCardElement, "note", MobileInboxLimits.MaxNoteLength, out perCardNote, out reason))
             {
                 return Reject(reason);
             }
