@@ -150,9 +150,13 @@ public sealed class ScreenTests : IAsyncLifetime
         // A tag added to the saved customer, then both tags removed from the same screen.
         await detail.AddTagCommand.ExecuteAsync("釣り");
         foreach (var tag in detail.Tags.ToList()) await detail.RemoveTagCommand.ExecuteAsync(tag);
+        await Page<ICompanyService>().GetOrCreateAsync("えにし商事");
         var edit = Page<CustomerDetailViewModel>();
         await edit.LoadAsync(detail.CustomerId);
         Assert.NotEmpty(edit.CreatedAtDisplay);
+        // A company picked from the list, then another name typed over it.
+        edit.SelectedCompany = edit.AvailableCompanies.Single();
+        edit.Company = "えにし商店";
         edit.SnsAccounts[0].HandleOrUrl = "taro2";
         edit.AddSnsAccountCommand.Execute(null);
         (edit.SnsAccounts[1].Kind, edit.SnsAccounts[1].HandleOrUrl) = (SnsKind.Facebook, "yamada");
@@ -164,6 +168,7 @@ public sealed class ScreenTests : IAsyncLifetime
         Assert.Equal(new[] { "taro2", "yamada" }, saved.SnsAccounts.OrderBy(s => s.Kind).Select(s => s.HandleOrUrl));
         Assert.Empty(saved.CustomerTags);
         Assert.Equal("交流会", saved.CustomerEvents.Single().Event!.Name);
+        Assert.Equal("えにし商店", (await Page<ICompanyService>().GetByIdAsync(saved.CompanyId!.Value))!.Name);
     }
 
     [Fact]
@@ -293,6 +298,11 @@ public sealed class ScreenTests : IAsyncLifetime
         await send.InitializeAsync();
         send.FilteredRecipients.Single().IsChecked = true;
         (send.Subject, send.Body) = ("ご案内", "{{姓}}様");
+        // A search with the mail already written leaves the Send button enabled.
+        var sendEnabled = false;
+        send.SendCommand.CanExecuteChanged += (_, _) => sendEnabled = send.SendCommand.CanExecute(null);
+        await send.SearchRecipientsCommand.ExecuteAsync(null);
+        Assert.True(sendEnabled);
         await send.SendCommand.ExecuteAsync(null);
         Assert.StartsWith("山田様", sink.Messages.Single().TextBody);
         // The reset form searches again, so the customer is listed for the next mail.

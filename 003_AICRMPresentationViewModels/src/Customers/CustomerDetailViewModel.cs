@@ -900,11 +900,13 @@ public partial class CustomerDetailViewModel : ViewModelBase
     /// </summary>
     private bool CanNavigateToCompany() => SelectedCompany == null ? !string.IsNullOrWhiteSpace(Company) : !IsHostedInWindow;
     /// <summary>
-    /// Selecting a company does not clear or reset SelectedCompany here; typing only refilters the
-    /// list and refreshes the button state and label.
+    /// Text that no longer matches the selected company's name clears the selection, so SaveAsync
+    /// gets or creates the company by that text; typing also refilters the list and refreshes the
+    /// button state and label.
     /// </summary>
     partial void OnCompanyChanged(string value)
     {
+        if (SelectedCompany != null && SelectedCompany.Name != value) SelectedCompany = null;
         RebuildFilteredCompanies();
         // The dropdown opens only for the user's own typing: not while a selection writes the
         // name, not while loading, and not for blank text.
@@ -986,6 +988,9 @@ public partial class CustomerDetailViewModel : ViewModelBase
         EmailAddresses = new(); SnsAccounts = new();
         PhoneNumbers = new();
         MeetingRecords = new(); Tags = new(); Events = new();
+        SelectedMeetingRecord = null;
+        BusinessCards = new(); SelectedBusinessCard = null;
+        MessageHistories = new(); SelectedMessageHistory = null;
         SesProfile = new SesProfileVm();
         CustomFields = new();
     }

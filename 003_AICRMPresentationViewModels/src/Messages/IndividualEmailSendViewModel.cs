@@ -704,9 +704,10 @@ namespace AI_CRM.Presentation.ViewModels.Messages
             finally
             {
                 // Runs even when the search throws, so the screen never stays busy and the empty
-                // state is raised again.
+                // state and the Send button are raised again.
                 IsBusy = false;
                 OnPropertyChanged(nameof(IsSearchResultEmpty));
+                SendCommand.NotifyCanExecuteChanged();
             }
         }
 
