@@ -175,8 +175,10 @@ public class GoogleContactsService : IGoogleContactsService
 
     public void Revoke()
     {
-        // Blocks until the server-side revocation finishes, then clears local state.
-        _credential?.RevokeTokenAsync(CancellationToken.None).Wait();
+        // Blocks until the server-side revocation finishes, then clears local state. A failed
+        // revocation (offline, or a token already revoked) still signs out locally.
+        try { _credential?.RevokeTokenAsync(CancellationToken.None).Wait(); }
+        catch (AggregateException) { }
         _credential = null;
         _service = null;
         AuthenticatedEmail = null;
@@ -237,9 +239,10 @@ public class GoogleContactsService : IGoogleContactsService
                 // レート制限対策
                 await Task.Delay(400, cancellationToken);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
             {
-                // The customer is counted as failed and the loop moves on to the next one.
+                // The customer is counted as failed and the loop moves on to the next one; the
+                // caller's cancellation ends the sync instead.
                 failed++;
                 errors.Add($"{c.LastName}{c.FirstName} [{ex.GetType().Name}] {ex.Message}");
             }

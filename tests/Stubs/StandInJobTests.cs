@@ -166,6 +166,18 @@ public class StandInJobTests
         var yamada = people[linked.Single(c => c.LastName == "山田").GoogleResourceName!];
         Assert.Equal(group.GetProperty("resourceName").GetString(),
             Assert.Single(yamada.GetProperty("memberships").EnumerateArray()).GetProperty("contactGroupMembership").GetProperty("contactGroupResourceName").GetString());
+
+        // Cancelled once the first customer has started: the sync ends instead of counting failures.
+        using var cancel = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => google.SyncCustomersAsync(linked, new CancelOnReport(cancel), cancel.Token));
+        // Signing out completes here even though the revocation request can't succeed for this token.
+        google.Revoke();
+        Assert.False(Directory.Exists(tokens));
+    }
+
+    private sealed class CancelOnReport(CancellationTokenSource cancel) : IProgress<(int done, int total)>
+    {
+        public void Report((int done, int total) value) => cancel.Cancel();
     }
 
     /// <summary>Draws a white card with one line of text per (text, size) in Noto Sans CJK JP and saves it as JPEG.</summary>
