@@ -4,7 +4,8 @@
  * and imported as a customer; mail goes out by SMTP and by the relay and lands in the mailbox
  * folder; two customers sync to radicale over CardDAV (a third sharing an address gets its own card)
  * and to the Google People stand-in's store (signed in from a token file placed as a browser sign-in
- * would leave it). Signing in again with a mistyped password keeps the account that worked.
+ * would leave it); a cancelled Google sync stops, and signing out completes although the revocation
+ * request fails. Signing in again with a mistyped password keeps the account that worked.
  */
 using System.Text.Json;
 using AI_CRM.Core.Domain.Entities;
